@@ -1,12 +1,5 @@
 namespace WinMX.Desktop;
 
-internal enum ConnectionLampState
-{
-    Offline,
-    Connecting,
-    Connected
-}
-
 /// <summary>
 /// Draws one bar at the top, middle or bottom, like a traffic light.
 /// </summary>
