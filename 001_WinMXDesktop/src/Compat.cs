@@ -11,4 +11,13 @@ static class Compat
         /// <summary>No non-backtracking engine on net48: the ordinary engine matches the same text.</summary>
         public static RegexOptions NonBacktracking => RegexOptions.None;
     }
+
+    extension(Path)
+    {
+        /// <summary>A rooted path that no current drive or folder completes: "/x" on Unix, "C:\x" or "\\server\x" on Windows.</summary>
+        public static bool IsPathFullyQualified(string path) => Path.DirectorySeparatorChar == '/'
+            ? path.StartsWith("/", StringComparison.Ordinal)
+            : path.Length >= 3 && char.IsLetter(path[0]) && path[1] == ':' && path[2] is '\\' or '/'
+              || path.Length >= 2 && path[0] is '\\' or '/' && path[1] is '\\' or '/';
+    }
 }
