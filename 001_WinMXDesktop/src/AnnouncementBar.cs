@@ -244,6 +244,8 @@ internal sealed class AnnouncementBar : UserControl
             var rendered = Render(markup);
             // Setting DocumentText reloads the page, so an unchanged result is not reassigned.
             if (browser.DocumentText != rendered) browser.DocumentText = rendered;
+            browser.Visible = markup.Length > 0;
+            defaultBanner.Visible = !browser.Visible;
         }
         catch
         {

@@ -39,8 +39,8 @@ internal sealed class SettingsForm : InsetDialog
 	readonly NumericUpDown tcp = Port(9720, "TCP search port");
 	readonly NumericUpDown udp = Port(9720, "UDP search port");
 	readonly NumericUpDown publicRelayPort = Port(9865, "Public upload relay TCP port");
-	readonly RadioButton acceptTcp = Radio("Incoming TCP _port:", true);
-	readonly RadioButton acceptUdp = Radio("Incoming U_DP port:", false);
+	readonly RadioButton acceptTcp = Radio("Incoming TCP &port:", true);
+	readonly RadioButton acceptUdp = Radio("Incoming U&DP port:", false);
 
 	// Behaviour
 	readonly CheckBox autoConnect = Check("Reconnect automatically &next time the application starts", true);
@@ -81,6 +81,171 @@ internal sealed class SettingsForm : InsetDialog
 	internal bool TcpChanged { get; private set; }
 	internal bool UdpChanged { get; private set; }
 	internal bool DiagnosticsEnabled => diagnostics.Checked;
+
+	/// <summary>
+	/// Loads every control from the given preferences (ports and peer cache from their own
+	/// loaders) and opens on the bandwidth or library page when asked.
+	/// </summary>
+	internal SettingsForm(ClientPreferences preferences, bool allowSecondaryUploads, bool diagnosticsEnabled, Control librarySettingsPage, bool openBandwidthPage, bool openLibraryPage) : base('\uE713')
+	{
+		Text = "Settings";
+		StartPosition = FormStartPosition.CenterParent;
+		ClientSize = new Size(640, 500);
+		MinimumSize = new Size(560, 420);
+		MinimizeBox = false;
+		MaximizeBox = false;
+		ShowInTaskbar = false;
+		Preferences = original = preferences;
+		originalPorts = IncomingPortSettings.Load();
+		// Without a usable App/peer-cache.txt the page starts from the saved fields, so the user
+		// can enter a cache here.
+		try { originalCache = PeerCacheSettings.Load(); }
+		catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+		{
+			originalCache = new(preferences.PeerCacheHost, preferences.PeerCacheSecondaryTcpPort, preferences.PeerCachePrimaryUdpPort);
+		}
+
+		speed = preferences.Speed;
+		listBackground = preferences.ListBackground;
+		listForeground = preferences.ListForeground;
+		acceptTcp.Checked = preferences.TcpEnabled;
+		acceptUdp.Checked = preferences.UdpEnabled;
+		tcp.Value = originalPorts.Tcp;
+		udp.Value = originalPorts.Udp;
+		// 0 turns the relay off, as the relay-port message tells the user.
+		publicRelayPort.Minimum = 0;
+		publicRelayPort.Value = Math.Clamp(preferences.PublicRelayPort, 0, 65535);
+		autoConnect.Checked = preferences.AutoConnect;
+		fetch.Checked = preferences.FetchChannels;
+		filterTopic.Checked = preferences.FilterChannelTopics;
+		expandSearch.Checked = preferences.ExpandSearchResults;
+		expandDownloads.Checked = preferences.ExpandDownloads;
+		switchTransfers.Checked = preferences.SwitchToTransfers;
+		messageSound.Checked = preferences.PrivateMessageSound;
+		diagnostics.Checked = diagnosticsEnabled;
+		upnp.Checked = preferences.UpnpEnabled;
+		secondaryUploadsOption.Checked = allowSecondaryUploads;
+		incomingFolder.Text = preferences.IncomingFolder;
+		// The limits are kept in bytes per second and edited in KiB per second.
+		capDownload.Checked = preferences.DownloadByteLimit > 0;
+		capUpload.Checked = preferences.UploadByteLimit > 0;
+		if (capDownload.Checked)
+			downloadRate.Value = Math.Clamp((preferences.DownloadByteLimit + 1023) / 1024, 1, 4_194_304);
+		if (capUpload.Checked)
+			uploadRate.Value = Math.Clamp((preferences.UploadByteLimit + 1023) / 1024, 1, 4_194_304);
+		foreach (var (box, value) in new[] { (uploadSlots, preferences.UploadSlots), (primaryDownloadSlots, preferences.PrimaryDownloadSlots), (incomingSecondarySlots, preferences.IncomingSecondarySlots), (roomLimit, preferences.HostedRoomLimit) })
+			box.Value = Math.Clamp(value, (int)box.Minimum, (int)box.Maximum);
+		// Boxed ints, as SaveChanges reads them back.
+		bandwidthAverage.Items.AddRange(Enumerable.Range(1, 8).Cast<object>().ToArray());
+		bandwidthAverage.SelectedItem = Math.Clamp(preferences.BandwidthAverageSeconds, 1, 8);
+		blockedAddresses.Items.AddRange(preferences.BlockedAddresses);
+		language.Items.AddRange(UiLanguage.Choices().ToArray());
+		language.SelectedItem = language.Items.Cast<UiLanguageChoice>().FirstOrDefault(choice => choice.Code == preferences.Language) ?? language.Items[0];
+		cacheHost.Text = originalCache.Host;
+		cacheHost.Width = 250;
+		foreach (var (box, value, name) in new[] { (cacheTcp, originalCache.SecondaryTcpPort, "Peer cache TCP port"), (cacheUdp, originalCache.PrimaryUdpPort, "Peer cache UDP port") })
+		{
+			box.Minimum = 1;
+			box.Maximum = 65535;
+			box.Value = Math.Clamp(value, 1, 65535);
+			box.Width = 73;
+			box.AccessibleName = name;
+		}
+		cacheHost.TextChanged += (_, _) => cacheEdited = true;
+
+		// Startup rooms: passwords are shown to the editor in plain text and masked when painted,
+		// so the saved, protected text is opened here and protected again on save.
+		startupRooms.Columns.Add("Address", "Room");
+		startupRooms.Columns.Add("Password", "Password");
+		startupRooms.Columns.Add("Greeting", "Greeting");
+		startupRooms.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
+		startupRooms.RowHeadersVisible = false;
+		startupRooms.CellFormatting += CellFormatting;
+		startupRooms.EditingControlShowing += (_, args) =>
+		{
+			if (args.Control is TextBox editor)
+				editor.UseSystemPasswordChar = startupRooms.CurrentCell?.ColumnIndex == 1;
+		};
+		startupRoomsEnabled.Checked = preferences.JoinRoomsOnStartup;
+		foreach (var address in (preferences.StartupRoomAddresses ?? []).Take(StartupRoomLogin.MaximumRooms))
+		{
+			string password;
+			try { password = StartupRoomLogin.Read(preferences, address) ?? ""; }
+			catch (Exception exception) when (exception is CryptographicException or FormatException) { password = ""; }
+			startupRooms.Rows.Add(address, password, preferences.StartupGreetingFor(address));
+		}
+
+		var blockedAddress = new TextBox { Width = 180, AccessibleName = "Address to block" };
+		var block = new Button { Text = "&Block", AutoSize = true };
+		var unblock = new Button { Text = "&Remove", AutoSize = true };
+		blockedAddresses.Width = 345;
+		blockedAddresses.Height = 150;
+		blockedAddresses.SelectionMode = SelectionMode.MultiExtended;
+		block.Click += (_, _) =>
+		{
+			if (!System.Net.IPAddress.TryParse(blockedAddress.Text.Trim(), out var address))
+			{
+				feedback.Text = "Enter an IP address such as 192.0.2.10.";
+				return;
+			}
+			if (!blockedAddresses.Items.Contains(address.ToString()))
+				blockedAddresses.Items.Add(address.ToString());
+			blockedAddress.Clear();
+		};
+		unblock.Click += (_, _) =>
+		{
+			foreach (var selected in blockedAddresses.SelectedItems.Cast<string>().ToArray())
+				blockedAddresses.Items.Remove(selected);
+		};
+		var browse = new Button { Text = "B&rowse…", AutoSize = true };
+		browse.Click += (_, _) =>
+		{
+			using var dialog = new FolderBrowserDialog { SelectedPath = incomingFolder.Text };
+			if (dialog.ShowDialog(this) == DialogResult.OK)
+				incomingFolder.Text = dialog.SelectedPath;
+		};
+
+		var nodes = navigation.Nodes;
+		var generalPage = Page(autoConnect, fetch, filterTopic, expandSearch, expandDownloads, switchTransfers, messageSound, diagnostics, Row(Caption("Interface language:"), language), Caption("A new language shows the next time the application starts."));
+		var general = AddPage(nodes, "General", generalPage);
+		var rooms = AddPage(nodes, "Startup rooms", Page(Row(startupRoomsEnabled, Caption("Join these rooms when connected")), startupRooms, Caption("Passwords are protected for your Windows account. A greeting is sent to the room after joining.")));
+		var internet = AddPage(nodes, "Internet", InternetPage());
+		var tcpPage = AddPage(internet.Nodes, "TCP port", PortPage(acceptTcp, tcp, "TCP", "Incoming TCP &unavailable (behind a firewall)", "Other users connect to this port to browse and download your files.", Row(Caption("Public upload relay TCP port:"), publicRelayPort)));
+		AddPage(internet.Nodes, "UDP port", PortPage(acceptUdp, udp, "UDP", "Incoming UDP u&navailable (behind a firewall)", "Searches and messages arrive on this port."));
+		var router = AddPage(internet.Nodes, "Router", Page(upnp, secondaryUploadsOption, Row(Caption("Advanced peer upload slots:"), incomingSecondarySlots), Caption("UPnP forwards the incoming ports on routers that allow it.")));
+		AddPage(internet.Nodes, "Peer cache", Page(Caption("The peer cache server introduces this client to the network."), Row(Caption("Host:"), cacheHost), Row(Caption("Secondary TCP port:"), cacheTcp), Row(Caption("Primary UDP port:"), cacheUdp)));
+		AddPage(internet.Nodes, "Blocked addresses", Page(Caption("Connections from these addresses are refused."), blockedAddresses, Row(blockedAddress, block, unblock)));
+		var transfers = AddPage(nodes, "Transfers", Page(Caption("Incoming files folder:"), Row(incomingFolder, browse), Row(Caption("Maximum simultaneous uploads:"), uploadSlots), Row(Caption("Primary user downloads:"), primaryDownloadSlots), Row(Caption("Users permitted by a conferencing room:"), roomLimit)));
+		var bandwidth = AddPage(transfers.Nodes, "Bandwidth", Page(Row(capDownload, Caption("Limit downloads to"), downloadRate, Caption("KiB/s")), Row(capUpload, Caption("Limit uploads to"), uploadRate, Caption("KiB/s")), Row(Caption("Average the graphs over"), bandwidthAverage, Caption("seconds"))));
+		AddPage(nodes, "Appearance", AppearancePage());
+		var library = AddPage(nodes, "Shared file types", librarySettingsPage);
+		librarySettingsPage.Dock = DockStyle.Fill;
+		generalPage.Controls.Add(Row(GoTo("Startup rooms…", rooms), GoTo("Ports…", tcpPage), GoTo("Router…", router)));
+		navigation.ExpandAll();
+		navigation.Dock = DockStyle.Left;
+		navigation.AfterSelect += (_, args) =>
+		{
+			foreach (Control each in pageHost.Controls)
+				each.Visible = each == args.Node?.Tag;
+		};
+
+		var ok = new Button { Text = "OK", Width = 88 };
+		var cancel = new Button { Text = "Cancel", Width = 88, DialogResult = DialogResult.Cancel };
+		var apply = new Button { Text = "&Apply", Width = 88 };
+		ok.Click += (_, _) => SaveChanges(true);
+		apply.Click += (_, _) => SaveChanges(false);
+		var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(0, 6, 0, 0) };
+		buttons.Controls.AddRange([apply, cancel, ok]);
+		var status = new Panel { Dock = DockStyle.Bottom, Height = 24, Padding = new Padding(4, 4, 4, 0), Controls = { feedback } };
+		AcceptButton = ok;
+		CancelButton = cancel;
+		Controls.Add(pageHost);
+		Controls.Add(navigation);
+		Controls.Add(status);
+		Controls.Add(buttons);
+		navigation.SelectedNode = openLibraryPage ? library : openBandwidthPage ? bandwidth : general;
+		UiLanguage.Observe(this);
+	}
 
 	/// <summary>
 	/// OK passes close as true and Apply passes false. Every validation failure returns early with
