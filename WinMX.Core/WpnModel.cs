@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Net;
+using System.Text.Json.Serialization;
 
 namespace WinMX.Core;
 
@@ -7,9 +8,11 @@ namespace WinMX.Core;
 public sealed record WpnRecipient(string Name, uint PrimaryAddress = 0, ushort PrimaryPort = 0)
 {
     /// <summary>Where the user is reached, "a.b.c.d:port"; empty while unknown.</summary>
+    [JsonIgnore]
     public string Handle => PrimaryAddress == 0 || PrimaryPort == 0 ? ""
         : RoomAddress.ToAddress(PrimaryAddress) + ":" + PrimaryPort.ToString(CultureInfo.InvariantCulture);
 
+    [JsonIgnore]
     public bool IsComplete => !string.IsNullOrWhiteSpace(Name) && PrimaryAddress != 0 && PrimaryPort != 0;
 
     /// <summary>Reads "name" or "name@a.b.c.d:port"; null for empty or malformed text.</summary>
