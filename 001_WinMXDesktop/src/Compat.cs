@@ -12,3 +12,19 @@ static class Compat
         public static RegexOptions NonBacktracking => RegexOptions.None;
     }
 }
+
+/// <summary>Raised by Windows Forms on .NET when a form moves to a screen with another DPI; Mono has neither.</summary>
+internal sealed class DpiChangedEventArgs(int deviceDpiOld, int deviceDpiNew) : EventArgs
+{
+    public int DeviceDpiOld { get; } = deviceDpiOld;
+    public int DeviceDpiNew { get; } = deviceDpiNew;
+}
+
+static class EnvironmentCompat
+{
+    extension(Environment)
+    {
+        /// <summary>Milliseconds since an arbitrary fixed start, from the high-resolution clock.</summary>
+        public static long TickCount64 => (long)(System.Diagnostics.Stopwatch.GetTimestamp() * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
+    }
+}

@@ -7,7 +7,7 @@ namespace WinMX.Desktop;
 
 internal sealed partial class MainForm
 {
-    void ChatClicked(object? sender, EventArgs e)
+    void ShowChat(object? sender, EventArgs e)
     {
         // From a room page, or when the remembered chat page has been closed, this goes to the
         // channel list. Otherwise it returns to the last chat page.
@@ -15,7 +15,7 @@ internal sealed partial class MainForm
             tabs.SelectedPage = tabs.SelectedPage?.Tag is string || !tabs.Controls.Contains(lastChatPage) ? channels : lastChatPage;
     }
 
-    void UpdateRoomSelectors()
+    void UpdateChatState()
     {
         // ToArray snapshots the keys so entries can be removed while iterating. Selectors for
         // closed pages are disposed here.
@@ -66,7 +66,7 @@ internal sealed partial class MainForm
         }
         MainPage? selected = tabs.SelectedPage;
         bool chatSelected = selected == channels || selected?.Tag is string;
-        // Remembered so ChatClicked can return here later.
+        // Remembered so ShowChat can return here later.
         if (chatSelected && selected != null)
             lastChatPage = selected;
         chat.BackColor = chatSelected ? SystemColors.Window : SystemColors.Control;
@@ -76,15 +76,15 @@ internal sealed partial class MainForm
             selector.Checked = page == selected;
     }
 
-    void RoomTabsChanged(object? sender, ControlEventArgs e) => UpdateRoomSelectors();
+    void RoomTabsChanged(object? sender, ControlEventArgs e) => UpdateChatState();
 
-    void SelectedTabChanged(object? sender, EventArgs e) => UpdateRoomSelectors();
+    void SelectedTabChanged(object? sender, EventArgs e) => UpdateChatState();
 
     void ShowLibrary(object? sender, EventArgs e) => tabs.SelectedPage = libraryPage;
 
     void ShowSearch() => tabs.SelectedPage = searchPage;
 
-    Task OpenInSearchAsync(string path)
+    Task SearchForSharedFileAsync(string path)
     {
         tabs.SelectedPage = searchPage;
         return search.SearchForFileAsync(path);
@@ -108,14 +108,14 @@ internal sealed partial class MainForm
     void CenterNetworkContent(object? sender, EventArgs e) =>
         networkContent.Left = Math.Max(0, (networkPage.ClientSize.Width - networkContent.Width) / 2);
 
-    void CloseConnectionDiagnostics()
+    void ShowOverview()
     {
         connectionDiagnostics.Hide();
         networkPage.Show();
         tabs.SelectedPage = home;
     }
 
-    void ConnectionDiagnosticsClosed(object? sender, EventArgs e) => CloseConnectionDiagnostics();
+    void ConnectionDiagnosticsClosed(object? sender, EventArgs e) => ShowOverview();
 
     void ShowConnectionDiagnostics(object? sender, EventArgs e)
     {

@@ -51,4 +51,31 @@ internal sealed partial class MainForm
     void ToolbarFontChanged(object? sender, EventArgs e) => BeginInvoke(SizeToolbarButtons);
 
     void ToolbarDpiChanged(object? sender, DpiChangedEventArgs e) => BeginInvoke(SizeToolbarButtons);
+
+    /// <summary>
+    /// Lays out the top bar, then gives every toolbar button the size of the widest one.
+    /// </summary>
+    void UpdateToolbarSizes()
+    {
+        LayoutTop();
+        SizeToolbarButtons();
+    }
+
+    /// <summary>
+    /// Sizes the bars for a DPI: the new one on a DPI change, else the screen's when first shown.
+    /// </summary>
+    void ApplyClientVersionHeight(int? dpi = null)
+    {
+        using (var graphics = CreateGraphics())
+            toolbarDpi = dpi ?? (int)Math.Round(graphics.DpiY);
+        UpdateToolbarSizes();
+    }
+
+    int ScaleForDpi(int pixels) => pixels * toolbarDpi / 96;
+
+    /// <summary>
+    /// Text, icon and a margin on both sides, measured in the button's own font.
+    /// </summary>
+    int PreferredButtonWidth(Button button) =>
+        TextRenderer.MeasureText(button.Text, button.Font).Width + (button.Image?.Width ?? 0) + ScaleForDpi(button.Image is null ? 20 : 28);
 }

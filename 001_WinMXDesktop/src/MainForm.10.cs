@@ -8,68 +8,45 @@ using System.Runtime.InteropServices;
 using System.Diagnostics.CodeAnalysis;
 using WinMX.Core;
 using Formatting = WinMX.Core.Formatting;
-using MediaAnalysis = MediaDetails.Analysis;
 
 namespace WinMX.Desktop;
 
 internal sealed partial class MainForm : Form
 {
-    void showSettings()
+    /// <summary>
+    /// Applies the preferences the Settings dialog saved: live on Apply, and once more after OK.
+    /// Returns the reconnect it started, or the one still running.
+    /// </summary>
+    Task ApplyReviewedSettingsAsync()
     {
-        StopIncomingProbe();
-        // Captured before the dialog opens so a cancelled dialog can still apply share-folder
-        // edits against the folders that were selected beforehand.
-        var previousFolders = SelectedFolders;
-        var dialog = new SettingsForm(
-            preferences,
-            diagnostics.Enabled,
-            diagnostics.Path,
-            PeerCacheSettings.Load,
-            LibraryScanProgress(sharedLibrary));
-        dialog.UploadsPaused = preferences.UploadsPaused;
-        void applyPreferences()
-        {
-            // Must be computed before preferences is replaced below, since it compares the old
-            // values with the dialog's. Primary mode reconnects on any TCP or UDP port or enable
-            // change. Secondary mode reconnects only when the upload allowance flips, or when
-            // uploads stay allowed and TCP is toggled or, with TCP on, its port changes.
-            bool reconnectNeeded = primaryMode.Checked
-                ? dialog.TcpChanged || dialog.UdpChanged ||
-                  preferences.TcpEnabled != dialog.Preferences.TcpEnabled ||
-                  preferences.UdpEnabled != dialog.Preferences.UdpEnabled
-                : preferences.AllowSecondaryUploads != dialog.SecondaryUploads ||
-                  (dialog.SecondaryUploads &&
-                   (preferences.TcpEnabled != dialog.Preferences.TcpEnabled ||
-                    (dialog.Preferences.TcpEnabled && dialog.TcpChanged)));
-            preferences = dialog.Preferences;
-            enableDiagnostics.Checked = dialog.DiagnosticsEnabled;
-            ApplyPreferences();
-            UpdateUpnpMappings();
-            UpdateNetworkControls();
-            // Reconnects only if something is connected, connecting, waiting to retry or still
-            // reconnecting. The previous reconnect task is passed in so runs chain instead of
-            // overlapping.
-            if (reconnectNeeded && (network != null || primary != null || connectionAttempt != null || networkRetry.Enabled || !settingsReconnect.IsCompleted))
-                settingsReconnect = ReconnectForSettingsAsync(settingsReconnect, manualDisconnects);
-        }
-        // Preview applies settings live, and OK applies them once more, so applyPreferences has to
-        // tolerate running repeatedly.
-        dialog.PreferencesPreview += (_, _) => applyPreferences();
-        if (dialog.ShowDialog(this) == DialogResult.OK)
-            applyPreferences();
-        else
-        {
-            // On cancel only the upload-pause state is kept from the dialog.
-            preferences = preferences.WithUploadsPaused(dialog.UploadsPaused);
-            ApplyPreferences();
-            ApplyShareChangesAfterDialog(dialog.Updater, previousFolders);
-        }
-        foreach (string address in dialog.BlockedAddresses)
-            BlockedAddresses.Add(address);
-        BlockedAddresses.Clear();
-        foreach (string address in preferences.BlockedAddresses)
-            BlockedAddresses.Add(address);
-        ApplyBlockedAddresses();
+        var reviewed = ClientPreferences.Load();
+        // An unset port means the legacy file's, so both sides fall back to the same value.
+        var legacy = IncomingPortSettings.LoadLegacy();
+        bool tcpChanged = (reviewed.IncomingTcpPort ?? legacy.Tcp) != (preferences.IncomingTcpPort ?? legacy.Tcp);
+        bool udpChanged = (reviewed.IncomingUdpPort ?? legacy.Udp) != (preferences.IncomingUdpPort ?? legacy.Udp);
+        // Must be computed before preferences is replaced below, since it compares the old
+        // values with the dialog's. Primary mode reconnects on any TCP or UDP port or enable
+        // change. Secondary mode reconnects only when the upload allowance flips, or when
+        // uploads stay allowed and TCP is toggled or, with TCP on, its port changes.
+        bool reconnectNeeded = primaryMode.Checked
+            ? tcpChanged || udpChanged ||
+              preferences.TcpEnabled != reviewed.TcpEnabled ||
+              preferences.UdpEnabled != reviewed.UdpEnabled
+            : preferences.AllowSecondaryUploads != reviewed.AllowSecondaryUploads ||
+              (reviewed.AllowSecondaryUploads &&
+               (preferences.TcpEnabled != reviewed.TcpEnabled ||
+                (reviewed.TcpEnabled && tcpChanged)));
+        preferences = reviewed;
+        enableDiagnostics.Checked = reviewed.DiagnosticLogging;
+        ApplyPreferences();
+        UpdateUpnpMappings();
+        UpdateNetworkControls();
+        // Reconnects only if something is connected, connecting, waiting to retry or still
+        // reconnecting. The previous reconnect task is passed in so runs chain instead of
+        // overlapping.
+        if (reconnectNeeded && (network != null || primary != null || connectionAttempt != null || networkRetry.Enabled || !settingsReconnect.IsCompleted))
+            settingsReconnect = ReconnectForSettingsAsync(settingsReconnect, manualDisconnects);
+        return settingsReconnect;
     }
 
     async Task ConnectPrimaryAsync()
@@ -186,5 +163,59 @@ internal sealed partial class MainForm : Form
             connectionAttempt = null;
             UpdateNetworkControls();
         }
+    }
+
+    /// <summary>
+    /// The Primary refused or limited incoming Primary or Secondary connections. The footer warns
+    /// for a minute, and further limits inside that minute are not reported again.
+    /// </summary>
+    void PrimaryIncomingConnectionsLimited(WpnPrimaryConnection connection)
+    {
+        if (InvokeRequired) { BeginInvoke(new Action(() => PrimaryIncomingConnectionsLimited(connection))); return; }
+        if (closing || primary != connection || Environment.TickCount64 < admissionWarningUntil) return;
+        admissionWarningUntil = Environment.TickCount64 + 60_000;
+        admissionWarning.Text = "Incoming connections limited: all Primary and Secondary slots are in use.";
+        admissionWarning.Visible = true;
+        diagnostics.Write("Primary limited incoming connections.");
+    }
+
+    /// <summary>
+    /// The Primary answered a room directory request with the hosted room's listing.
+    /// </summary>
+    void PrimaryListingReplySent(WpnPrimaryConnection connection)
+    {
+        if (InvokeRequired) { BeginInvoke(new Action(() => PrimaryListingReplySent(connection))); return; }
+        if (!closing && primary == connection && hostedRoom is not null)
+            diagnostics.Write("Hosted room listing sent in a room directory reply.");
+    }
+
+    /// <summary>
+    /// A private message that reached our own Primary. Messages of a replaced Primary are dropped.
+    /// </summary>
+    void PrimaryPrivateMessage(WpnPrimaryConnection connection, WpnPrivateMessage message)
+    {
+        if (InvokeRequired) { BeginInvoke(new Action(() => PrimaryPrivateMessage(connection, message))); return; }
+        if (!closing && primary == connection) ReceivePrivateMessage(message);
+    }
+
+    /// <summary>
+    /// The live values ConnectionDiagnosticsView reports: the Primary's when one is open, else the
+    /// Secondary session's, else the configured ports.
+    /// </summary>
+    ConnectionDiagnosticsView.Snapshot Diagnostics()
+    {
+        var ports = IncomingPortSettings.Load();
+        var identity = network?.Identity ?? (primary is null ? null : primaryIdentity);
+        return new(
+            primary is { IsClosed: false } ? "Primary" : network is { IsClosed: false } ? "Secondary" : "Offline",
+            identity?.Name ?? nickname.Text,
+            ConnectionTypes.DisplayName(SelectedSpeed),
+            primary?.PublishedFileCount ?? 0,
+            network?.ActiveUploadCount ?? primary?.ActiveUploadCount ?? transfers.Activity(true).Count,
+            primary?.IncomingTcpPort ?? (network is { IncomingUploadPort: > 0 } session ? session.IncomingUploadPort : (ushort)ports.Tcp),
+            primary?.IncomingUdpPort ?? (ushort)ports.Udp,
+            primary?.LastPublicTcpTraffic,
+            primary?.LastPublicUdpTraffic,
+            primary is { IsClosed: false } ? primary.ConnectedFor : network is { IsClosed: false } ? network.ConnectedFor : null);
     }
 }

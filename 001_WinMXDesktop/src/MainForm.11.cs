@@ -70,14 +70,14 @@ internal sealed partial class MainForm
             return;
         }
         RoomView roomView = new(name, owner ?? participant, SelectedSpeed,
-            () => new WpnRecipient(WpnChatRoute.Participant, participant),
-            () => string.Equals(message.Text.Trim(), "draw", StringComparison.OrdinalIgnoreCase),
-            browser.ReceiveDrawingAsync, diagnostics.Write, host is not null);
+            RoomIdentity,
+            () => network is { IsClosed: false } || primary is { IsClosed: false },
+            sharedLibrary.GetFileCountAsync, diagnostics.Write, host is not null);
         roomView.ShareableRoomAddress = shareAddress;
-        roomView.LookupRequested += (recipient, hotlist) => browser.LookUp(recipient.Route, recipient.Recipient, hotlist);
+        roomView.LookupRequested += async (recipient, browse) => await ShowLookupAsync(recipient, browse);
         roomView.PrivateRecipientSelected += AddressMessage;
-        roomView.DirectChatRequested += recipient => browser.LookUp(recipient.Route, recipient.Recipient, false);
-        roomView.HotlistRequested += user => RunBackground(ToggleFriendAsync(user, !hotlisted.Contains(user.Username)));
+        roomView.DirectChatRequested += recipient => OpenMessage(recipient, false, chat: true);
+        roomView.HotlistRequested += user => AddToHotlist(user.Name, new WpnRecipient(user.Name, user.PrimaryAddress, user.PrimaryPort));
         roomView.IgnoreRequested += ToggleIgnore;
         roomView.IsIgnored = ignoredUsers.Contains;
         roomView.HotlistRefreshRequested += RefreshHotlists;
@@ -168,13 +168,24 @@ internal sealed partial class MainForm
         roomTabs.Add(name, page);
         MainPage? previousPage = tabs.SelectedPage;
         bool accepted = false;
+        // The tab joins the page host only once the room accepts the join. It is selected when
+        // the user is still on the page the join started from, or asked for the hosted room while
+        // it was opening.
+        void AcceptWindow()
+        {
+            if (closing || page.IsDisposed) return;
+            tabs.Controls.Add(page);
+            if (tabs.SelectedPage == previousPage || (page == hostedPage && hostedJoinRequested))
+                tabs.SelectedPage = page;
+            if (page == hostedPage) hostedJoinRequested = false;
+            UpdateNetworkControls();
+        }
         await roomView.ConnectAsync(() =>
         {
             accepted = true;
             AcceptWindow();
             roomView.StartMaintenanceLoop(roomView);
             onAccepted?.Invoke(roomView);
-            _ = OpenFavouritesAsync(roomView);
         }, false, startupPassword);
         // A taken username closes the tab only for plain joins. Hosted rooms and callers with
         // onAccepted handle failure themselves.

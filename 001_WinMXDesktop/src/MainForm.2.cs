@@ -96,7 +96,7 @@ internal sealed partial class MainForm : Form {
 		// disposed with the form.
 		using (var iconStream = typeof(MainForm).Assembly.GetManifestResourceStream("MX4U.ico")) {
 			using var sourceIcon = new Icon(iconStream!);
-			var appIcon = (Icon)sourceIcon.Clone();
+			appIcon = (Icon)sourceIcon.Clone();
 			Icon = appIcon;
 			Disposed += (_, _) => appIcon.Dispose();
 		}
@@ -156,26 +156,26 @@ internal sealed partial class MainForm : Form {
 			if (tabs.SelectedPage == channels)
 				await StartChannelsAsync();
 		};
-		var toolbar = new FlowLayoutPanel {
+		toolbar = new FlowLayoutPanel {
 			Dock = DockStyle.Top,
 			AutoSize = true,
 			AutoSizeMode = AutoSizeMode.GrowAndShrink,
 			WrapContents = true, Padding = new Padding(1), BackColor = SystemColors.Control
 		};
 		primaryToolbar = toolbar;
-		var chat = NavigationButton("Chat", null, active: true,
+		chat = NavigationButton("Chat", null, active: true,
 			icon: '\uE8BD');
-		var roomStrip = new FlowLayoutPanel {
+		roomStrip = new FlowLayoutPanel {
 			Dock = DockStyle.Top,
 			AutoSize = true,
 			AutoSizeMode = AutoSizeMode.GrowAndShrink,
 			WrapContents = true, Padding = new Padding(5, 3, 5, 3), BackColor = SystemColors.ControlLight,
 			AccessibleName = "Channels and joined rooms"
 		};
-		var roomSelectors = new Dictionary<MainPage, CheckBox>();
-		var roomTips = new ToolTip();
+		roomSelectors = new Dictionary<MainPage, CheckBox>();
+		roomTips = new ToolTip();
 		Disposed += (_, _) => roomTips.Dispose();
-		MainPage lastChatPage = channels;
+		lastChatPage = channels;
 		chat.Click += ShowChat;
 		tabs.ControlAdded += (_, _) => UpdateChatState();
 		tabs.ControlRemoved += (_, _) => UpdateChatState();
@@ -192,7 +192,7 @@ internal sealed partial class MainForm : Form {
 		UpdateChatState();
 		var network = NavigationButton("Networks", null, active: true,
 			icon: '\uE7F4');
-		var libraryPage = new MainPage("Shared files");
+		libraryPage = new MainPage("Shared files");
 		libraryPage.Controls.Add(sharedLibrary);
 		tabs.Controls.Add(libraryPage);
 		var libraryButton = NavigationButton("Shared Files", null, true,
@@ -201,7 +201,7 @@ internal sealed partial class MainForm : Form {
 		toolbar.Controls.Add(network);
 		toolbar.Controls.Add(libraryButton);
 		toolbar.Controls.Add(chat);
-		var searchPage = new MainPage("Search");
+		searchPage = new MainPage("Search");
 		search = CreateSearchView(this);
 		searchPage.Controls.Add(search);
 		sharedLibrary.SearchNetworkRequested += () => tabs.SelectedPage = searchPage;
@@ -230,7 +230,7 @@ internal sealed partial class MainForm : Form {
 		transfers.DownloadRemovalRequested += RemoveDownload;
 		transfers.DownloadDeletionRequested += ConfirmDeleteDownloadFile;
 		transfers.FindSourcesRequested += FindDownloadSourcesNow;
-		transfers.PrioritizeDownloadRequested += id => MoveDownloadToFront(id);
+		transfers.PrioritizeDownloadRequested += id => MoveDownloadToFront(id, false);
 		transfers.OptionsRequested += () => ShowSettings();
 		transfers.IncomingFolderRequested += OpenIncomingFolder;
 		transfers.MessageRequested += AddressMessage;
@@ -250,7 +250,7 @@ internal sealed partial class MainForm : Form {
 		bandwidthControls.Controls.Add(uploadGraph, 0, 2);
 		bandwidthPage.Controls.Add(bandwidthControls);
 		tabs.Controls.Add(bandwidthPage);
-		var bandwidthButton = NavigationButton("Bandwidth", () => tabs.SelectedPage = bandwidthPage,
+		bandwidthButton = NavigationButton("Bandwidth", () => tabs.SelectedPage = bandwidthPage,
 			true, '\uE9D9');
 		toolbar.Controls.Add(bandwidthButton);
 		var typeGroup = new GroupBox {
@@ -347,9 +347,9 @@ internal sealed partial class MainForm : Form {
 		disconnectNetwork.Margin = new Padding(8, 3, 3, 3);
 		controls.Controls.Add(connectNetwork, 0, 0);
 		controls.Controls.Add(disconnectNetwork, 1, 0);
-		var diagnosticLocation = new ToolTip();
+		diagnosticLocation = new ToolTip();
 		// 900,000 ms is one heartbeat line every 15 minutes while diagnostics are on.
-		var diagnosticHeartbeat = new System.Windows.Forms.Timer { Interval = 900_000 };
+		diagnosticHeartbeat = new System.Windows.Forms.Timer { Interval = 900_000 };
 		diagnosticHeartbeat.Tick += (_, _) => {
 			var primaryStatus = primary is { IsClosed: false } activePrimary
 				? $" P={activePrimary.PrimaryPeerCount}, S={activePrimary.IncomingSecondaryCount}, spm={activePrimary.SearchesPerMinute} (local and attached Secondary searches)."
@@ -357,7 +357,7 @@ internal sealed partial class MainForm : Form {
 			diagnostics.Write($"Heartbeat. Network state: {networkState.Text}. Hosted room open: {hostedRoom is not null}.{primaryStatus}");
 		};
 		diagnosticLocation.SetToolTip(enableDiagnostics, diagnostics.FilePath);
-		Disposed += (_, _) => diagnosticLocation.Dispose();
+		Disposed += DisposeDiagnosticIndicators;
 		enableDiagnostics.CheckedChanged += async (_, _) => {
 			preferences.DiagnosticLogging = enableDiagnostics.Checked;
 			preferences.Save();
@@ -368,15 +368,15 @@ internal sealed partial class MainForm : Form {
 			if (enableDiagnostics.Checked) {
 				var heartbeat = diagnosticHeartbeat;
 				heartbeat.Start();
-				await diagnostics.StartAsync();
+				EnableDiagnosticsChanged(enableDiagnostics, EventArgs.Empty);
 				if (hostedRoom is not null) {
-					await diagnostics.StartPacketCaptureAsync();
+					diagnostics.Write("Hosted room open: the room writes its events to this log.");
 				}
 				diagnostics.Write("Diagnostics enabled.");
 			} else {
 				diagnosticHeartbeat.Stop();
 				diagnostics.Write("Diagnostics disabled.");
-				await diagnostics.StopAsync();
+				EnableDiagnosticsChanged(enableDiagnostics, EventArgs.Empty);
 			}
 		};
 
@@ -428,13 +428,13 @@ internal sealed partial class MainForm : Form {
 			manualDisconnects++;
 			DisconnectNetwork();
 		};
-		var networkPage = new Panel {
+		networkPage = new Panel {
 			Dock = DockStyle.Fill,
 			AutoScroll = true,
 			BackColor = SystemColors.Control
 		};
 		var peerNetworkButton = NavigationButton("WinMX Peer Network", null, true, '\uE774');
-		var networkContent = new Panel {
+		networkContent = new Panel {
 			Top = 14,
 			Width = 620,
 			Height = 510
@@ -476,7 +476,7 @@ internal sealed partial class MainForm : Form {
 		home.Controls.Add(connectionDiagnostics);
 		network.Click += (_, _) => ShowOverview();
 		peerNetworkButton.Click += (_, _) => ShowOverview();
-		diagnosticsButton.Click += (_, _) => ShowConnectionDiagnostics();
+		diagnosticsButton.Click += ShowConnectionDiagnostics;
 		networkSectionButtons = networkSections;
 		home.Controls.Add(networkSections);
 		ShowNetworkState("Offline", "Click Connect to use the WinMX Peer Network.",
@@ -500,8 +500,8 @@ internal sealed partial class MainForm : Form {
 		messageWindowButton.Visible = false;
 		indicators.Controls.Add(messageWindowButton);
 		Controls.Add(indicators);
-		var top = new Panel { Dock = DockStyle.Top, Height = 34 };
-		var secondaryActions = new FlowLayoutPanel {
+		top = new Panel { Dock = DockStyle.Top, Height = 34 };
+		secondaryActions = new FlowLayoutPanel {
 			AutoSize = true,
 			AutoSizeMode = AutoSizeMode.GrowAndShrink,
 			WrapContents = false
@@ -528,6 +528,7 @@ internal sealed partial class MainForm : Form {
 		hotlistButton.SizeChanged += (_, _) => UpdateToolbarSizes();
 		secondaryActions.SizeChanged += (_, _) => UpdateToolbarSizes();
 		announcementBar.ContentWidthChanged += (_, _) => UpdateToolbarSizes();
+		toolbar.FontChanged += ToolbarFontChanged;
 		UpdateToolbarSizes();
 		Controls.Add(top);
 		ButtonAppearance.Apply(this);
@@ -538,7 +539,7 @@ internal sealed partial class MainForm : Form {
 		Shown += (_, _) => ApplyClientVersionHeight();
 		DpiChanged += (_, e) => ApplyClientVersionHeight(e.DeviceDpiNew);
 		ConfigureTrayIcon();
-		var transferMeter = new System.Windows.Forms.Timer { Interval = 1000 };
+		transferMeter = new System.Windows.Forms.Timer { Interval = 1000 };
 		// Rates are bytes since the previous tick divided by real elapsed seconds, e.g. 3,000,000
 		// bytes over 1.5 s gives 2,000,000 B/s. With no primary, both counters read 0.
 		transferMeter.Tick += (_, _) => {
@@ -552,14 +553,14 @@ internal sealed partial class MainForm : Form {
 				uploadRate = Math.Max(0, uploaded - lastTransferSampleUploaded) / elapsed;
 				downloadRate = Math.Max(0, downloaded - lastTransferSampleDownloaded) /
 							   elapsed;
-				uploadGraph.AddSample(uploaded, uploadRate);
-				downloadGraph.AddSample(downloaded, downloadRate);
 			}
 
 			lastTransferSampleUploaded = uploaded;
 			lastTransferSampleDownloaded = downloaded;
 			lastTransferSampleMilliseconds = now;
 		};
+		// TransferMeterTick samples the graphs from the transfer rows, so Secondary transfers show too.
+		transferMeter.Tick += TransferMeterTick;
 		transferMeter.Start();
 		Disposed += (_, _) => transferMeter.Dispose();
 		ApplyPreferences();

@@ -48,8 +48,8 @@ internal sealed partial class MainForm : Form
         return new(null, sent);
     }
 
-    private static Button NavigationButton(string caption, Action? click = null, bool available = true,
-        char? symbol = null)
+    private static Button NavigationButton(string caption, Action? click = null, bool active = true,
+        char? icon = null)
     {
         var button = new Button
         {
@@ -57,18 +57,18 @@ internal sealed partial class MainForm : Form
             AutoSize = true,
             Height = 25,
             FlatStyle = FlatStyle.System,
-            Enabled = available,
+            Enabled = active,
             Margin = new Padding(1)
         };
         // FlatStyle.System does not draw Image, so a button with an icon switches to Standard. The
         // icon is disposed together with its button.
-        if (symbol is { } glyph)
+        if (icon is { } glyph)
         {
-            var icon = NavigationIcons.Create(glyph);
+            var image = NavigationIcons.Create(glyph);
             button.FlatStyle = FlatStyle.Standard;
-            button.Image = icon;
+            button.Image = image;
             button.TextImageRelation = TextImageRelation.ImageBeforeText;
-            button.Disposed += delegate { icon.Dispose(); };
+            button.Disposed += delegate { image.Dispose(); };
         }
         if (click is not null) button.Click += (_, _) => click();
         return button;

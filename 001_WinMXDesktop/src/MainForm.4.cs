@@ -1,6 +1,6 @@
 using System.Drawing;
 using WinMX.Core;
-using WinMX.Desktop.MediaDetails;
+using ElleTix.MediaDetails;
 using Forms = System.Windows.Forms;
 
 namespace WinMX.Desktop;
@@ -300,7 +300,7 @@ internal sealed partial class MainForm : Forms.Form
         }
     }
 
-    private async Task<WpnSession> GetNetworkAsync(CancellationToken token)
+    private async Task<WpnSession> GetNetworkAsync(CancellationToken token = default)
     {
         var session = network;
         if (session is not null)

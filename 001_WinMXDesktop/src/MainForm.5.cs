@@ -140,7 +140,7 @@ internal sealed partial class MainForm
             // Remote rooms are shared at the observed public address, local ones at the local join
             // address.
             var shareAddress = remote ? host.AddressFor(connection.ObservedAddress) : host.LocalJoinAddress;
-            await OpenRoomAsync(host.LocalJoinAddress, host, owner, shareAddress, remote ? connection : null, null, null, preset);
+            await OpenRoomAsync(host.LocalJoinAddress, host, remote ? connection : null, owner, shareAddress, null, null, preset);
         }
         catch (Exception ex) when (IsConnectionError(ex))
         {
@@ -394,9 +394,9 @@ internal sealed partial class MainForm
         if (!readingMessage && !chattingDirectly || !privateWindow.Visible ||
             !ReferenceEquals(Form.ActiveForm, privateWindow)) return;
         var user = privateMessages.SelectedRecipient;
-        if (user is null || !recentContacts.TryGetValue(user, out var entry) || !entry.Unread) return;
-        // The contact keeps its time; only the unread flag is cleared.
-        recentContacts[user] = (entry.Time, false);
+        if (user is null || !recentContacts.TryGetValue(user, out var entry) || !entry.HasMessage) return;
+        // The contact keeps its order; only the unread flag is cleared.
+        recentContacts[user] = (entry.Order, false);
         RefreshHotlists();
     }
 
@@ -433,6 +433,7 @@ internal sealed partial class MainForm
             preferences = updated;
             ignoredUsers.Set(preferences.IgnoredUsers ?? []);
             RefreshHotlists();
+            ignoredUsersChanged?.Invoke();
             return true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -13,7 +13,7 @@ internal sealed partial class MainForm : Form {
 	}
 
 	/// <summary>Keeps only the latest 100 private-message contacts.</summary>
-	private void RememberContact(WpnRecipient recipient, bool unread) {
+	private void RememberContact(WpnRecipient recipient, bool unread = false) {
 		if (closing || (primary is null && network is null) || ignoredUsers.Contains(recipient.Name)) return;
 		if (!recentContacts.ContainsKey(recipient) && recentContacts.Count >= 100)
 			recentContacts.Remove(recentContacts.MinBy(entry => entry.Value.Order).Key);
@@ -170,6 +170,7 @@ internal sealed partial class MainForm : Form {
 					window.ShowInTaskbar = false;
 					GC.KeepAlive(recipient);
 				};
+				window.Show(dialog);
 			}
 		});
 		var remove = NavigationButton("Remove", null, true);
@@ -239,10 +240,11 @@ internal sealed partial class MainForm : Form {
 			querying.Controls.Add(label);
 			querying.Controls.Add(panel);
 			bool queryClosed = false;
+			if (PromptScreenName(dialog, "Ignore User") is not { } typed) return;
 			querying.Shown += async (_, _) => {
 				string? resolved = null;
-				if (WpnRecipient.Parse(dialog.Text) is { IsComplete: true } recipient) resolved = recipient.Name;
-				else if (network is not null) resolved = (await network.GetUserCompleteAsync(dialog.Text)).Recipient?.Name;
+				if (WpnRecipient.Parse(typed) is { IsComplete: true } recipient) resolved = recipient.Name;
+				else if (network is not null) resolved = (await network.GetUserCompleteAsync(typed)).Recipient?.Name;
 				if (!queryClosed) {
 					querying.Close();
 					if (resolved is not null) ToggleIgnore(resolved);
@@ -254,6 +256,49 @@ internal sealed partial class MainForm : Form {
 		}
 		FillIgnoredUsers(list, empty, count);
 		dialog.ShowDialog(this);
+	}
+
+	/// <summary>Set while the Ignored Users dialog is open; refills its list after each save.</summary>
+	Action? ignoredUsersChanged;
+
+	/// <summary>
+	/// One row per ignored name, in the saved order. The count and the empty notice follow the
+	/// list, and the list is refilled whenever the ignore list is saved while the dialog is open.
+	/// </summary>
+	private void FillIgnoredUsers(ListBox list, Label empty, Label count) {
+		void fill() {
+			var users = preferences.IgnoredUsers ?? [];
+			list.BeginUpdate();
+			list.Items.Clear();
+			foreach (var user in users) list.Items.Add(user);
+			list.EndUpdate();
+			list.Visible = users.Length > 0;
+			empty.Visible = users.Length == 0;
+			count.Text = users.Length == 1 ? "1 ignored user" : $"{users.Length:N0} ignored users";
+			list.ClearSelected();
+		}
+		fill();
+		ignoredUsersChanged = fill;
+		list.Disposed += (_, _) => ignoredUsersChanged = null;
+	}
+
+	/// <summary>Asks for a screen name; null when cancelled or left empty.</summary>
+	private static string? PromptScreenName(IWin32Window owner, string title) {
+		using var prompt = new InsetDialog { Text = title, StartPosition = FormStartPosition.CenterParent,
+			AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FormBorderStyle = FormBorderStyle.FixedDialog,
+			MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false };
+		var layout = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown,
+			Padding = new Padding(12), WrapContents = false, Dock = DockStyle.Fill };
+		var name = new TextBox { Width = 260, AccessibleName = "Screen name" };
+		var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, AutoSize = true };
+		var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, AutoSize = true };
+		var buttons = new FlowLayoutPanel { AutoSize = true };
+		buttons.Controls.AddRange([ok, cancel]);
+		layout.Controls.AddRange([new Label { Text = "Screen name", AutoSize = true }, name, buttons]);
+		prompt.Controls.Add(layout);
+		prompt.AcceptButton = ok;
+		prompt.CancelButton = cancel;
+		return prompt.ShowDialog(owner) == DialogResult.OK && name.Text.Trim() is { Length: > 0 } typed ? typed : null;
 	}
 
 	private void ShowHotlist() {

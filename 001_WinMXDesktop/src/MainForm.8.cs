@@ -27,6 +27,30 @@ internal sealed partial class MainForm : Form
         var reportedStartup = false;
         WpnSession? localTransfer = null;
         Task? localListener = null;
+        // The row and source helpers of DownloadProgress, given this run's current file, bytes and
+        // sources. Retry goes back through the queue under the same id.
+        var downloadProgress = new DownloadProgress { main = this, stop = stop, candidates = candidates, destination = destination, id = id, browseStatus = browseStatus, downloadStarted = downloadStarted };
+        downloadProgress.retry = downloadProgress.Retry;
+        void showStatus(string status, bool active, bool complete = false)
+        {
+            (downloadProgress.candidates, downloadProgress.file, downloadProgress.bytes) = (candidates, file, bytes);
+            downloadProgress.ShowStatus(status, active, complete);
+        }
+        void finishDownload()
+        {
+            (downloadProgress.candidates, downloadProgress.file) = (candidates, file);
+            downloadProgress.Complete();
+        }
+        void markDownload(WpnLookup source, string status, bool active = false, Action? cancel = null)
+        {
+            downloadProgress.candidates = candidates;
+            downloadProgress.ShowSource(source, status, active, cancel);
+        }
+        // The remaining time or queue estimate of the file being fetched replaces its row status.
+        void replaceFileResult(string remotePath, string text)
+        {
+            if (remotePath == file.Text) showStatus(text, true);
+        }
         try
         {
             RememberDownload(id, destination, candidates, null, null, 0);
@@ -121,7 +145,7 @@ internal sealed partial class MainForm : Form
                 var queue = new Progress<ushort>(queuePosition =>
                 {
                     if (!running) return;
-                    var download = downloadClaims.TryGetValue(id, out var claim) ? Math.Max(0L, claim.Length - (long)bytes) : 0L;
+                    var download = Math.Max(0L, (long)candidate.Number - (long)bytes);
                     // The estimate is queue position × seconds since start ÷ MiB still to fetch.
                     // For example, position 3 after 120 s with 2 MiB left gives 180 s, shown as
                     // "0:03:00". A zero remainder shows "pending…" instead of dividing by zero.
@@ -194,7 +218,7 @@ internal sealed partial class MainForm : Form
             // Requeued at the end with its original queue time, retry time and attempt count, so
             // losing the link does not count as an unanswered attempt.
             var requeued = next with { Sources = candidates };
-            downloadQueue.Add(requeued, queueLast: true);
+            downloadQueue.Add(requeued, first: false);
             RememberDownload(id, destination, candidates, next.QueuedAt, next.RetryAt, next.UnansweredAttempts);
             UpdateQueuedRows();
         }
@@ -211,7 +235,7 @@ internal sealed partial class MainForm : Form
             var requeued = next with { Sources = candidates, RetryAt = nextRetry, UnansweredAttempts = attempt, FindSourcesFirst = true };
             // Requeued at the front with FindSourcesFirst, so the next run looks for sources
             // before it requests anything.
-            downloadQueue.Add(requeued, queueLast: false);
+            downloadQueue.Add(requeued, first: true);
             RememberDownload(id, destination, candidates, next.QueuedAt, nextRetry, attempt);
             UpdateQueuedRows();
         }
@@ -277,10 +301,10 @@ internal sealed partial class MainForm : Form
     {
         var details = new List<string>();
         if (hostedRoom is not null) details.Add("Your hosted channel will close and everyone in it will be disconnected.");
-        var downloads = transfers.Activity(false).Active;
+        var downloads = transfers.Activity(false).Count;
         // The upload count comes from the secondary session, else the Primary, else the local
         // transfer list.
-        var uploads = (network?.ActiveUploadCount ?? primary?.ActiveUploadCount ?? transfers.Activity(true).Active);
+        var uploads = (network?.ActiveUploadCount ?? primary?.ActiveUploadCount ?? transfers.Activity(true).Count);
         if (downloads > 0) details.Add(downloads == 1 ? "An active download will stop." : $"{downloads} active downloads will stop.");
         if (uploads > 0) details.Add(uploads == 1 ? "An active upload will stop." : $"{uploads} active uploads will stop.");
         // With nothing active, no dialog is shown. The dialog defaults to No so that Enter does
@@ -408,7 +432,7 @@ internal sealed partial class MainForm : Form
 
     private void openMessage(WpnRecipient user)
     {
-        OpenMessage(user);
+        OpenMessage(user, false);
     }
 
     private async void viewMemberFolder(WpnRecipient user, bool browse)

@@ -9,6 +9,14 @@ internal sealed partial class MainForm
 {
   private sealed partial class co
   {
+    public MainForm ahc;
+
+    public WpnRecipient recipient;
+
+    public Button ignore;
+
+    public Form dialog;
+
     internal void IgnoreClicked(object c, EventArgs e)
     {
       this.ahc.ToggleIgnore(this.recipient.Name);
@@ -36,6 +44,124 @@ internal sealed partial class MainForm
     {
       Clipboard.SetText(this.recipient.Name);
     }
+  }
+
+  /// <summary>
+  /// Opens the whois (profile) or browse window for a user. Replies come from the Secondary
+  /// session, or as a Primary from a local session the window opens through it. Our own Primary
+  /// identity gets its local profile. With checkOnly nothing is shown: a profile reply marks the
+  /// hotlist contact as seen, and the hidden window is dropped once the lookup finishes.
+  /// </summary>
+  private async Task ShowLookupAsync(WpnRecipient recipient, bool browse, Form? owner = null, bool checkOnly = false)
+  {
+    var lookup = new LookupWindow
+    {
+      owner = this,
+      recipient = recipient,
+      browse = browse,
+      markHotlistSeen = checkOnly,
+      active = network is { IsClosed: false } ? network : null,
+      browseFolders = new Dictionary<string, ListViewGroup>(StringComparer.OrdinalIgnoreCase),
+      opening = new CancellationTokenSource()
+    };
+    lookup.primaryConnection = lookup.active is null && primary is { IsClosed: false } ? primary : null;
+    lookup.lookupToken = lookup.opening.Token;
+    if (lookup.active is null && lookup.primaryConnection is null)
+    {
+      lookup.opening.Dispose();
+      if (!checkOnly)
+        MessageBox.Show(owner ?? this, "Connect to the WinMX Peer Network first.", browse ? "Browse" : "Whois", MessageBoxButtons.OK, MessageBoxIcon.Information);
+      return;
+    }
+    lookup.dialog = new InsetDialog(browse ? '\uE8B7' : null)
+    {
+      Text = (browse ? "Browse " : "Whois ") + recipient.Name,
+      StartPosition = FormStartPosition.CenterParent,
+      ClientSize = browse ? new Size(760, 470) : new Size(520, 300),
+      MinimumSize = browse ? new Size(480, 300) : new Size(420, 240),
+      ShowInTaskbar = false
+    };
+    lookup.information = CreateWhoisProfile();
+    lookup.state = new Label { Dock = DockStyle.Top, Height = 26, Padding = new Padding(6, 5, 6, 0), AccessibleName = "Browse status" };
+    lookup.details = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, ShowGroups = true, HideSelection = false, AccessibleName = "Shared files" };
+    lookup.details.Columns.Add("File", 330);
+    lookup.details.Columns.Add("Size", 110, HorizontalAlignment.Right);
+    lookup.details.Columns.Add("Bitrate", 80);
+    lookup.details.Columns.Add("Length", 80);
+    lookup.details.Columns.Add("Frequency", 90);
+    lookup.groupFolders = new CheckBox { Text = "Group folders", Checked = true, AutoSize = true };
+    lookup.fullPaths = new CheckBox { Text = "Full paths", AutoSize = true };
+    // Twenty seconds without a reply, or without another entry of a listing, end the lookup.
+    lookup.timeout = new System.Windows.Forms.Timer { Interval = 20_000 };
+    lookup.timeout.Tick += lookup.TimeoutTick;
+    lookup.refresh = NavigationButton("Refresh", null, true);
+    lookup.dialog.FormClosed += lookup.DialogClosed;
+    if (browse)
+    {
+      var download = NavigationButton("Download", null, false, '\uE896');
+      var downloadState = new DownloadButtonState { download = download, lookup = lookup };
+      lookup.details.SelectedIndexChanged += downloadState.SelectionChanged;
+      download.Click += lookup.DownloadClicked;
+      lookup.details.ItemActivate += lookup.DownloadActivated;
+      lookup.details.MouseDown += lookup.DetailsMouseDown;
+      lookup.groupFolders.CheckedChanged += lookup.GroupFoldersChanged;
+      lookup.fullPaths.CheckedChanged += lookup.FullPathsChanged;
+      lookup.browseMenu = new ContextMenuStrip();
+      lookup.browseMenu.Items.Add("Download", null, lookup.DownloadMenuClicked);
+      lookup.browseMenu.Items.Add("Copy hash", null, lookup.CopyHashClicked);
+      lookup.browseMenu.Opening += lookup.MenuOpening;
+      lookup.details.ContextMenuStrip = lookup.browseMenu;
+      var ignore = NavigationButton(ignoredUsers.Contains(recipient.Name) ? "Stop ignoring" : "Ignore", null, true);
+      ignore.Click += (_, _) =>
+      {
+        lookup.ToggleIgnore();
+        ignore.Text = ignoredUsers.Contains(recipient.Name) ? "Stop ignoring" : "Ignore";
+      };
+      var options = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(5, 5, 5, 0) };
+      options.Controls.AddRange([lookup.groupFolders, lookup.fullPaths]);
+      var actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, Padding = new Padding(5) };
+      actions.Controls.AddRange([lookup.refresh, download,
+        NavigationButton("Whois", lookup.OpenProfile, true),
+        NavigationButton("Send Message", lookup.SendMessage, true, '\uE715'), ignore,
+        NavigationButton("Add to Hotlist", lookup.AddToHotlist, true)]);
+      lookup.dialog.Controls.Add(lookup.details);
+      lookup.dialog.Controls.Add(lookup.state);
+      lookup.dialog.Controls.Add(options);
+      lookup.dialog.Controls.Add(actions);
+      ApplyLookupAppearance(lookup.dialog, lookup.details);
+    }
+    else
+    {
+      lookup.dialog.Controls.Add(lookup.information);
+      AddWhoisActions(lookup.dialog, recipient, lookup.refresh);
+      ApplyLookupAppearance(lookup.dialog);
+    }
+    ProfileRefresh? local = null;
+    if (!browse && !checkOnly && primary is { IsClosed: false } host && primaryIdentity is { } self
+      && recipient.Name.Equals(self.Name, StringComparison.OrdinalIgnoreCase))
+    {
+      (lookup.host, lookup.self) = (host, self);
+      local = new ProfileRefresh { profile = lookup.information, lookup = lookup };
+      lookup.refresh.Click += (_, _) => local.Refresh();
+    }
+    else
+      lookup.refresh.Click += lookup.RefreshClicked;
+    if (checkOnly)
+    {
+      // Finish enables Refresh again, which ends a hidden check.
+      lookup.refresh.EnabledChanged += (_, _) =>
+      {
+        if (!lookup.refresh.Enabled || lookup.dialog.IsDisposed) return;
+        lookup.DialogClosed(lookup.dialog, new FormClosedEventArgs(CloseReason.None));
+        lookup.dialog.Dispose();
+      };
+    }
+    else
+      lookup.dialog.Show(owner ?? this);
+    if (local is not null)
+      local.Refresh();
+    else
+      await lookup.RefreshAsync();
   }
 
   private sealed class LookupWindow
@@ -429,6 +555,39 @@ internal sealed partial class MainForm
     internal async void FormClosing(object c, FormClosingEventArgs e) => await this.view.StopSeparateSearch();
   }
 
+  /// <summary>
+  /// Shows the unfinished downloads saved in the history that are neither running nor queued.
+  /// Ones that were queued when the program closed go back into the queue with their retry time;
+  /// the others get an Incomplete row with Retry, and a retry per source.
+  /// </summary>
+  private void LoadIncompleteDownloads()
+  {
+    var requeued = false;
+    foreach (var entry in downloadHistory.Load())
+    {
+      if (File.Exists(entry.Destination) || activeDownloads.ContainsKey(entry.Id) || downloadQueue.Contains(entry.Id, entry.Destination))
+        continue;
+      if (entry.QueuedAt is { } queuedAt && ClaimDownload(entry.Id))
+      {
+        var queued = new QueuedDownload(entry.Id, entry.Destination, entry.Sources, queuedAt)
+        { RetryAt = entry.RetryAt, UnansweredAttempts = entry.UnansweredAttempts };
+        if (downloadQueue.Add(queued)) { requeued = true; continue; }
+        ReleaseDownload(entry.Id);
+      }
+      var retry = new IncompleteRetry { entry = entry, main = this };
+      var file = entry.Sources[0];
+      transfers.ShowTransfer(entry.Id, false, Path.GetFileName(file.Text), file.Recipient.Name, file.Number,
+        WpnSession.GetPartialDownloadBytes(file, entry.Destination), "Incomplete · select Retry", false, false,
+        null, retry.Retry, false, null);
+      foreach (var source in entry.Sources)
+        transfers.UpdateSource(entry.Id, source.Recipient, "Saved source", false, null,
+          new IncompleteSourceRetry { source = source, download = retry }.Retry);
+    }
+    if (!requeued) return;
+    UpdateQueuedRows();
+    _ = PumpDownloadsAsync();
+  }
+
   private sealed class IncompleteRetry
   {
     public IncompleteDownload entry;
@@ -619,8 +778,8 @@ internal sealed partial class MainForm
     }
   }
 
-  private sealed partial class dy
-  {
+  // The constructor's controls and state that the toolbar, room strip and transfer meter
+  // handlers read after construction.
     public ToolTip roomTips;
 
     public MainPage lastChatPage;
@@ -653,10 +812,5 @@ internal sealed partial class MainForm
 
     public Button bandwidthButton;
 
-    public Button network;
-
     public System.Windows.Forms.Timer transferMeter;
-
-    public MainForm amg;
-  }
 }

@@ -32,10 +32,10 @@ sealed partial class MainForm : Form
 	readonly WebChatHost webChatHost;
 	/// <summary>
 	/// System.Windows.Forms.Timer raises Tick on the UI thread, so its handler can touch controls
-	/// directly. 1000 ms gives one tick per second, against a retry delay that starts at 15.
+	/// directly. ScheduleNetworkRetry sets the interval to the retry delay; 0 means not yet retrying.
 	/// </summary>
 	readonly System.Windows.Forms.Timer networkRetry = new() { Interval = 1000 };
-	int retryDelaySeconds = 15;
+	int retryDelaySeconds = 0;
 	readonly RadioButton secondaryMode;
 	readonly RadioButton primaryMode;
 	readonly MainPageHost tabs;
@@ -71,7 +71,7 @@ sealed partial class MainForm : Form
 	/// Each contact keeps an ordering value and a pinned flag. Order values come from contactOrder,
 	/// a long counter.
 	/// </summary>
-	readonly Dictionary<WpnRecipient, (long Order, bool Pinned)> recentContacts = [];
+	readonly Dictionary<WpnRecipient, (long Order, bool HasMessage)> recentContacts = [];
 	long contactOrder;
 	readonly CheckBox enableDiagnostics;
 	readonly Label networkStatus, networkState;
@@ -97,8 +97,8 @@ sealed partial class MainForm : Form
 	MainPage? hostedPage;
 	HostedRoom? hostedRoom;
 	CheckBox? hostedListing;
-	string hostedShareAddress = "";
-	string hostedLanAddress = "";
+	string? hostedShareAddress;
+	string? hostedLanAddress;
 	bool hostedJoinRequested;
 	bool closing;
 	readonly ChannelBrowserForm browser;
@@ -108,7 +108,35 @@ sealed partial class MainForm : Form
 	MusicPluginBridge? musicPluginBridge;
 	long admissionWarningUntil;
 	bool advertiseHostedLan;
+	Icon? appIcon;
+	long lastTransferSampleMilliseconds, lastTransferSampleUploaded, lastTransferSampleDownloaded;
+	double uploadRate, downloadRate;
+	/// <summary>The DPI the toolbar was last sized for; ApplyClientVersionHeight sets it.</summary>
+	int toolbarDpi = 96;
 
 	internal void ShowUpdateAvailable(string version, string download) =>
 		announcementBar.ShowUpdateAvailable(version, download);
+
+	// Members .NET gives every form and Mono lacks. MainForm calls them by simple name, which never
+	// binds to an extension member, so they are members of MainForm rather than of Compat.cs.
+
+	/// <summary>Mono never moves a form to a screen with another DPI, so this is never raised.</summary>
+#pragma warning disable CS0067
+	internal event EventHandler<DpiChangedEventArgs>? DpiChanged;
+#pragma warning restore CS0067
+
+	/// <summary>Runs the callback on the UI thread through BeginInvoke and completes with its result.</summary>
+	internal Task<T> InvokeAsync<T>(Func<CancellationToken, ValueTask<T>> callback, CancellationToken token = default)
+	{
+		var completion = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+		var registration = token.Register(() => completion.TrySetCanceled(token));
+		BeginInvoke(new Action(async () =>
+		{
+			try { completion.TrySetResult(await callback(token)); }
+			catch (OperationCanceledException) { completion.TrySetCanceled(token); }
+			catch (Exception error) { completion.TrySetException(error); }
+			finally { registration.Dispose(); }
+		}));
+		return completion.Task;
+	}
 }
