@@ -89,14 +89,14 @@ public sealed partial class WpnPrimaryConnection : IDisposable
         var connection = new WpnPrimaryConnection(cacheHost, cache, cacheSecondaryTcpPort, incomingTcpPort, incomingUdpPort, log, trace, incomingSecondarySlots);
         try
         {
-            _ = connection.ReceiveDatagramsAsync();
+            _ = Task.Run(connection.ReceiveDatagramsAsync);
             var (observed, primaries) = await PeerCacheClient.RegisterAsync(connection.udp, cache, connection.IncomingTcpPort, connection.IncomingUdpPort, token);
             connection.ObservedAddress = observed;
             connection.LocalAddress = ((IPEndPoint)connection.udp.Client.LocalEndPoint).Address is var bound && !bound.Equals(IPAddress.Any) ? bound : LocalAddressTowards(cache.Address);
             log($"Peer cache registered this Primary at {observed}:{connection.IncomingTcpPort}; {primaries.Count} other Primaries known.");
-            _ = connection.AcceptAsync(connection.listener, connection.DispatchAsync);
-            _ = connection.LinkPeersAsync(primaries);
-            _ = connection.RegisterPeriodicallyAsync();
+            _ = Task.Run(() => connection.AcceptAsync(connection.listener, connection.DispatchAsync));
+            _ = Task.Run(() => connection.LinkPeersAsync(primaries));
+            _ = Task.Run(connection.RegisterPeriodicallyAsync);
             return connection;
         }
         catch
@@ -278,7 +278,7 @@ public sealed partial class WpnPrimaryConnection : IDisposable
         link = await WpnLink.ConnectAsync(endpoint, life.Token, 5000);
         await link.SendAsync(WpnWire.PeerHello, writer => writer.Write(IncomingTcpPort));
         peers[endpoint] = link;
-        _ = RunPeerAsync(link, endpoint);
+        _ = Task.Run(() => RunPeerAsync(link, endpoint));
         trace($"Primary: linked to Primary {endpoint}.");
         return link;
     }
@@ -865,7 +865,7 @@ public sealed partial class WpnPrimaryConnection : IDisposable
         socket.Start();
         relay = socket;
         PublicRelayPort = (ushort)((IPEndPoint)socket.LocalEndpoint).Port;
-        _ = AcceptAsync(socket, RelayAsync);
+        _ = Task.Run(() => AcceptAsync(socket, RelayAsync));
     }
 
     async Task RelayAsync(WpnLink link)

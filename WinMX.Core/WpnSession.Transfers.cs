@@ -86,7 +86,7 @@ public sealed partial class WpnSession
             if (saved == file.Number && File.Exists(partial)) break;
             try
             {
-                await FetchAsync(file, saved, 0, partial, saved, progress, queuePosition, autoEnterQueueLimit, token);
+                await Task.Run(() => FetchAsync(file, saved, 0, partial, saved, progress, queuePosition, autoEnterQueueLimit, token));
                 break;
             }
             catch (Exception error) when (error is IOException or SocketException or TimeoutException && !IsDownloadRetryLimit(error) && !token.IsCancellationRequested)
@@ -205,8 +205,8 @@ public sealed partial class WpnSession
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(destination))!);
             var fetches = new[]
             {
-                FetchAsync(first, 0, half, partial, 0, low, null, 0, both.Token),
-                FetchAsync(second, half, first.Number - half, upper, 0, high, null, 0, both.Token),
+                Task.Run(() => FetchAsync(first, 0, half, partial, 0, low, null, 0, both.Token)),
+                Task.Run(() => FetchAsync(second, half, first.Number - half, upper, 0, high, null, 0, both.Token)),
             };
             try { await Task.WhenAll(fetches); }
             catch { both.Cancel(); throw; }

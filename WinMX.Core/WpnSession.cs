@@ -41,7 +41,7 @@ public sealed partial class WpnSession : IDisposable
         IncomingUploadPort = uploadPort;
         context = SynchronizationContext.Current;
         listening = Task.Run(ReceiveAsync);
-        if (uploadListener is not null) _ = AcceptUploadsAsync(uploadListener);
+        if (uploadListener is not null) _ = Task.Run(() => AcceptUploadsAsync(uploadListener));
         uploads.Changed += () => _ = SendUploadStateAsync();
     }
 
