@@ -533,6 +533,7 @@ public sealed partial class WpnPrimaryConnection : IDisposable
                             bool replace = body.ReadBoolean();
                             var added = Enumerable.Range(0, body.ReadInt32()).Select(_ => WpnShare.Read(body));
                             entry.Files = [.. (replace ? [] : entry.Files).Concat(added)];
+                            await link.SendAsync(WpnWire.Publish, writer => writer.Write(entry.Files.Length));
                             break;
                         }
                     case WpnWire.UploadState:

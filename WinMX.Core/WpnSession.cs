@@ -25,6 +25,7 @@ public sealed partial class WpnSession : IDisposable
     readonly ConcurrentDictionary<Guid, TaskCompletionSource<WpnRecipient?>> userQueries = new();
     readonly ConcurrentDictionary<uint, Action<WpnSearchResult>> internalSearches = new();
     TaskCompletionSource<bool>? renaming;
+    readonly ConcurrentQueue<TaskCompletionSource<bool>> publishing = new();
     volatile WpnIgnoredUsers? ignored;
     volatile string[] published = [];
     ConnectionType speed;
@@ -197,6 +198,9 @@ public sealed partial class WpnSession : IDisposable
                             if (userQueries.TryGetValue(id, out var pending)) pending.TrySetResult(found);
                             break;
                         }
+                    case WpnWire.Publish:
+                        if (publishing.TryDequeue(out var published)) published.TrySetResult(true);
+                        break;
                     case WpnWire.RelayRequest:
                         _ = ServeThroughRelayAsync(new Guid(body.ReadBytes(16)), body.ReadUInt16());
                         break;
@@ -211,6 +215,7 @@ public sealed partial class WpnSession : IDisposable
         {
             Dispose();
             renaming?.TrySetException(WpnWire.Closed());
+            while (publishing.TryDequeue(out var pending)) pending.TrySetException(WpnWire.Closed());
         }
     }
 
@@ -393,12 +398,15 @@ public sealed partial class WpnSession : IDisposable
     internal async Task PublishSharesAsync(IReadOnlyCollection<WpnShare> shares, bool replace)
     {
         uploads.Add(shares, replace);
+        var stored = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        publishing.Enqueue(stored);
         await link.SendAsync(WpnWire.Publish, writer =>
         {
             writer.Write(replace);
             writer.Write(shares.Count);
             foreach (var share in shares) share.Write(writer);
         });
+        if (await Task.WhenAny(stored.Task, Task.Delay(15000)) != stored.Task) throw new TimeoutException("The Primary did not confirm the shared files.");
         published = [.. (replace ? [] : published).Concat(shares.Select(share => share.Path))];
     }
 

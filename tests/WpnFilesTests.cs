@@ -37,12 +37,13 @@ public sealed class WpnFilesTests : IDisposable
         return port;
     }
 
-    static async Task<List<WpnSearchResult>> SearchAsync(WpnSession session, string text, WpnSearchMode mode = WpnSearchMode.Any)
+    static async Task<List<WpnSearchResult>> SearchAsync(WpnSession session, string text, WpnSearchMode mode = WpnSearchMode.Any, int expected = 1)
     {
         var results = new List<WpnSearchResult>();
         session.SearchResult += result => { lock (results) results.Add(result); };
         await session.StartSearchAsync(7, text, mode);
-        await Task.Delay(700);
+        for (int wait = 0; wait < 50 && results.Count < expected; wait++) await Task.Delay(100);
+        await Task.Delay(200);
         await session.StopSearchAsync(7);
         lock (results) return [.. results];
     }
@@ -65,7 +66,7 @@ public sealed class WpnFilesTests : IDisposable
         await alice.AppendSharedFilesAsync(Files(song, clip));
         Assert.Equal([song, clip], alice.GetPublishedLocalFiles());
 
-        var hits = await SearchAsync(bob, "night");
+        var hits = await SearchAsync(bob, "night", expected: 2);
         Assert.Equal(2, hits.Count);
         Assert.All(hits, hit => Assert.Equal("1 of 1 available", hit.Status));
         Assert.Equal(clip, Assert.Single(await SearchAsync(bob, "NIGHT", WpnSearchMode.Video)).File.Text);
@@ -161,6 +162,11 @@ public sealed class WpnFilesTests : IDisposable
         Assert.Equal(identity, hostedFile.Recipient);
         await Download(bob, hostedFile, Path.Combine(folder, "from-hub.mp3"));
         Assert.Equal(File.ReadAllBytes(hosted), File.ReadAllBytes(Path.Combine(folder, "from-hub.mp3")));
+        using var sharing = await hub.OpenSharingSecondaryAsync("127.0.0.1", network.CacheTcpPort, "hubshare", ConnectionType.T1, default);
+        Assert.Equal([hosted], sharing.GetPublishedLocalFiles());
+        var shared = (await SearchAsync(bob, "hosted", expected: 2)).Single(hit => hit.File.Recipient == sharing.Identity).File;
+        await Download(bob, shared, Path.Combine(folder, "from-sharing.mp3"));
+        Assert.Equal(File.ReadAllBytes(hosted), File.ReadAllBytes(Path.Combine(folder, "from-sharing.mp3")));
         hub.RestrictHostLibrary([]);
         Assert.Equal(0u, hub.PublishedFileCount);
     }
@@ -175,7 +181,7 @@ public sealed class WpnFilesTests : IDisposable
         string song = Shared("pair.mp3", 600_000);
         await alice.PublishSharedFilesAsync(Files(song));
         await carol.PublishSharedFilesAsync(Files(song));
-        var sources = (await SearchAsync(bob, "pair")).Select(hit => hit.File).ToArray();
+        var sources = (await SearchAsync(bob, "pair", expected: 2)).Select(hit => hit.File).ToArray();
         Assert.Equal(2, sources.Length);
         Assert.True(WpnSession.SameDownload(sources[0], sources[1]));
         Assert.Single(await bob.FindAlternateDownloadSourcesAsync(sources[0], [sources[0]], default));

@@ -11,6 +11,7 @@ public sealed class WpnNetworkTests : IDisposable
 {
     readonly PeerCacheServer cache = new(0, 0);
     readonly List<IDisposable> open = [];
+    internal int CacheTcpPort => cache.TcpPort;
 
     public void Dispose()
     {
