@@ -1,7 +1,9 @@
+using WinMX.Core;
 using WinMX.Desktop;
 
 namespace WinMX.Tests;
 
+[Collection("Preferences file")]
 public class DesktopTests
 {
     // Preferences and the legacy port file go to a folder of this run's own.
@@ -17,10 +19,93 @@ public class DesktopTests
         return form;
     }
 
+    /// <summary>One thread with a Windows Forms message loop for every window of these tests, as the program's window thread.</summary>
+    static readonly Lazy<SynchronizationContext> WindowThread = new(() =>
+    {
+        var ready = new TaskCompletionSource<SynchronizationContext>();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            ready.SetResult(SynchronizationContext.Current!);
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return ready.Task.Result;
+    });
+
+    static Task OnWindowThread(Func<Task> body)
+    {
+        var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        WindowThread.Value.Post(async _ =>
+        {
+            try { await body(); done.SetResult(true); }
+            catch (Exception failure) { done.SetException(failure); }
+        }, null);
+        return done.Task;
+    }
+
+    static async Task Until(Func<bool> condition)
+    {
+        for (int wait = 0; wait < 100 && !condition(); wait++) await Task.Delay(100);
+        Assert.True(condition());
+    }
+
+    /// <summary>A hub, alice sharing "Night Song.mp3", and bob, whose window is being tested.</summary>
+    static async Task<(WpnNetworkTests Network, WpnSession Alice, WpnSession Bob)> NetworkAsync()
+    {
+        var network = new WpnNetworkTests();
+        await network.PrimaryAsync("hub");
+        var alice = await network.SecondaryAsync("alice");
+        string song = Path.Combine(Path.GetTempPath(), "Night Song " + Guid.NewGuid().ToString("N") + ".mp3");
+        File.WriteAllBytes(song, new byte[1000]);
+        await alice.PublishSharedFilesAsync([new SharedFile(song, 1000)]);
+        return (network, alice, await network.SecondaryAsync("bob"));
+    }
+
+    [Fact(Timeout = 30000)]
+    public Task SearchStartsShowsResultsAndStops() => OnWindowThread(async () =>
+    {
+        var (network, _, bob) = await NetworkAsync();
+        using var _ = network;
+        using var form = new Form();
+        var view = new SearchView(() => bob, () => null, _ => Task.CompletedTask, (_, _) => Task.CompletedTask, _ => { }, _ => { }, _ => { }, _ => false,
+            _ => { }, (_, _) => Task.FromResult(""), (_, _, _, _) => { }, () => new ClientPreferences(), (_, _) => { });
+        form.Controls.Add(view);
+        form.Show();
+        var query = Find<TextBox>(view, box => box.AccessibleName == "Artist, title, or filename");
+        Button start = Find<Button>(view, button => button.Text == "Search"), stop = Find<Button>(view, button => button.Text == "Stop");
+        var status = Find<Label>(view, label => label.Dock == DockStyle.Bottom);
+        query.Text = "n";
+        start.PerformClick();
+        Assert.Equal("Enter at least two characters.", status.Text);
+        query.Text = "night song";
+        start.PerformClick();
+        var results = Find<ListView>(view, _ => true);
+        await Until(() => results.Items.Count == 1);
+        Assert.StartsWith("Searching… 1 files · 1 sources", status.Text);
+        Assert.True(stop.Enabled);
+        stop.PerformClick();
+        await Until(() => !stop.Enabled);
+        Assert.Equal("1 files · 1 sources", status.Text);
+    });
+
+    [Fact(Timeout = 30000)]
+    public Task IgnoredUserLiveLookupShowsTheProfile() => OnWindowThread(async () =>
+    {
+        var (network, alice, bob) = await NetworkAsync();
+        using var _ = network;
+        WpnIgnoredUsersLiveLookup.CurrentSession = () => bob;
+        using var window = new WpnIgnoredUsersLiveLookup(alice.Identity);
+        int quote = window.Text.IndexOf('\'') + 1;
+        Assert.Equal(alice.Identity.Name, window.Text.Substring(quote, window.Text.Length - quote - 9));
+        await Until(() => Find<Label>(window, label => label.AccessibleName == "Lookup status").Text.StartsWith("Reachable"));
+    });
+
     static void Ok(Form form) => Find<Button>(form, button => button.Text == "OK").PerformClick();
 
     [Fact]
-    public void SettingsSavedWithOkAreThereAfterARestart()
+    public Task SettingsSavedWithOkAreThereAfterARestart() => OnWindowThread(() =>
     {
         using (var form = ShowSettings())
         {
@@ -35,10 +120,11 @@ public class DesktopTests
         // Reopened, the grid holds the password as typed, so a second save protects it only once.
         using var again = ShowSettings();
         Assert.Equal("secret", Find<DataGridView>(again, grid => grid.AccessibleName == "Rooms to join on startup").Rows[0].Cells[1].Value);
-    }
+        return Task.CompletedTask;
+    });
 
     [Fact]
-    public void SettingsRefuseInvalidEntriesAndSaveNothing()
+    public Task SettingsRefuseInvalidEntriesAndSaveNothing() => OnWindowThread(() =>
     {
         using var form = ShowSettings();
         string before = System.Text.Json.JsonSerializer.Serialize(ClientPreferences.Load());
@@ -54,7 +140,8 @@ public class DesktopTests
         Assert.NotNull(Find<Label>(form, label => label.Text == "List each startup room once."));
         Assert.NotEqual(DialogResult.OK, form.DialogResult);
         Assert.Equal(before, System.Text.Json.JsonSerializer.Serialize(ClientPreferences.Load()));
-    }
+        return Task.CompletedTask;
+    });
     [Fact]
     public void PageHostShowsOnePageAndReportsChanges()
     {

@@ -37,3 +37,36 @@ static class EnvironmentCompat
         public static long TickCount64 => (long)(System.Diagnostics.Stopwatch.GetTimestamp() * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
     }
 }
+
+static class TextBoxCompat
+{
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, Label> Placeholders = new();
+
+    extension(TextBox box)
+    {
+        /// <summary>
+        /// Grey text shown while the box is empty and unfocused. Mono's TextBox has no cue banner, so
+        /// a label inside the box shows it.
+        /// </summary>
+        public string PlaceholderText
+        {
+            get => Placeholders.TryGetValue(box, out var label) ? label.Text : "";
+            set
+            {
+                if (!Placeholders.TryGetValue(box, out var label))
+                {
+                    label = new Label { Dock = DockStyle.Fill, ForeColor = SystemColors.GrayText, BackColor = box.BackColor, Cursor = Cursors.IBeam };
+                    void Update() => label.Visible = box.TextLength == 0 && !box.Focused;
+                    label.Click += (_, _) => box.Focus();
+                    box.TextChanged += (_, _) => Update();
+                    box.GotFocus += (_, _) => Update();
+                    box.LostFocus += (_, _) => Update();
+                    box.BackColorChanged += (_, _) => label.BackColor = box.BackColor;
+                    box.Controls.Add(label);
+                    Placeholders.Add(box, label);
+                }
+                label.Text = value;
+            }
+        }
+    }
+}

@@ -53,7 +53,7 @@ internal sealed partial class SearchView
             session!.SearchResult += OnResult;
             try
             {
-                await session.SearchAsync(searchId, text, mode);
+                await session.StartSearchAsync(searchId, text, mode);
             }
             catch (Exception exception) when (exception is IOException or System.Net.Sockets.SocketException or
                 ObjectDisposedException or OperationCanceledException)
