@@ -12,6 +12,16 @@ static class Compat
         public static RegexOptions NonBacktracking => RegexOptions.None;
     }
 
+    extension(System.Security.Cryptography.HMACSHA256)
+    {
+        /// <summary>The HMAC-SHA256 of the data under the key, as .NET's one-shot form gives it.</summary>
+        public static byte[] HashData(byte[] key, byte[] source)
+        {
+            using System.Security.Cryptography.HMACSHA256 mac = new(key);
+            return mac.ComputeHash(source);
+        }
+    }
+
     extension(Path)
     {
         /// <summary>A rooted path that no current drive or folder completes: "/x" on Unix, "C:\x" or "\\server\x" on Windows.</summary>
