@@ -57,18 +57,26 @@ public sealed class HostedRoom : IDisposable
     public int Port { get; }
     /// <summary>A certificate for a secure share address; this room serves plain connections only.</summary>
     public X509Certificate2? Certificate => null;
-    public ushort ParticipantLimit { get => participantLimit; set => participantLimit = value; }
+    public ushort ParticipantLimit { get => participantLimit; set { participantLimit = value; ListingChanged?.Invoke(); } }
     /// <summary>The room's address on this computer.</summary>
     public string LocalJoinAddress => AddressFor(IPAddress.Loopback);
     /// <summary>Topic, welcome message or password changed; raised on the creator's synchronisation context.</summary>
     public event Action? ProfileChanged;
+    /// <summary>Users, limit or topic changed, so a directory listing of the room is out of date.</summary>
+    internal event Action? ListingChanged;
+
+    /// <summary>The room's directory listing at this address.</summary>
+    internal WpnChannel Listing(IPAddress address)
+    {
+        lock (gate) return new(AddressFor(address), (uint)guests.Count, participantLimit, topic);
+    }
 
     /// <summary>The room address "Name_XXXXXXXXXXXX" at this IPv4 address and the room's port.</summary>
     public string AddressFor(IPAddress address) => RoomAddress.For(RoomName, address, Port);
 
     public void RestoreProfile(string topic, string welcome, byte[]? passwordVerifier)
     {
-        lock (gate) { this.topic = topic; this.welcome = welcome; verifier = passwordVerifier?.ToArray(); }
+        lock (gate) { this.topic = topic; this.welcome = welcome; verifier = passwordVerifier?.ToArray(); ListingChanged?.Invoke(); }
     }
 
     /// <summary>The saved parts of the room; the verifier is a copy the caller may wipe.</summary>
@@ -207,6 +215,7 @@ public sealed class HostedRoom : IDisposable
             guest.Send(new(102));
             foreach (var other in guests) guest.Send(new(111, User: other.User));
             guests.Add(guest);
+            ListingChanged?.Invoke();
             Broadcast(new(118, User: guest.User));
             guest.Send(new(39173, ServerName + clientVersion));
             if (title != RoomName) guest.Send(new(301, title));
@@ -223,6 +232,7 @@ public sealed class HostedRoom : IDisposable
         {
             guest.Close();
             if (!guests.Remove(guest)) return;
+            ListingChanged?.Invoke();
             Broadcast(new(115, User: guest.User));
             Broadcast(new(210, $"{Plain(guest.User.Name)} has left the room."));
         }
@@ -235,8 +245,8 @@ public sealed class HostedRoom : IDisposable
             switch (type)
             {
                 case RoomWire.Typing:
-                    foreach (var other in guests.Where(other => other != guest))
-                        other.Send(new(32320, Speaker: guest.User.Name, Typing: packet.Byte() != 0));
+                    var typing = new RoomMessage(32320, Speaker: guest.User.Name, Typing: packet.Byte() != 0);
+                    foreach (var other in guests.Where(other => other != guest)) other.Send(typing);
                     break;
                 case RoomWire.Rename:
                     Rename(guest, packet.Text(), (ConnectionType)packet.Byte(), packet.UInt32(), packet.UInt32(), (ushort)packet.UInt16());
@@ -320,6 +330,7 @@ public sealed class HostedRoom : IDisposable
         {
             case "/topic":
                 topic = argument;
+                ListingChanged?.Invoke();
                 Broadcast(new(300, topic));
                 Changed();
                 return;
