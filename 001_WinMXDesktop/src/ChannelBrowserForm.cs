@@ -72,7 +72,8 @@ internal sealed class ChannelBrowserForm : UserControl
         rooms.DrawColumnHeader += FileListTheme.DrawHeader;
         rooms.DrawSubItem += FileListTheme.DrawCell;
         var bar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = false };
-        bar.Controls.AddRange([filter, join, refresh, host, favourite, close]);
+        bar.Controls.AddRange([new Label { Text = "Filter or room name:", AutoSize = true, Margin = new Padding(3, 8, 0, 3) },
+            filter, join, refresh, host, favourite, close]);
         Controls.Add(rooms);
         Controls.Add(status);
         Controls.Add(bar);
@@ -248,8 +249,8 @@ internal sealed class ChannelBrowserForm : UserControl
         rooms.EndUpdate();
     }
 
-    private static ListViewItem Item(WpnChannel room, ListViewGroup group) =>
-        new([DisplayName(room.Name), room.Limit > 0 ? $"{room.Users:N0}/{room.Limit:N0}" : room.Users.ToString("N0"), Plain(room.Topic)], group)
+    private ListViewItem Item(WpnChannel room, ListViewGroup group) =>
+        new([DisplayName(room.Name), group == hostedGroup ? "" : room.Limit > 0 ? $"{room.Users:N0}/{room.Limit:N0}" : room.Users.ToString("N0"), Plain(room.Topic)], group)
         { Tag = room, ToolTipText = room.Name };
 
     private static string Plain(string text) => string.Concat(ChatColours.Parse(text).Select(run => run.Text));
