@@ -363,8 +363,8 @@ internal sealed partial class MainForm : Form {
 			preferences.Save();
 
 			// Logging is started before "enabled" is written, and "disabled" is written before
-			// logging stops, so both markers land in the log file. Packet capture starts only
-			// while a hosted room is open.
+			// logging stops, so both markers land in the log file. An open hosted room, which logs
+			// through the same file, is noted.
 			if (enableDiagnostics.Checked) {
 				var heartbeat = diagnosticHeartbeat;
 				heartbeat.Start();

@@ -269,10 +269,10 @@ internal sealed partial class MainForm : Forms.Form
         // room that has an address.
         browser.SetHostedListing(
             address,
-            listed && address is not null ? () => network ?? throw new InvalidOperationException("Primary is not connected.") : null,
+            listed && address is not null ? () => network ?? primarySharingSession ?? throw new InvalidOperationException("Primary is not connected.") : null,
             local is not null && !local.Equals(address, StringComparison.OrdinalIgnoreCase)
-                ? () => network ?? throw new InvalidOperationException("Primary is not connected.")
-                : !listed && address is not null ? () => network ?? throw new InvalidOperationException("Primary is not connected.") : null,
+                ? () => network ?? primarySharingSession ?? throw new InvalidOperationException("Primary is not connected.")
+                : !listed && address is not null ? () => network ?? primarySharingSession ?? throw new InvalidOperationException("Primary is not connected.") : null,
             room?.LocalJoinAddress);
     }
 
