@@ -17,7 +17,7 @@ internal sealed partial class MainForm : Form
     /// Applies the preferences the Settings dialog saved: live on Apply, and once more after OK.
     /// Returns the reconnect it started, or the one still running.
     /// </summary>
-    Task ApplyReviewedSettingsAsync()
+    internal Task ApplyReviewedSettingsAsync()
     {
         var reviewed = ClientPreferences.Load();
         // An unset port means the legacy file's, so both sides fall back to the same value.
@@ -214,8 +214,9 @@ internal sealed partial class MainForm : Form
             network?.ActiveUploadCount ?? primary?.ActiveUploadCount ?? transfers.Activity(true).Count,
             primary?.IncomingTcpPort ?? (network is { IncomingUploadPort: > 0 } session ? session.IncomingUploadPort : (ushort)ports.Tcp),
             primary?.IncomingUdpPort ?? (ushort)ports.Udp,
-            primary?.LastPublicTcpTraffic,
-            primary?.LastPublicUdpTraffic,
+            // The Primary keeps no time of its last public TCP or UDP traffic, so there is none to show.
+            null,
+            null,
             primary is { IsClosed: false } ? primary.ConnectedFor : network is { IsClosed: false } ? network.ConnectedFor : null);
     }
 }

@@ -96,11 +96,8 @@ internal sealed partial class MainForm : Form
             {
                 // Progress<T> posts its callbacks, so some can arrive after the await returns. The
                 // flag stops them from overwriting later status text.
-                bool pairing = true;
-                var progress = new Progress<uint>(percentage =>
-                {
-                    if (pairing) showStatus($"Requesting file… {percentage}%", true, false);
-                });
+                var pairing = new PairedProgress { pairing = true, download = downloadProgress };
+                var progress = new Progress<uint>(pairing.OnProgress);
                 try
                 {
                     var pairResult = await session.TryDownloadDirectPairAsync(candidates, destination, stop.Token, progress, true);
@@ -112,7 +109,7 @@ internal sealed partial class MainForm : Form
                         return;
                     }
                 }
-                finally { pairing = false; }
+                finally { pairing.pairing = false; }
                 // Re-read so the per-source loop starts from what is on disk after the failed pair
                 // attempt.
                 bytes = WpnSession.GetPartialDownloadBytes(file, destination);
@@ -132,11 +129,11 @@ internal sealed partial class MainForm : Form
                 // the loop and changes on every pass.
                 var candidate = file;
                 markDownload(candidate, "Requesting…", true, source.Cancel);
-                var running = true;
-                var progress = new Progress<uint>(percent => { if (running) showStatus($"Downloading… {percent}%", true, true); });
+                var running = new SourceProgress { running = true, source = source, candidate = candidate, download = downloadProgress };
+                var progress = new Progress<uint>(running.OnProgress);
                 var timed = new Progress<TimeSpan>(remaining =>
                 {
-                    if (!running) return;
+                    if (!running.running) return;
                     // Rounded up so a partial second still shows, e.g. 61.2 s becomes 62 s, shown
                     // as "1:02 remaining".
                     var remainingSeconds = (int)Math.Ceiling(remaining.TotalSeconds);
@@ -144,7 +141,7 @@ internal sealed partial class MainForm : Form
                 });
                 var queue = new Progress<ushort>(queuePosition =>
                 {
-                    if (!running) return;
+                    if (!running.running) return;
                     var download = Math.Max(0L, (long)candidate.Number - (long)bytes);
                     // The estimate is queue position × seconds since start ÷ MiB still to fetch.
                     // For example, position 3 after 120 s with 2 MiB left gives 180 s, shown as
@@ -207,7 +204,7 @@ internal sealed partial class MainForm : Form
                         throw;
                     }
                 }
-                finally { running = false; }
+                finally { running.running = false; }
             }
             // This is reached only through the break after a completed download, because every
             // failure on the last source rethrows.

@@ -52,7 +52,7 @@ internal sealed partial class MainForm
   /// identity gets its local profile. With checkOnly nothing is shown: a profile reply marks the
   /// hotlist contact as seen, and the hidden window is dropped once the lookup finishes.
   /// </summary>
-  private async Task ShowLookupAsync(WpnRecipient recipient, bool browse, Form? owner = null, bool checkOnly = false)
+  internal async Task ShowLookupAsync(WpnRecipient recipient, bool browse, Form? owner = null, bool checkOnly = false)
   {
     var lookup = new LookupWindow
     {
@@ -560,7 +560,7 @@ internal sealed partial class MainForm
   /// Ones that were queued when the program closed go back into the queue with their retry time;
   /// the others get an Incomplete row with Retry, and a retry per source.
   /// </summary>
-  private void LoadIncompleteDownloads()
+  internal void LoadIncompleteDownloads()
   {
     var requeued = false;
     foreach (var entry in downloadHistory.Load())
