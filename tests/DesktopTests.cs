@@ -19,35 +19,53 @@ public class DesktopTests
         return form;
     }
 
-    /// <summary>One thread with a Windows Forms message loop for every window of these tests, as the program's window thread.</summary>
-    static readonly Lazy<SynchronizationContext> WindowThread = new(() =>
+    /// <summary>
+    /// Runs the body on the test's thread as on the program's window thread: continuations and
+    /// the sessions' events queue here and run between Windows Forms messages.
+    /// </summary>
+    sealed class WindowThreadContext : SynchronizationContext
     {
-        var ready = new TaskCompletionSource<SynchronizationContext>();
-        var thread = new Thread(() =>
+        readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)> queue = new();
+
+        public override void Post(SendOrPostCallback callback, object? state) => queue.Add((callback, state));
+
+        internal void RunUntil(Task task)
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            ready.SetResult(SynchronizationContext.Current!);
-            Application.Run();
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return ready.Task.Result;
-    });
+            while (!task.IsCompleted)
+            {
+                Application.DoEvents();
+                SetSynchronizationContext(this);
+                while (queue.TryTake(out var item, 5)) item.Item1(item.Item2);
+            }
+            task.GetAwaiter().GetResult();
+        }
+    }
+
+    static WindowThreadContext? running;
+
+    /// <summary>
+    /// Making a control puts Mono's own context on the thread, which posts to the first thread that
+    /// made one; awaits after that must see this test's context again.
+    /// </summary>
+    static void KeepContext() => SynchronizationContext.SetSynchronizationContext(running);
 
     static Task OnWindowThread(Func<Task> body)
     {
-        var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        WindowThread.Value.Post(async _ =>
-        {
-            try { await body(); done.SetResult(true); }
-            catch (Exception failure) { done.SetException(failure); }
-        }, null);
-        return done.Task;
+        var previous = SynchronizationContext.Current;
+        var context = running = new WindowThreadContext();
+        SynchronizationContext.SetSynchronizationContext(context);
+        try { context.RunUntil(body()); }
+        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        return Task.CompletedTask;
     }
 
     static async Task Until(Func<bool> condition)
     {
-        for (int wait = 0; wait < 100 && !condition(); wait++) await Task.Delay(100);
+        for (int wait = 0; wait < 100 && !condition(); wait++)
+        {
+            KeepContext();
+            await Task.Delay(100);
+        }
         Assert.True(condition());
     }
 
@@ -73,6 +91,7 @@ public class DesktopTests
             _ => { }, (_, _) => Task.FromResult(""), (_, _, _, _) => { }, () => new ClientPreferences(), (_, _) => { });
         form.Controls.Add(view);
         form.Show();
+        KeepContext();
         var query = Find<TextBox>(view, box => box.AccessibleName == "Artist, title, or filename");
         Button start = Find<Button>(view, button => button.Text == "Search"), stop = Find<Button>(view, button => button.Text == "Stop");
         var status = Find<Label>(view, label => label.Dock == DockStyle.Bottom);
@@ -97,6 +116,7 @@ public class DesktopTests
         using var _ = network;
         WpnIgnoredUsersLiveLookup.CurrentSession = () => bob;
         using var window = new WpnIgnoredUsersLiveLookup(alice.Identity);
+        KeepContext();
         int quote = window.Text.IndexOf('\'') + 1;
         Assert.Equal(alice.Identity.Name, window.Text.Substring(quote, window.Text.Length - quote - 9));
         await Until(() => Find<Label>(window, label => label.AccessibleName == "Lookup status").Text.StartsWith("Reachable"));
