@@ -154,6 +154,20 @@ public sealed class RoomTests : IDisposable
     }
 
     [Fact]
+    public void PrimaryHostsTheRoomOnItsPortAndListsIt()
+    {
+        using var cache = new PeerCache.PeerCacheServer(0, 0);
+        using var primary = WpnPrimaryConnection.ConnectAsync("127.0.0.1", 0, 0, _ => { }, default, cache.UdpPort, _ => { }, cache.TcpPort, 2).Result;
+        using var hosted = primary.CreateHostedRoom("Den", Owner, true, bans, _ => { }, 5, "v1.0 test");
+        primary.SetHostedRoom(hosted);
+        primary.SetListedRoom(hosted);
+        Assert.Equal(RoomRank.Co, Join(Owner, at: RoomAddress.Endpoint(hosted.LocalJoinAddress)).WaitFor(m => m.Type == 118).User!.Rank);
+        Assert.Equal(new WpnChannel(hosted.AddressFor(IPAddress.Loopback), 1, 5, ""), primary.ListedChannel);
+        primary.SetListedRoom(null);
+        Assert.Null(primary.ListedChannel);
+    }
+
+    [Fact]
     public void LanDiscoveryFindsRoomsOnThisMachine()
     {
         var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
