@@ -193,25 +193,25 @@ public sealed class HostedRoom : IDisposable
         var user = join.Byte() == 0 ? new Participant(login, speed, files)
             : new Participant(join.Text(), speed, files, join.UInt32(), (ushort)join.UInt16());
         var password = join.OptionalText();
-        var refusal = new Guest(wire, user, remote);
+        var guest = new Guest(wire, user, remote);
         lock (gate)
         {
             var owner = IsOwner(user.Name, remote);
             string? reason =
                 !owner && bans.Any(ban => Matches(ban, user.Name, remote)) ? "You are banned from this room."
-                : guests.Any(guest => Plain(guest.User.Name).Equals(Plain(user.Name), StringComparison.OrdinalIgnoreCase)) ? $"{Plain(user.Name)} has already entered this room."
+                : guests.Any(other => Plain(other.User.Name).Equals(Plain(user.Name), StringComparison.OrdinalIgnoreCase)) ? $"{Plain(user.Name)} has already entered this room."
                 : !owner && guests.Count >= participantLimit ? "This room is full."
                 : !owner && verifier is not null && password is null ? "This room is protected by a password. Join with its password."
                 : !owner && verifier is not null && !Verifies(password!) ? "Wrong room password."
                 : null;
             if (reason is not null)
             {
-                refusal.Send(new(211, reason));
-                refusal.Close();
+                guest.Send(new(211, reason));
+                guest.Close();
                 log($"Hosted room refused a join: {reason}");
-                return refusal;
+                return guest;
             }
-            var guest = new Guest(wire, user with { Rank = owner ? RoomRank.Co : RoomRank.None }, remote);
+            guest.User = user with { Rank = owner ? RoomRank.Co : RoomRank.None };
             guest.Send(new(102));
             foreach (var other in guests) guest.Send(new(111, User: other.User));
             guests.Add(guest);
