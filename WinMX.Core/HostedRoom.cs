@@ -294,7 +294,7 @@ public sealed class HostedRoom : IDisposable
         switch (command)
         {
             case "/me" when argument.Length > 0:
-                Broadcast(new(203, $"{Plain(guest.User.Name)} {argument}"));
+                Broadcast(new(203, $"{ChatUsername.ScreenName(Plain(guest.User.Name))} {argument}"));
                 return;
             case "/help":
                 Reply("Commands: /me <action>" + (admin ? ", /topic <text>, /motd <text>, /opmsg <text>, /kick <name>, /ban <name>, /unban <name>, /listbans, /redirect <room>, /redirectuser \"<name>\" <room>, /setchannelname <name>, /logout" : ", /login <password>")

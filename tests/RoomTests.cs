@@ -9,7 +9,7 @@ namespace WinMX.Tests;
 /// <summary>Chat rooms on loopback: RoomSession clients against a HostedRoom.</summary>
 public sealed class RoomTests : IDisposable
 {
-    const string Owner = "Owner_0000001";
+    const string Owner = "Owner_00000001";
     readonly string bans = Path.Combine(Path.GetTempPath(), "room-bans-" + Guid.NewGuid().ToString("N") + ".txt");
     readonly HostedRoom room;
     readonly List<Client> clients = [];
@@ -74,38 +74,38 @@ public sealed class RoomTests : IDisposable
     public void GuestsChatActRenameAndSeeEachOther()
     {
         var owner = Joined(Owner);
-        var guest = Joined("Guest_0000002");
+        var guest = Joined("Guest_00000002");
         Assert.Equal(RoomRank.Co, owner.WaitFor(m => m.Type == 118 && m.User!.Name == Owner).User!.Rank);
-        owner.WaitFor(m => m.Type == 210 && m.Text == "Guest_0000002 (Cable 3 files) has entered");
+        owner.WaitFor(m => m.Type == 210 && m.Text == "Guest_00000002 (Cable 3 files) has entered");
         Assert.Equal(Owner, guest.WaitFor(m => m.Type == 111).User!.Name);
         Assert.StartsWith("ElleTix Chat Server - ", guest.WaitFor(m => m.Type == 39173).Text);
 
         guest.Session.SendTextAsync("hello room", CancellationToken.None).Wait();
         var line = owner.WaitFor(m => m.Type == 201);
-        Assert.Equal(("Guest_0000002", "Guest_0000002: hello room"), (line.Speaker, line.Text));
+        Assert.Equal(("Guest_00000002", "Guest_00000002: hello room"), (line.Speaker, line.Text));
         guest.Session.SendTextAsync("/me waves", CancellationToken.None).Wait();
-        Assert.Equal("Guest_0000002 waves", owner.WaitFor(m => m.Type == 203).Text);
+        Assert.Equal("Guest waves", owner.WaitFor(m => m.Type == 203).Text);
 
-        guest.Session.RenameAsync(new WpnRecipient("Renamed_0000002", 0x0100007f, 6699), ConnectionType.DSL, CancellationToken.None, 7).Wait();
+        guest.Session.RenameAsync(new WpnRecipient("Renamed_00000002", 0x0100007f, 6699), ConnectionType.DSL, CancellationToken.None, 7).Wait();
         var rename = owner.WaitFor(m => m.Type == 114);
-        Assert.Equal(("Guest_0000002", "Renamed_0000002", 7u), (rename.PreviousUser!.Name, rename.User!.Name, rename.User.Files));
+        Assert.Equal(("Guest_00000002", "Renamed_00000002", 7u), (rename.PreviousUser!.Name, rename.User!.Name, rename.User.Files));
 
         owner.Session.SendTextAsync("/topic Fresh topic", CancellationToken.None).Wait();
         Assert.Equal("Fresh topic", guest.WaitFor(m => m.Type == 300).Text);
         Assert.Equal("Fresh topic", room.ReadProfile().Topic);
 
         guest.Stop.Cancel();
-        Assert.Equal("Renamed_0000002", owner.WaitFor(m => m.Type == 115).User!.Name);
-        Assert.Equal("Renamed_0000002 has left the room.", owner.WaitFor(m => m.Type == 210).Text);
+        Assert.Equal("Renamed_00000002", owner.WaitFor(m => m.Type == 115).User!.Name);
+        Assert.Equal("Renamed_00000002 has left the room.", owner.WaitFor(m => m.Type == 210).Text);
     }
 
     [Fact]
     public void TakenNameAndUnreachableRoomAreReported()
     {
-        Joined("Guest_0000002");
-        Assert.Contains("already entered", RefusalText(Join("Guest_0000002")));
+        Joined("Guest_00000002");
+        Assert.Contains("already entered", RefusalText(Join("Guest_00000002")));
         var closed = new IPEndPoint(IPAddress.Loopback, FreePort());
-        Assert.Contains("Unable to reach", RefusalText(Join("Other_0000003", at: closed)));
+        Assert.Contains("Unable to reach", RefusalText(Join("Other_00000003", at: closed)));
     }
 
     [Fact]
@@ -113,42 +113,42 @@ public sealed class RoomTests : IDisposable
     {
         var owner = Joined(Owner);
         room.ParticipantLimit = 1;
-        Assert.Equal("This room is full.", RefusalText(Join("Guest_0000002")));
+        Assert.Equal("This room is full.", RefusalText(Join("Guest_00000002")));
         room.ParticipantLimit = 5;
 
         owner.Session.SendTextAsync("/setpassword secret", CancellationToken.None).Wait();
         owner.WaitFor(m => m.Type == 211 && m.Text == "Room password set.");
-        Assert.Contains("password", RefusalText(Join("Guest_0000002")));
-        Assert.Equal("Wrong room password.", RefusalText(Join("Guest_0000002", "guess")));
-        var guest = Joined("Guest_0000002", "secret");
+        Assert.Contains("password", RefusalText(Join("Guest_00000002")));
+        Assert.Equal("Wrong room password.", RefusalText(Join("Guest_00000002", "guess")));
+        var guest = Joined("Guest_00000002", "secret");
         guest.Session.SendTextAsync("/login secret", CancellationToken.None).Wait();
         Assert.Equal(RoomRank.Operator, owner.WaitFor(m => m.Type == 114).User!.Rank);
 
         var (_, _, verifier) = room.ReadProfile();
         room.RestoreProfile("", "Welcome!", verifier);
-        Assert.Equal("Welcome!", Joined("Third_0000003", "secret").WaitFor(m => m.Type == 211).Text);
+        Assert.Equal("Welcome!", Joined("Third_00000003", "secret").WaitFor(m => m.Type == 211).Text);
     }
 
     [Fact]
     public void OperatorsKickBanAndRedirect()
     {
         var owner = Joined(Owner);
-        var kicked = Joined("Kicked_0000002");
-        owner.Session.SendTextAsync("/kick Kicked_0000002", CancellationToken.None).Wait();
+        var kicked = Joined("Kicked_00000002");
+        owner.Session.SendTextAsync("/kick Kicked_00000002", CancellationToken.None).Wait();
         Assert.Contains("closed", RefusalText(kicked));
 
-        var banned = Joined("Banned_0000003");
-        owner.Session.SendTextAsync("/ban Banned_0000003", CancellationToken.None).Wait();
+        var banned = Joined("Banned_00000003");
+        owner.Session.SendTextAsync("/ban Banned_00000003", CancellationToken.None).Wait();
         RefusalText(banned);
-        Assert.Equal("You are banned from this room.", RefusalText(Join("Banned_0000003")));
-        Assert.Contains("Banned_0000003", File.ReadAllText(bans));
-        owner.Session.SendTextAsync("/unban Banned_0000003", CancellationToken.None).Wait();
-        var moved = Joined("Banned_0000003");
+        Assert.Equal("You are banned from this room.", RefusalText(Join("Banned_00000003")));
+        Assert.Contains("Banned_00000003", File.ReadAllText(bans));
+        owner.Session.SendTextAsync("/unban Banned_00000003", CancellationToken.None).Wait();
+        var moved = Joined("Banned_00000003");
 
-        owner.Session.SendTextAsync("/redirectuser \"Banned_0000003\" Elsewhere_CB007107170B", CancellationToken.None).Wait();
+        owner.Session.SendTextAsync("/redirectuser \"Banned_00000003\" Elsewhere_CB007107170B", CancellationToken.None).Wait();
         Assert.Equal("Elsewhere_CB007107170B", moved.WaitFor(m => m.Type == 400).Text);
 
-        var guest = Joined("Guest_0000004");
+        var guest = Joined("Guest_00000004");
         guest.Session.SendTextAsync("/kick " + Owner, CancellationToken.None).Wait();
         Assert.Equal("/kick is not available to you in this room.", guest.WaitFor(m => m.Type == 211).Text);
     }
@@ -185,6 +185,7 @@ public sealed class RoomTests : IDisposable
         foreach (var text in new[] { "10.1.2.3", "172.20.0.1", "192.168.1.1", "127.0.0.1", "169.254.1.1", "100.64.0.1", "0.0.0.0", "255.255.255.255", "::1", "fe80::1", "fd00::1" })
             Assert.False(LanRooms.IsPublicAddress(IPAddress.Parse(text)), text);
         Assert.True(LanRooms.IsPublicAddress(IPAddress.Parse("203.0.113.7")));
+        Assert.False(LanRooms.IsDefaultGateway(IPAddress.Loopback));
         Assert.False(LanRooms.IsPublicListing(new WpnChannel("Home_C0A80101170B", 1, 0, "")));
         Assert.False(LanRooms.IsPublicListing(new WpnChannel("No address", 1, 0, "")));
     }
