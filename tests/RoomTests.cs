@@ -29,10 +29,10 @@ public sealed class RoomTests : IDisposable
         return port;
     }
 
-    sealed class Client
+    sealed class Client(bool encrypt)
     {
         public readonly BlockingCollection<RoomMessage> Messages = [];
-        public readonly RoomSession Session = new(new WinMxChatCipher(), "test");
+        public readonly RoomSession Session = new(new WinMxChatCipher(encrypt), encrypt ? "test" : null);
         public readonly CancellationTokenSource Stop = new(TimeSpan.FromSeconds(20));
         public Task Run = Task.CompletedTask;
 
@@ -48,18 +48,18 @@ public sealed class RoomTests : IDisposable
         }
     }
 
-    Client Join(string login, string? password = null, IPEndPoint? at = null)
+    Client Join(string login, string? password = null, IPEndPoint? at = null, bool encrypt = true)
     {
-        var client = new Client();
+        var client = new Client(encrypt);
         client.Run = Task.Run(() => client.Session.RunAsync(at ?? RoomAddress.Endpoint(room.LocalJoinAddress), "Lobby", login,
             client.Messages.Add, client.Stop.Token, ConnectionType.Cable, null, null, 3, false, password));
         clients.Add(client);
         return client;
     }
 
-    Client Joined(string login, string? password = null)
+    Client Joined(string login, string? password = null, bool encrypt = true)
     {
-        var client = Join(login, password);
+        var client = Join(login, password, encrypt: encrypt);
         client.WaitFor(message => message.Type == 102);
         return client;
     }
@@ -74,7 +74,7 @@ public sealed class RoomTests : IDisposable
     public void GuestsChatActRenameAndSeeEachOther()
     {
         var owner = Joined(Owner);
-        var guest = Joined("Guest_00000002");
+        var guest = Joined("Guest_00000002", encrypt: false); // plain, as the web bridge joins
         Assert.Equal(RoomRank.Co, owner.WaitFor(m => m.Type == 118 && m.User!.Name == Owner).User!.Rank);
         owner.WaitFor(m => m.Type == 210 && m.Text == "Guest_00000002 (Cable 3 files) has entered");
         Assert.Equal(Owner, guest.WaitFor(m => m.Type == 111).User!.Name);
