@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using WinMX.Core;
 using WinMX.Desktop;
 
@@ -80,6 +82,73 @@ public class DesktopChatTests
         Assert.Empty(list.Items.Cast<ListViewItem>().Where(item => item.Group?.Header != "Hosted by you"));
         browser.FilterTopics = true;
         Assert.Equal(["Busy Room"], list.Items.Cast<ListViewItem>().Where(item => item.Group?.Header != "Hosted by you").Select(item => item.Text));
+    }
+
+    [Fact]
+    public void TranscriptKeepsNamesClickableAcrossTheBackscrollLimit()
+    {
+        using var transcript = new ChatTranscript();
+        var bob = new Participant("Bob123_45678", ConnectionType.Cable, 5);
+        transcript.AppendNotice([new("[12:00] ", 0xc0c0c0), new("Bob has entered", 0x00ff00)], bob, 8, 3);
+        Assert.Same(bob, transcript.ParticipantAt(9));
+        Assert.Null(transcript.ParticipantAt(12));
+        transcript.SetBackscrollLimit(100);
+        for (var line = 1; line <= 100; line++) transcript.AppendLine([new($"line {line}")]);
+        transcript.AppendNotice([new("Bob has left the room.")], bob, 0, 3);
+        Assert.StartsWith("line 2\n", transcript.Text);
+        Assert.Equal(100, transcript.Text.Split('\n').Length);
+        var last = transcript.Text.LastIndexOf("Bob", StringComparison.Ordinal);
+        Assert.Same(bob, transcript.ParticipantAt(last + 1));
+        Assert.Null(transcript.ParticipantAt(0));
+    }
+
+    [Fact]
+    public void MusicPluginLineAppearsInAJoinedRoom()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var room = new HostedRoom("Music", "Host_0000001", IPAddress.Loopback, port, false,
+            Path.Combine(Path.GetTempPath(), "music-bans-" + Guid.NewGuid().ToString("N")), _ => { }, 10, "v1.0 test");
+        room.Listen();
+        using var window = new Form();
+        var view = new RoomView(room.LocalJoinAddress, "Listener", ConnectionType.Cable, () => null, () => false, () => Task.FromResult(0u), _ => { });
+        window.Controls.Add(view);
+        window.Show();
+        var joined = false;
+        _ = view.ConnectAsync(() => joined = true);
+        Pump(() => joined);
+        // The handler does what MainForm's does: list the room, or announce on the UI thread.
+        var pipe = "ElleTix.MusicPlugin.Test." + Guid.NewGuid().ToString("N");
+        using var bridge = new MusicPluginBridge(async (request, _) => request.Room is null
+            ? new([new(view.MusicRoomId, view.MusicRoomName, view.MusicRoomAddress)], false)
+            : new(null, await (Task<bool>)view.Invoke(new Func<Task<bool>>(() => view.SendMusicAnnouncementAsync(request)))), pipe);
+        var plugin = Task.Run(async () =>
+        {
+            using var client = new MusicPlugin.BridgeClient(pipe);
+            await client.ConnectAsync(3000);
+            return await client.AnnounceAsync((await client.ListRoomsAsync()).Single().Id, "Artist  -  Title");
+        });
+        var transcript = Controls(view).OfType<ChatTranscript>().Single();
+        Pump(() => plugin.IsCompleted && transcript.Text.Contains("Artist - Title"));
+        Assert.True(plugin.Result);
+        Assert.DoesNotContain("Now playing", transcript.Text);
+        view.Dispose();
+    }
+
+    [Fact]
+    public void UnreachableRoomReportsWhyTheJoinFailed()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var address = RoomAddress.For("Gone", IPAddress.Loopback, ((IPEndPoint)probe.LocalEndpoint).Port);
+        probe.Stop();
+        using var view = new RoomView(address, "Listener", ConnectionType.Cable, () => null, () => false, () => Task.FromResult(0u), _ => { });
+        var join = view.ConnectAsync();
+        Pump(() => join.IsCompleted);
+        Assert.True(view.JoinEndpointUnreachable);
+        Assert.StartsWith("Unable to reach Gone at 127.0.0.1:", view.ConnectionStatus);
     }
 
     private static void Pump(Func<bool> done)

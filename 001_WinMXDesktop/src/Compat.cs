@@ -12,6 +12,16 @@ static class Compat
         public static RegexOptions NonBacktracking => RegexOptions.None;
     }
 
+    extension(System.Security.Cryptography.HMACSHA256)
+    {
+        /// <summary>The HMAC-SHA256 of <paramref name="source"/> under <paramref name="key"/>, through an instance as net48 has it.</summary>
+        public static byte[] HashData(byte[] key, byte[] source)
+        {
+            using var hmac = new System.Security.Cryptography.HMACSHA256(key);
+            return hmac.ComputeHash(source);
+        }
+    }
+
     extension(Path)
     {
         /// <summary>A rooted path that no current drive or folder completes: "/x" on Unix, "C:\x" or "\\server\x" on Windows.</summary>

@@ -349,6 +349,7 @@ internal sealed partial class RoomView : UserControl
     public async Task ConnectAsync(Action? accepted = null, bool preserveTranscript = false, string? startupPassword = null)
     {
         string? admissionNotice = null;
+        var failed = false;
         try
         {
             CancellationTokenSource stop;
@@ -431,6 +432,7 @@ internal sealed partial class RoomView : UserControl
             try { await ConnectAttempt(0); }
             catch (SocketException)
             {
+                failed = true;
                 if (!closing)
                 {
                     status.Text = $"Unable to reach {roomName} at {endpoint.Address}:{endpoint.Port}.";
@@ -439,6 +441,7 @@ internal sealed partial class RoomView : UserControl
         }
         catch (Exception exception) when (exception is IOException or SocketException or FormatException or ArgumentOutOfRangeException)
         {
+            failed = true;
             if (!closing)
             {
                 JoinNameInUse = exception.Message.Contains("already entered", StringComparison.OrdinalIgnoreCase);
@@ -449,7 +452,8 @@ internal sealed partial class RoomView : UserControl
         }
         finally
         {
-            if (!closing && connection is not null)
+            // A failed join keeps its error for the caller to read.
+            if (!closing && connection is not null && !failed)
                 status.Text = admissionNotice ?? "Joined room.";
             connection = null;
             session = null;
