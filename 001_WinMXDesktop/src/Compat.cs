@@ -14,11 +14,11 @@ static class Compat
 
     extension(System.Security.Cryptography.HMACSHA256)
     {
-        /// <summary>The HMAC-SHA256 of <paramref name="source"/> under <paramref name="key"/>, through an instance as net48 has it.</summary>
+        /// <summary>The HMAC-SHA256 of the data under the key, as .NET's one-shot form gives it.</summary>
         public static byte[] HashData(byte[] key, byte[] source)
         {
-            using var hmac = new System.Security.Cryptography.HMACSHA256(key);
-            return hmac.ComputeHash(source);
+            using System.Security.Cryptography.HMACSHA256 mac = new(key);
+            return mac.ComputeHash(source);
         }
     }
 
