@@ -30,11 +30,11 @@ public sealed class WebChatTests
         File.WriteAllText(keyFile, Convert.ToBase64String(key));
         Environment.SetEnvironmentVariable("ELLETIX_WEB_CHAT_KEY_FILE", keyFile);
         Environment.SetEnvironmentVariable("ELLETIX_WEB_CHAT_RELAY", "https://localhost/webchat/gateway-bridge.php");
-        var probe = new TcpListener(Host, 0);
+        var probe = new TcpListener(IPAddress.Any, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        using var room = new HostedRoom("Lobby", "Owner_0000001", Host, port, true, Path.GetTempFileName(), _ => { }, 10, "test");
+        using var room = new HostedRoom("Lobby", "Owner_0000001", IPAddress.Any, port, true, Path.GetTempFileName(), _ => { }, 10, "test");
         room.Listen();
         room.RestoreProfile("Web topic", "", null);
         string address = room.AddressFor(Host);
@@ -46,7 +46,7 @@ public sealed class WebChatTests
         var owner = new BlockingCollection<RoomMessage>();
         var ownerSession = new RoomSession(new WinMxChatCipher(), "test");
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        _ = Task.Run(() => ownerSession.RunAsync(new IPEndPoint(Host, port), "Lobby", "Owner_0000001", owner.Add, stop.Token, ConnectionType.Cable, null));
+        _ = Task.Run(() => ownerSession.RunAsync(RoomAddress.Endpoint(room.LocalJoinAddress), "Lobby", "Owner_0000001", owner.Add, stop.Token, ConnectionType.Cable, null));
         WaitFor(owner, m => m.Type == 102);
 
         var (rooms, channels, unknown) = (Ask(relay, new { action = "rooms" }), Ask(relay, new { action = "channels" }), Ask(relay, new { action = "join", room = "nowhere", name = "Visitor" }));
@@ -69,10 +69,18 @@ public sealed class WebChatTests
 
         ownerSession.SendTextAsync("hi visitor", stop.Token).GetAwaiter().GetResult();
         Assert.Contains(PollUntil(relay, id, "hi visitor"), text => text.StartsWith("text:Owner") && text.EndsWith("hi visitor"));
+        Assert.Equal("Web topic", Ask(relay, new { action = "poll", id }).Body.GetProperty("topic").GetString());
 
         Assert.Equal(200, Ask(relay, new { action = "leave", id }).Status);
         WaitFor(owner, m => m.Type == 115 && m.User!.Name.StartsWith("Visitor"));
         Assert.Equal(410, Ask(relay, new { action = "poll", id }).Status);
+
+        // A visitor whom the room drops learns it on the next poll, and a line sent after that does not end the bridge.
+        string kicked = Ask(relay, new { action = "join", room = address, name = "Second" }).Body.GetProperty("id").GetString()!;
+        PollUntil(relay, kicked, "joined:");
+        ownerSession.SendTextAsync("/kick " + WaitFor(owner, m => m.User?.Name.StartsWith("Second") == true).User!.Name, stop.Token).GetAwaiter().GetResult();
+        Assert.Contains("error:The WinMX room ended the connection.", PollUntil(relay, kicked, "ended the connection."));
+        Assert.True(Ask(relay, new { action = "poll", id = kicked, messages = new[] { "still there?" } }).Body.GetProperty("closed").GetBoolean());
         Assert.Empty(log);
     }
 
@@ -83,15 +91,14 @@ public sealed class WebChatTests
         return (reply.Result.Status, JsonDocument.Parse(reply.Result.Body).RootElement);
     }
 
-    /// <summary>The visitor's events as "kind:text", polled until one ends with the text (ten polls at most).</summary>
+    /// <summary>The visitor's events as "kind:text", polled until one ends with the text (ten polls, 200 ms apart, at most).</summary>
     static List<string> PollUntil(Relay relay, string id, string end)
     {
         var events = new List<string>();
         for (int i = 0; i < 10 && !events.Any(text => text.EndsWith(end)); i++)
         {
-            var polled = Ask(relay, new { action = "poll", id });
-            Assert.Equal("Web topic", polled.Body.GetProperty("topic").GetString());
-            events.AddRange(polled.Body.GetProperty("events").EnumerateArray().Select(e => e.GetProperty("Kind").GetString() + ":" + e.GetProperty("Text").GetString()));
+            if (i > 0) Thread.Sleep(200);
+            events.AddRange(Ask(relay, new { action = "poll", id }).Body.GetProperty("events").EnumerateArray().Select(e => e.GetProperty("Kind").GetString() + ":" + e.GetProperty("Text").GetString()));
         }
         return events;
     }

@@ -208,7 +208,10 @@ internal sealed class WebChatHost(Func<CancellationToken, Task<IReadOnlyList<Wpn
                 // plain poll.
                 if (messages.Length > 8 || messages.Any(message => message is null || message.Trim().Length is > 230 or 0 || message.TrimStart().StartsWith('/') || message.Any(char.IsControl)))
                     return new(job.Id, 400, new { error = "Enter up to eight chat messages. Room commands are disabled on this page." });
-                await session.SendAsync(messages, token);
+                // A room that has dropped the visitor, or not yet accepted the join, takes no lines; the
+                // poll then reports that state instead of the failure ending the bridge for every visitor.
+                try { await session.SendAsync(messages, token); }
+                catch (Exception e) when (e is IOException or InvalidOperationException or System.Net.Sockets.SocketException) { }
                 return new(job.Id, 200, session.Poll());
             default:
                 return new(job.Id, 400, new { error = "Unknown chat action." });
