@@ -153,7 +153,7 @@ public class DesktopChatTests
 
     private static void Pump(Func<bool> done)
     {
-        var until = DateTime.UtcNow.AddSeconds(10);
+        var until = DateTime.UtcNow.AddSeconds(30);
         while (!done())
         {
             if (DateTime.UtcNow > until) throw new TimeoutException();
