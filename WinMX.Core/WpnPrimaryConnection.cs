@@ -826,7 +826,7 @@ public sealed partial class WpnPrimaryConnection : IDisposable
     public async Task<WpnSession> OpenSharingSecondaryAsync(string cacheHost, int cachePort, string screenName, ConnectionType speed, CancellationToken token)
     {
         var session = await WpnSession.ConnectAsync(cacheHost, cachePort, screenName, speed, trace, token, trace, 0, null, library.Slots, true,
-            library, IncomingTcpPort);
+            library, IncomingTcpPort, IsSelf);
         try
         {
             await session.PublishSharesAsync(library.Files, true);

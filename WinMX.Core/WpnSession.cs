@@ -75,7 +75,7 @@ public sealed partial class WpnSession : IDisposable
 
     internal static async Task<WpnSession> ConnectAsync(string cacheHost, int cachePort, string screenName, ConnectionType speed, Action<string> status,
         CancellationToken token, Action<string> diagnostic, ushort incomingUploadPort, Action<WpnUploadStatus>? uploadStatus, int uploadSlots, bool allowUploads,
-        WpnUploads? servedBy, ushort servedOn)
+        WpnUploads? servedBy, ushort servedOn, Func<IPEndPoint, bool>? avoid = null)
     {
         status("Asking the peer cache for Primaries…");
         var primaries = await PeerCacheClient.FetchAsync(cacheHost, cachePort, token);
@@ -90,7 +90,7 @@ public sealed partial class WpnSession : IDisposable
         }
         ushort port = servedBy is not null ? servedOn : listener is null ? (ushort)0 : (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
         Exception? last = null;
-        foreach (var primary in primaries)
+        foreach (var primary in primaries.OrderBy(primary => avoid?.Invoke(primary) == true))
         {
             status($"Connecting to Primary {primary}…");
             try
@@ -395,19 +395,26 @@ public sealed partial class WpnSession : IDisposable
         await PublishSharesAsync(shares, false);
     }
 
+    /// <summary>Sends the list in frames of at most 2,000 files; the Primary confirms each.</summary>
     internal async Task PublishSharesAsync(IReadOnlyCollection<WpnShare> shares, bool replace)
     {
         uploads.Add(shares, replace);
-        var stored = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        publishing.Enqueue(stored);
-        await link.SendAsync(WpnWire.Publish, writer =>
+        var list = shares.ToArray();
+        for (int start = 0; start == 0 || start < list.Length; start += 2000)
         {
-            writer.Write(replace);
-            writer.Write(shares.Count);
-            foreach (var share in shares) share.Write(writer);
-        });
-        if (await Task.WhenAny(stored.Task, Task.Delay(15000)) != stored.Task) throw new TimeoutException("The Primary did not confirm the shared files.");
-        published = [.. (replace ? [] : published).Concat(shares.Select(share => share.Path))];
+            var chunk = list.Skip(start).Take(2000).ToArray();
+            bool first = replace && start == 0;
+            var stored = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            publishing.Enqueue(stored);
+            await link.SendAsync(WpnWire.Publish, writer =>
+            {
+                writer.Write(first);
+                writer.Write(chunk.Length);
+                foreach (var share in chunk) share.Write(writer);
+            });
+            if (await Task.WhenAny(stored.Task, Task.Delay(15000)) != stored.Task) throw new TimeoutException("The Primary did not confirm the shared files.");
+        }
+        published = [.. (replace ? [] : published).Concat(list.Select(share => share.Path))];
     }
 
     /// <summary>From now on only these files are served to other users.</summary>
