@@ -497,7 +497,11 @@ public sealed partial class WpnPrimaryConnection : IDisposable
                         {
                             string wire = body.ReadString(), renamed = body.ReadString();
                             _ = body.ReadInt32();
-                            if (secondaries.TryGetValue(renamed, out var other) && other != entry) renamed = entry.Recipient.Name;
+                            if (secondaries.TryGetValue(renamed, out var other) && other != entry)
+                            {
+                                renamed = entry.Recipient.Name;
+                                wire = ChatUsername.ScreenName(renamed);
+                            }
                             RemoveIf(secondaries, entry.Recipient.Name, entry);
                             entry.Recipient = entry.Recipient with { Name = renamed };
                             secondaries[renamed] = entry;
@@ -541,25 +545,11 @@ public sealed partial class WpnPrimaryConnection : IDisposable
                         entry.Slots = body.ReadInt32();
                         break;
                     case WpnWire.Channels:
-                        {
-                            var id = body.ReadBytes(16);
-                            foreach (var channel in await FetchChannelsAsync(life.Token, null))
-                                await link.SendAsync(WpnWire.Channel, writer => { writer.Write(id); writer.Write(channel); });
-                            await link.SendAsync(WpnWire.ChannelsEnd, writer => writer.Write(id));
-                            break;
-                        }
+                        _ = SendChannelsAsync(link, body.ReadBytes(16));
+                        break;
                     case WpnWire.UserQuery:
-                        {
-                            var id = body.ReadBytes(16);
-                            var found = await ResolveUserAsync(body.ReadString());
-                            await link.SendAsync(WpnWire.UserAnswer, writer =>
-                            {
-                                writer.Write(id);
-                                writer.Write(found is not null);
-                                if (found is not null) writer.Write(found);
-                            });
-                            break;
-                        }
+                        _ = AnswerUserAsync(link, body.ReadBytes(16), body.ReadString());
+                        break;
                 }
             }
         }
@@ -568,6 +558,29 @@ public sealed partial class WpnPrimaryConnection : IDisposable
             RemoveIf(secondaries, entry.Recipient.Name, entry);
             foreach (var search in entry.Searches.Keys) searches.TryRemove(search, out _);
         }
+    }
+
+    /// <summary>Answers a Secondary's room directory request without holding up its other frames.</summary>
+    async Task SendChannelsAsync(WpnLink link, byte[] id)
+    {
+        try
+        {
+            foreach (var channel in await FetchChannelsAsync(life.Token, null))
+                await link.SendAsync(WpnWire.Channel, writer => { writer.Write(id); writer.Write(channel); });
+            await link.SendAsync(WpnWire.ChannelsEnd, writer => writer.Write(id));
+        }
+        catch (Exception error) when (error is IOException or OperationCanceledException) { }
+    }
+
+    async Task AnswerUserAsync(WpnLink link, byte[] id, string partial)
+    {
+        var found = await ResolveUserAsync(partial);
+        await link.TrySendAsync(WpnWire.UserAnswer, writer =>
+        {
+            writer.Write(id);
+            writer.Write(found is not null);
+            if (found is not null) writer.Write(found);
+        });
     }
 
     // ---- Routing private messages and lookups ----
