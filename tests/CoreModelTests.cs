@@ -109,6 +109,26 @@ public class CoreModelTests
     }
 
     [Fact]
+    public void DownloadHistoryKeepsOnlyUsableEntries()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "model-history-" + Guid.NewGuid().ToString("N"));
+        var history = new DownloadHistory(folder);
+        WpnLookup source = new(new WpnRecipient("Bob_00000001", 0x7F000001, 6699), 7100, @"Music\a.mp3", 3, "900150983cd24fb0d6963f7d28e17f72");
+        var kept = new IncompleteDownload(Guid.NewGuid(), Path.Combine(folder, "a.mp3"), [source]) { UnansweredAttempts = 2 };
+        try
+        {
+            history.Save(kept);
+            history.Save(kept with { Id = Guid.NewGuid(), Sources = [source with { Recipient = new("Eve_00000002") }] });
+            history.Save(kept with { Id = Guid.NewGuid(), Destination = "a.mp3" });
+            var loaded = Assert.Single(history.Load());
+            Assert.Equal(kept.Id, loaded.Id);
+            Assert.Equal(source, Assert.Single(loaded.Sources));
+            Assert.Equal(2, loaded.UnansweredAttempts);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
     public void DownloadQueueRefusesDuplicatesAndTakesInOrder()
     {
         var queue = new DownloadQueue();
