@@ -29,7 +29,7 @@ public class DesktopChatTests
     }
 
     [Fact]
-    public void PrivateMessageIsReadAndAnsweredThroughThePrimary()
+    public void PrivateMessageIsReadAndAnsweredThroughThePrimary() => UiThread.Run(() =>
     {
         var bob = new WpnRecipient("Bob123_45678", 0x7F000001, 6699);
         var sent = new List<(WpnRecipient, string)>();
@@ -53,10 +53,10 @@ public class DesktopChatTests
         Assert.Equal([bob], contacted);
         Assert.Equal(1, hidden);
         Assert.Contains("hi Bob", Controls(view).OfType<TextBox>().Single(box => box.AccessibleName == "Conversation").Text);
-    }
+    });
 
     [Fact]
-    public void ChannelListStreamsRoomsAndResolvesTypedNames()
+    public void ChannelListStreamsRoomsAndResolvesTypedNames() => UiThread.Run(() =>
     {
         var lobby = new WpnChannel("Lobby_7F0000011A0B", 3, 0, "#c3#welcome");
         var busy = new WpnChannel("Busy Room_7F0000011A0C", 40, 0, "music");
@@ -82,10 +82,10 @@ public class DesktopChatTests
         Assert.Empty(list.Items.Cast<ListViewItem>().Where(item => item.Group?.Header != "Hosted by you"));
         browser.FilterTopics = true;
         Assert.Equal(["Busy Room"], list.Items.Cast<ListViewItem>().Where(item => item.Group?.Header != "Hosted by you").Select(item => item.Text));
-    }
+    });
 
     [Fact]
-    public void TranscriptKeepsNamesClickableAcrossTheBackscrollLimit()
+    public void TranscriptKeepsNamesClickableAcrossTheBackscrollLimit() => UiThread.Run(() =>
     {
         using var transcript = new ChatTranscript();
         var bob = new Participant("Bob123_45678", ConnectionType.Cable, 5);
@@ -100,10 +100,10 @@ public class DesktopChatTests
         var last = transcript.Text.LastIndexOf("Bob", StringComparison.Ordinal);
         Assert.Same(bob, transcript.ParticipantAt(last + 1));
         Assert.Null(transcript.ParticipantAt(0));
-    }
+    });
 
     [Fact]
-    public void MusicPluginLineAppearsInAJoinedRoom()
+    public void MusicPluginLineAppearsInAJoinedRoom() => UiThread.Run(() =>
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -135,10 +135,10 @@ public class DesktopChatTests
         Assert.True(plugin.Result);
         Assert.DoesNotContain("Now playing", transcript.Text);
         view.Dispose();
-    }
+    });
 
     [Fact]
-    public void UnreachableRoomReportsWhyTheJoinFailed()
+    public void UnreachableRoomReportsWhyTheJoinFailed() => UiThread.Run(() =>
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -149,7 +149,7 @@ public class DesktopChatTests
         Pump(() => join.IsCompleted);
         Assert.True(view.JoinEndpointUnreachable);
         Assert.StartsWith("Unable to reach Gone at 127.0.0.1:", view.ConnectionStatus);
-    }
+    });
 
     private static void Pump(Func<bool> done)
     {

@@ -51,11 +51,14 @@ public class DesktopTests
 
     static Task OnWindowThread(Func<Task> body)
     {
-        var previous = SynchronizationContext.Current;
-        var context = running = new WindowThreadContext();
-        SynchronizationContext.SetSynchronizationContext(context);
-        try { context.RunUntil(body()); }
-        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        UiThread.Run(() =>
+        {
+            var previous = SynchronizationContext.Current;
+            var context = running = new WindowThreadContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            try { context.RunUntil(body()); }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        });
         return Task.CompletedTask;
     }
 
@@ -163,7 +166,7 @@ public class DesktopTests
         return Task.CompletedTask;
     });
     [Fact]
-    public void PageHostShowsOnePageAndReportsChanges()
+    public void PageHostShowsOnePageAndReportsChanges() => UiThread.Run(() =>
     {
         using var host = new MainPageHost();
         MainPage home = new("Network"), room = new("Room") { Tag = "Room_7F000001C350" };
@@ -178,14 +181,14 @@ public class DesktopTests
         host.Controls.Remove(room);
         Assert.Null(host.SelectedPage);
         Assert.Equal(3, changes);
-    }
+    });
 
     [Fact]
-    public void GlyphIconsHaveTheirSizes()
+    public void GlyphIconsHaveTheirSizes() => UiThread.Run(() =>
     {
         using var image = NavigationIcons.Create('\uE715');
         using var icon = NavigationIcons.CreateWindowIcon('\uE721');
         Assert.Equal(new Size(16, 16), image.Size);
         Assert.Equal(new Size(32, 32), icon.Size);
-    }
+    });
 }
