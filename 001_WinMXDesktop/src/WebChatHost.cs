@@ -40,6 +40,8 @@ internal sealed class WebChatHost(Func<CancellationToken, Task<IReadOnlyList<Wpn
         if (!online) { Dispose(); return; }
         // A running worker is never replaced, and start attempts are throttled to one per 5 s.
         if (worker is { IsCompleted: false } || Environment.TickCount64 < nextStart) return;
+        // A worker that ended on an error left its visitors' room connections open: cancelling ends them.
+        stop?.Cancel();
         stop?.Dispose();
         stop = null;
         // Set before the key and relay checks so that a missing key or a bad relay is retried at
