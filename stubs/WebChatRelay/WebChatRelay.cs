@@ -5,8 +5,9 @@
 // the reply the bridge posts back.
 //
 // Usage: mono WebChatRelay.exe --cert relay.pfx [--port 8443] [--key bridge.key]
-// Then type one request a line: rooms | channels | join ROOM NAME | poll [ID] | say TEXT | leave [ID] | {raw JSON}
-// (poll, say and leave without an id use the session of the last join).
+// Then type one request a line: rooms | channels | join NAME ROOM | poll [ID] | say TEXT | leave [ID] | {raw JSON}
+// (ROOM is a preset id such as en, or a listed room's full name; poll, say and leave without an id
+// use the session of the last join).
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -132,7 +133,7 @@ internal static class Program
         listener.Start();
         Console.WriteLine($"Relay at https://localhost:{port}/webchat/gateway-bridge.php");
         Console.WriteLine($"Start ElleTix with ELLETIX_WEB_CHAT_RELAY=https://localhost:{port}/webchat/gateway-bridge.php ELLETIX_WEB_CHAT_KEY_FILE={Path.GetFullPath(keyPath)}");
-        Console.WriteLine("Requests: rooms | channels | join ROOM NAME | poll [ID] | say TEXT | leave [ID] | {raw JSON}");
+        Console.WriteLine("Requests: rooms | channels | join NAME ROOM | poll [ID] | say TEXT | leave [ID] | {raw JSON}");
         _ = Task.Run(async () => { while (true) _ = ServeAsync(await listener.AcceptTcpClientAsync(), tls, relay); });
         string session = "";
         while (Console.ReadLine() is { } line)
@@ -141,7 +142,7 @@ internal static class Program
             if (words.Length == 0) continue;
             string request = words[0] switch
             {
-                "join" => Json(new { action = "join", room = words.ElementAtOrDefault(1), name = words.ElementAtOrDefault(2) }),
+                "join" => Json(new { action = "join", name = words.ElementAtOrDefault(1), room = words.ElementAtOrDefault(2) }),
                 "say" => Json(new { action = "poll", id = session, messages = new[] { line.Trim()[3..].Trim() } }),
                 "poll" or "leave" => Json(new { action = words[0], id = words.ElementAtOrDefault(1) ?? session }),
                 _ when line.TrimStart().StartsWith("{") => line,
