@@ -1,0 +1,102 @@
+using System.Windows.Forms;
+using WinMX.Core;
+using WinMX.Desktop;
+
+namespace WinMX.Tests;
+
+/// <summary>
+/// The jobs MainForm joins, through the form as the program builds it. The form reads and writes the
+/// user's saved state, so they share DesktopTests' collection and put back what they change.
+/// </summary>
+[Collection("Preferences file")]
+public class MainFormTests
+{
+    static T Find<T>(Control root) where T : Control =>
+        root as T ?? root.Controls.Cast<Control>().Select(Find<T>).FirstOrDefault(found => found is not null)!;
+
+    static IEnumerable<string> DownloadStates(TransfersView transfers) =>
+        transfers.Controls.Cast<Control>().SelectMany(All).OfType<ListView>()
+            .SelectMany(list => list.Items.Cast<ListViewItem>()).Select(item => item.SubItems[3].Text);
+
+    static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(All).Prepend(root);
+
+    /// <summary>
+    /// Mono's Windows Forms keeps one window thread per process, so the form is built on the one the
+    /// other window tests use (DesktopTests' message loop). Reading it also points the user's data
+    /// folder at that run's own, as DesktopTests does.
+    /// </summary>
+    static readonly Lazy<SynchronizationContext> Windows = (Lazy<SynchronizationContext>)typeof(DesktopTests)
+        .GetField("WindowThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+
+    static T WithForm<T>(Func<MainForm, T> use)
+    {
+        T result = default!;
+        Exception? failure = null;
+        using var done = new ManualResetEventSlim();
+        Windows.Value.Post(_ =>
+        {
+            try
+            {
+                using var form = new MainForm();
+                result = use(form);
+            }
+            catch (Exception error) { failure = error; }
+            finally { done.Set(); }
+        }, null);
+        if (!done.Wait(TimeSpan.FromSeconds(30))) throw new TimeoutException("The window thread did not run the form.");
+        return failure is null ? result : throw new AggregateException(failure);
+    }
+
+    [Fact]
+    public void IncompleteDownloadsReloadedAtStart()
+    {
+        var history = new DownloadHistory(DownloadHistory.DefaultDirectory);
+        var source = new WpnLookup(new WpnRecipient("peer_0A0B0C0D0E0F", 0x0100007F, 6699), 7100, @"Music\song.mp3", 4096, "");
+        var waiting = new IncompleteDownload(Guid.NewGuid(), Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp3"), [source]);
+        var queued = new IncompleteDownload(Guid.NewGuid(), Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp3"), [source], DateTimeOffset.UtcNow);
+        history.Save(waiting);
+        history.Save(queued);
+        try
+        {
+            var states = WithForm(form =>
+            {
+                form.LoadIncompleteDownloads();
+                var transfers = Find<TransfersView>(form);
+                Assert.True(transfers.Contains(waiting.Id) && transfers.Contains(queued.Id));
+                return DownloadStates(transfers).ToArray();
+            });
+            // The one saved as queued goes back into the queue; the other waits for Retry.
+            Assert.Contains("Incomplete · select Retry", states);
+            Assert.Contains("Queued · waiting for a network connection", states);
+        }
+        finally
+        {
+            history.Remove(waiting.Id);
+            history.Remove(queued.Id);
+        }
+    }
+
+    [Fact]
+    public void SettingsAppliedWithoutRestart()
+    {
+        string path = ClientPreferences.Portable ? ClientPreferences.AdjacentPath : ClientPreferences.UserPath;
+        string? saved = File.Exists(path) ? File.ReadAllText(path) : null;
+        try
+        {
+            var (before, after) = WithForm(form =>
+            {
+                var transfers = Find<TransfersView>(form);
+                bool expanded = transfers.ExpandNewDownloads;
+                (ClientPreferences.Load() with { ExpandDownloads = !expanded }).Save();
+                _ = form.ApplyReviewedSettingsAsync();
+                return (expanded, transfers.ExpandNewDownloads);
+            });
+            Assert.NotEqual(before, after);
+        }
+        finally
+        {
+            if (saved is null) File.Delete(path);
+            else File.WriteAllText(path, saved);
+        }
+    }
+}
