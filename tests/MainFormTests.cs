@@ -21,30 +21,19 @@ public class MainFormTests
     static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(All).Prepend(root);
 
     /// <summary>
-    /// Mono's Windows Forms keeps one window thread per process, so the form is built on the one the
-    /// other window tests use (DesktopTests' message loop). Reading it also points the user's data
-    /// folder at that run's own, as DesktopTests does.
+    /// The form is built on the window thread the other window tests use, with the user's data folder
+    /// pointed at the run's own, as DesktopTests does.
     /// </summary>
-    static readonly Lazy<SynchronizationContext> Windows = (Lazy<SynchronizationContext>)typeof(DesktopTests)
-        .GetField("WindowThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
-
     static T WithForm<T>(Func<MainForm, T> use)
     {
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(DesktopTests).TypeHandle);
         T result = default!;
-        Exception? failure = null;
-        using var done = new ManualResetEventSlim();
-        Windows.Value.Post(_ =>
+        UiThread.Run(() =>
         {
-            try
-            {
-                using var form = new MainForm();
-                result = use(form);
-            }
-            catch (Exception error) { failure = error; }
-            finally { done.Set(); }
-        }, null);
-        if (!done.Wait(TimeSpan.FromSeconds(30))) throw new TimeoutException("The window thread did not run the form.");
-        return failure is null ? result : throw new AggregateException(failure);
+            using var form = new MainForm();
+            result = use(form);
+        });
+        return result;
     }
 
     [Fact]
