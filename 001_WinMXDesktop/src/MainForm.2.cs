@@ -10,6 +10,7 @@ internal sealed partial class MainForm : Form {
 		downloadClaims = new Dictionary<Guid, FileStream>();
 		activeDownloads = new Dictionary<Guid, ActiveDownload>();
 		downloadHistory = new DownloadHistory(DownloadHistory.DefaultDirectory);
+		WpnIgnoredUsersLiveLookup.CurrentSession = () => this.network;
 		diagnostics = new DiagnosticsLog();
 		upnp = new UpnpPortMappings();
 		networkRetry = new System.Windows.Forms.Timer();
