@@ -18,13 +18,13 @@ public class MainFormTests
         transfers.Controls.Cast<Control>().SelectMany(All).OfType<ListView>()
             .SelectMany(list => list.Items.Cast<ListViewItem>()).Select(item => item.SubItems[3].Text);
 
-    static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(All).Prepend(root);
+    internal static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(All).Prepend(root);
 
     /// <summary>
     /// The form is built on the window thread the other window tests use, with the user's data folder
     /// pointed at the run's own, as DesktopTests does.
     /// </summary>
-    static T WithForm<T>(Func<MainForm, T> use)
+    internal static T WithForm<T>(Func<MainForm, T> use)
     {
         System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(DesktopTests).TypeHandle);
         T result = default!;
@@ -87,5 +87,28 @@ public class MainFormTests
             if (saved is null) File.Delete(path);
             else File.WriteAllText(path, saved);
         }
+    }
+}
+
+public class UpdateNoticeTests
+{
+    [Fact]
+    public void UpdateNoticeLinkOpensTheReportedDownload()
+    {
+        string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "winmx-update-" + Guid.NewGuid().ToString("N"))).FullName;
+        string installer = Path.Combine(folder, "setup.sh"), opened = Path.Combine(folder, "opened");
+        File.WriteAllText(installer, "#!/bin/sh\ntouch '" + opened + "'\n");
+        System.Diagnostics.Process.Start("chmod", "+x \"" + installer + "\"")!.WaitForExit();
+        var link = MainFormTests.WithForm(form =>
+        {
+            form.ShowUpdateAvailable("2.1", installer);
+            var found = MainFormTests.All(form).OfType<LinkLabel>().Single(label => label.Text.StartsWith("Update available"));
+            typeof(LinkLabel).GetMethod("OnLinkClicked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .Invoke(found, [new LinkLabelLinkClickedEventArgs(found.Links[0])]);
+            return found.Text;
+        });
+        Assert.Equal("Update available · 2.1", link);
+        for (int wait = 0; wait < 100 && !File.Exists(opened); wait++) Thread.Sleep(100);
+        Assert.True(File.Exists(opened));
     }
 }
