@@ -265,6 +265,7 @@ internal sealed partial class MainForm : Form
         if (hostedPage == page)
         {
             hostedPage = null;
+            hostedRoom?.Dispose();
             hostedRoom = null;
             hostedListing = null;
             hostedShareAddress = null;
