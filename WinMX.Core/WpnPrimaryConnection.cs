@@ -661,18 +661,10 @@ public sealed partial class WpnPrimaryConnection : IDisposable
                 if (privateSends.TryGetValue(id, out var pending)) pending.TrySetResult(body.ReadString());
                 break;
             case WpnWire.LookupRequest:
-                if (body.ReadBoolean())
-                {
-                    foreach (var share in library.Files)
-                        await RouteAnswerAsync(WpnWire.LookupAnswer, id, self, from, writer => writer.Write(WpnWire.Lookup(self, 7100, share.Path, share.Size, share.Hash)));
-                    await RouteAnswerAsync(WpnWire.LookupAnswer, id, self, from, writer => writer.Write(WpnWire.Lookup(self, 7110, "")));
-                    Raise(() => ListingReplySent?.Invoke());
-                }
-                else
-                {
-                    string profile = WpnSession.Profile(self, speed, PublishedFileCount, "Primary");
-                    await RouteAnswerAsync(WpnWire.LookupAnswer, id, self, from, writer => writer.Write(WpnWire.Lookup(self, 5002, profile)));
-                }
+                bool browse = body.ReadBoolean();
+                await WpnSession.AnswerLookupAsync(browse, self, library.Files, () => WpnSession.Profile(self, speed, PublishedFileCount, "Primary"),
+                    write => RouteAnswerAsync(WpnWire.LookupAnswer, id, self, from, write));
+                if (browse) Raise(() => ListingReplySent?.Invoke());
                 break;
         }
     }

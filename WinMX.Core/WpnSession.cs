@@ -258,6 +258,20 @@ public sealed partial class WpnSession : IDisposable
         finally { userQueries.TryRemove(id, out _); }
     }
 
+    /// <summary>A user's answer to a whois or browse, from a Secondary or a Primary's own user: one 7100 entry a shared file then 7110, or the 5002 profile.</summary>
+    internal static async Task AnswerLookupAsync(bool browse, WpnRecipient self, IEnumerable<WpnShare> shares, Func<string> profile, Func<Action<BinaryWriter>, Task> answer)
+    {
+        if (!browse)
+        {
+            string text = profile();
+            await answer(writer => writer.Write(WpnWire.Lookup(self, 5002, text)));
+            return;
+        }
+        foreach (var share in shares)
+            await answer(writer => writer.Write(WpnWire.Lookup(self, 7100, share.Path, share.Size, share.Hash)));
+        await answer(writer => writer.Write(WpnWire.Lookup(self, 7110, "")));
+    }
+
     internal static string Profile(WpnRecipient identity, ConnectionType speed, uint files, string mode) =>
         $"Username: {identity.Name}\r\nConnection: {mode} ({ConnectionTypes.DisplayName(speed)})\r\nShared files: {files:N0}";
 
@@ -307,17 +321,8 @@ public sealed partial class WpnSession : IDisposable
                 if (privateSends.TryGetValue(id, out var pending)) pending.TrySetResult(body.ReadString());
                 break;
             case WpnWire.LookupRequest:
-                if (body.ReadBoolean())
-                {
-                    foreach (var share in published.Select(path => uploads.Files.FirstOrDefault(file => file.Path == path)).OfType<WpnShare>())
-                        await Answer(WpnWire.LookupAnswer, writer => writer.Write(WpnWire.Lookup(Identity, 7100, share.Path, share.Size, share.Hash)));
-                    await Answer(WpnWire.LookupAnswer, writer => writer.Write(WpnWire.Lookup(Identity, 7110, "")));
-                }
-                else
-                {
-                    string profile = Profile(Identity, speed, (uint)published.Length, "Secondary");
-                    await Answer(WpnWire.LookupAnswer, writer => writer.Write(WpnWire.Lookup(Identity, 5002, profile)));
-                }
+                await AnswerLookupAsync(body.ReadBoolean(), Identity, published.Select(path => uploads.Files.FirstOrDefault(file => file.Path == path)).OfType<WpnShare>(),
+                    () => Profile(Identity, speed, (uint)published.Length, "Secondary"), write => Answer(WpnWire.LookupAnswer, write));
                 break;
             case WpnWire.LookupAnswer:
                 {
