@@ -66,7 +66,7 @@ public sealed class HostedRoom : IDisposable
     internal event Action? ListingChanged;
 
     /// <summary>The room's directory listing at this address.</summary>
-    internal WpnChannel Listing(IPAddress address)
+    public WpnChannel Listing(IPAddress address)
     {
         lock (gate) return new(AddressFor(address), (uint)guests.Count, participantLimit, topic);
     }

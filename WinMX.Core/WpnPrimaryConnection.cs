@@ -65,7 +65,7 @@ public sealed partial class WpnPrimaryConnection : IDisposable
         this.log = log;
         this.trace = trace;
         secondarySlots = slots;
-        listener = new TcpListener(IPAddress.Any, tcpPort) { ExclusiveAddressUse = true };
+        listener = WpnWire.Listener(tcpPort);
         try
         {
             listener.Start();
@@ -118,6 +118,9 @@ public sealed partial class WpnPrimaryConnection : IDisposable
     public ushort IncomingTcpPort { get; }
     public ushort IncomingUdpPort { get; }
     public ushort PublicRelayPort { get; private set; }
+    /// <summary>When a connection or datagram from a public Internet address last arrived; null: none this session.</summary>
+    public DateTimeOffset? LastPublicTcpTraffic { get; private set; }
+    public DateTimeOffset? LastPublicUdpTraffic { get; private set; }
     public bool IsClosed => life.IsCancellationRequested || ended.Task.IsCompleted;
     public TimeSpan ConnectedFor => Stopwatch.GetElapsedTime(started);
     public int PrimaryPeerCount => peers.Values.Count(link => !link.IsClosed);
@@ -218,6 +221,7 @@ public sealed partial class WpnPrimaryConnection : IDisposable
             try { datagram = await udp.ReceiveAsync(); }
             catch (ObjectDisposedException) { return; }
             catch (SocketException) { continue; }
+            if (LanRooms.IsPublicAddress(datagram.RemoteEndPoint.Address)) LastPublicUdpTraffic = DateTimeOffset.Now;
             var text = Encoding.ASCII.GetString(datagram.Buffer);
             if (text.StartsWith("PING", StringComparison.Ordinal))
             {
@@ -381,6 +385,7 @@ public sealed partial class WpnPrimaryConnection : IDisposable
                 if (life.IsCancellationRequested) return;
                 continue;
             }
+            if (socket == listener && LanRooms.IsPublicAddress(((IPEndPoint)client.Client.RemoteEndPoint).Address)) LastPublicTcpTraffic = DateTimeOffset.Now;
             if (blocked.Contains(((IPEndPoint)client.Client.RemoteEndPoint).Address))
             {
                 trace("Primary: refused a connection from a blocked address.");
@@ -867,7 +872,7 @@ public sealed partial class WpnPrimaryConnection : IDisposable
     {
         if (relay is not null) throw new InvalidOperationException("The transfer relay is already running.");
         if (port == IncomingTcpPort) throw new InvalidOperationException("The relay port must differ from the Primary's TCP port.");
-        var socket = new TcpListener(IPAddress.Any, port) { ExclusiveAddressUse = true };
+        var socket = WpnWire.Listener(port);
         socket.Start();
         relay = socket;
         PublicRelayPort = (ushort)((IPEndPoint)socket.LocalEndpoint).Port;

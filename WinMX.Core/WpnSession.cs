@@ -84,7 +84,7 @@ public sealed partial class WpnSession : IDisposable
         TcpListener? listener = null;
         if (allowUploads && servedBy is null && incomingUploadPort > 0)
         {
-            listener = new TcpListener(IPAddress.Any, incomingUploadPort) { ExclusiveAddressUse = true };
+            listener = WpnWire.Listener(incomingUploadPort);
             try { listener.Start(); }
             catch (SocketException error) { throw new IOException($"Incoming TCP port {incomingUploadPort} is unavailable: {error.Message}", error); }
         }

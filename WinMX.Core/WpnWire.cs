@@ -104,6 +104,22 @@ internal static class WpnWire
 
     internal static IOException Closed() => new("The WPN connection was closed.");
 
+    /// <summary>
+    /// A listener no other socket may share. Outside Windows it also takes SO_REUSEADDR alone (Mono's
+    /// ReuseAddress adds SO_REUSEPORT, which would let a second listener in), so that a restart binds
+    /// again while the last run's connections wait out TIME_WAIT.
+    /// </summary>
+    internal static TcpListener Listener(int port)
+    {
+        var listener = new TcpListener(IPAddress.Any, port) { ExclusiveAddressUse = true };
+        int on = 1;
+        if (Environment.OSVersion.Platform == PlatformID.Unix) setsockopt(listener.Server.Handle, 1, 2, ref on, sizeof(int));
+        return listener;
+    }
+
+    [System.Runtime.InteropServices.DllImport("libc")]
+    static extern int setsockopt(IntPtr socket, int level, int name, ref int value, int length);
+
     internal static void Write(this BinaryWriter writer, WpnChannel channel)
     {
         writer.Write(channel.Name);

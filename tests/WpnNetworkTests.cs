@@ -147,7 +147,8 @@ public sealed class WpnNetworkTests : IDisposable
         await Assert.ThrowsAnyAsync<IOException>(() => Within(alice.ListenAsync()));
         Assert.True(alice.IsClosed);
         Assert.False(await IncomingPortDiagnostics.CheckTcpAsync(primary.IncomingTcpPort, default));
-        var again = await PrimaryAsync("three");
+        // A restart binds the same port again while the closed links wait out TIME_WAIT.
+        var again = await PrimaryAsync("three", tcpPort: primary.IncomingTcpPort);
         Assert.Equal(again.IncomingTcpPort, (await SecondaryAsync("alice")).Identity.PrimaryPort);
     }
 }

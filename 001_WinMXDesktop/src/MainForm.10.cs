@@ -214,9 +214,8 @@ internal sealed partial class MainForm : Form
             network?.ActiveUploadCount ?? primary?.ActiveUploadCount ?? transfers.Activity(true).Count,
             primary?.IncomingTcpPort ?? (network is { IncomingUploadPort: > 0 } session ? session.IncomingUploadPort : (ushort)ports.Tcp),
             primary?.IncomingUdpPort ?? (ushort)ports.Udp,
-            // The Primary keeps no time of its last public TCP or UDP traffic, so there is none to show.
-            null,
-            null,
+            primary?.LastPublicTcpTraffic,
+            primary?.LastPublicUdpTraffic,
             primary is { IsClosed: false } ? primary.ConnectedFor : network is { IsClosed: false } ? network.ConnectedFor : null);
     }
 }

@@ -126,13 +126,15 @@ internal sealed partial class MainForm
             bool isListed = listingConnection is not null && hostedPreset?.Listed != false;
             // This reads the captured isListed, so later profile changes publish the checkbox's
             // current state.
-            void publishProfile() => UpdateHostedListing(host, isListed);
+            // Each change is saved, so hosting the room again restores it.
+            void saveProfile() => HostedRoomPreset.Save(host.RoomName, host, listingConnection is not null, isListed, diagnostics.Write);
+            void publishProfile() { UpdateHostedListing(host, isListed); saveProfile(); }
             host.ProfileChanged += publishProfile;
             // Minimum and Maximum are set before Value, so a limit of 1 to 600 is accepted. The
             // 600 ceiling also keeps the ushort cast below from wrapping.
             NumericUpDown capacity = new() { Minimum = 1, Maximum = 600, Value = host.ParticipantLimit,
                 Width = 65, AccessibleName = "Room user limit" };
-            capacity.ValueChanged += (_, _) => host.ParticipantLimit = (ushort)capacity.Value;
+            capacity.ValueChanged += (_, _) => { host.ParticipantLimit = (ushort)capacity.Value; saveProfile(); };
             toolbar.Controls.Add(FieldLabel("User limit"));
             toolbar.Controls.Add(capacity);
             if (listingConnection is not null)
@@ -149,7 +151,7 @@ internal sealed partial class MainForm
                 listed.CheckedChanged += (_, _) =>
                 {
                     isListed = listed.Checked;
-                    UpdateHostedListing(host, isListed);
+                    publishProfile();
                 };
                 toolbar.Controls.Add(listed);
                 UpdateHostedListing(host, listed.Checked);

@@ -274,6 +274,8 @@ internal sealed partial class MainForm : Forms.Form
                 ? () => network ?? primarySharingSession ?? throw new InvalidOperationException("Primary is not connected.")
                 : !listed && address is not null ? () => network ?? primarySharingSession ?? throw new InvalidOperationException("Primary is not connected.") : null,
             room?.LocalJoinAddress);
+        localRooms.Publish(room is not null && listed && address is not null ? room.Listing(RoomAddress.Endpoint(address).Address) : null,
+            room is not null && listed && local is not null ? room.Listing(RoomAddress.Endpoint(local).Address) : null, room?.LocalJoinAddress);
     }
 
     /// <summary>

@@ -39,8 +39,10 @@ internal sealed partial class MainForm
 
     private async Task<IReadOnlyList<WpnChannel>> FetchChannelsAsync(CancellationToken token, IProgress<WpnChannel> progress)
     {
-        var lan = await LanRooms.DiscoverAsync(token);
-        foreach (var entry in lan) progress.Report(entry.Room);
+        // Rooms found on the LAN, and rooms other instances on this account host.
+        var lan = (await LanRooms.DiscoverAsync(token)).Select(entry => entry.Room).Concat(localRooms.ReadOtherInstances()
+            .SelectMany(entry => new[] { entry.Public, entry.Lan }).OfType<WpnChannel>()).ToArray();
+        foreach (var room in lan) progress.Report(room);
         // Internet rooms are filtered to public listings as they stream in, while LAN rooms above
         // are reported unfiltered.
         var local = new Progress<WpnChannel>(room =>
@@ -53,13 +55,13 @@ internal sealed partial class MainForm
             // Internet rooms come first, so on a case-insensitive name clash DistinctBy keeps the
             // internet entry and drops the LAN one.
             return internet.Where(LanRooms.IsPublicListing)
-                .Concat(lan.Select(entry => entry.Room)).DistinctBy(room => room.Name, StringComparer.OrdinalIgnoreCase).ToArray();
+                .Concat(lan).DistinctBy(room => room.Name, StringComparer.OrdinalIgnoreCase).ToArray();
         }
-        catch (Exception ex) when (lan.Count != 0 && !token.IsCancellationRequested && IsConnectionError(ex))
+        catch (Exception ex) when (lan.Length != 0 && !token.IsCancellationRequested && IsConnectionError(ex))
         {
             // LAN rooms alone are returned only when some were found, the fetch was not cancelled
             // and the failure is a connection error; anything else propagates.
-            return lan.Select(entry => entry.Room).ToArray();
+            return lan;
         }
     }
 

@@ -273,6 +273,7 @@ internal sealed partial class MainForm : Form
             hostedJoinRequested = false;
             primary?.SetListedRoom(null);
             primary?.SetHostedRoom(null);
+            localRooms.Publish(null, null);
             if (!closing) browser.SetHostedListing(null, null, null, null);
         }
         roomTabs.Remove(room);

@@ -28,6 +28,7 @@ sealed partial class MainForm : Form
 	bool pumpingDownloads;
 	readonly DownloadHistory downloadHistory;
 	readonly DiagnosticsLog diagnostics;
+	readonly LocalHostedRooms localRooms = new(LocalHostedRooms.DefaultDirectory);
 	readonly UpnpPortMappings upnp;
 	readonly WebChatHost webChatHost;
 	/// <summary>
