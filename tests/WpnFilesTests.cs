@@ -160,6 +160,11 @@ public sealed class WpnFilesTests : IDisposable
         using var local = await hub.OpenLocalSecondaryAsync(ConnectionType.T1, default);
         var hostedFile = (await SearchAsync(local, "hosted")).Single().File;
         Assert.Equal(identity, hostedFile.Recipient);
+        hub.UpdateLocalIdentity(identity);
+        var listed = new TaskCompletionSource<WpnLookup>();
+        bob.LookupReply += reply => { if (reply.Type is 7100) listed.TrySetResult(reply); };
+        await bob.RequestLookupAsync(identity, true);
+        Assert.Equal(hosted, (await Task.WhenAny(listed.Task, Task.Delay(5000)) == listed.Task ? listed.Task.Result : null)?.Text);
         await Download(bob, hostedFile, Path.Combine(folder, "from-hub.mp3"));
         Assert.Equal(File.ReadAllBytes(hosted), File.ReadAllBytes(Path.Combine(folder, "from-hub.mp3")));
         using var sharing = await hub.OpenSharingSecondaryAsync("127.0.0.1", network.CacheTcpPort, "hubshare", ConnectionType.T1, default);

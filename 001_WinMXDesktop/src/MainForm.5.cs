@@ -242,6 +242,10 @@ internal sealed partial class MainForm
         // Exclusive use makes the bind fail whenever another socket holds the port; the probe
         // socket is disposed on return, releasing it again.
         using var socket = new Socket(AddressFamily.InterNetwork, type, protocol) { ExclusiveAddressUse = true };
+        // Outside Windows a TCP port bound by nothing but the last run's connections in TIME_WAIT
+        // is free, as the Primary's listener takes it; a listening socket still blocks this bind.
+        if (type == SocketType.Stream && Environment.OSVersion.Platform == PlatformID.Unix)
+            socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         // Only in-use and access-denied errors count as occupied; any other bind error is reported
         // as free so it cannot raise this warning.
         try { socket.Bind(new IPEndPoint(IPAddress.Any, port)); }

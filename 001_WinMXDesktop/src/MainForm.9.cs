@@ -73,6 +73,10 @@ internal sealed partial class MainForm
         MessageBox.Show(owner ?? this, "Connect to the WinMX Peer Network first.", browse ? "Browse" : "Whois", MessageBoxButtons.OK, MessageBoxIcon.Information);
       return;
     }
+    // A window on the open network session hears its replies from now on; one on the Primary
+    // subscribes to the local session that RefreshAsync opens.
+    if (lookup.active is not null)
+      lookup.active.LookupReply += lookup.OnLookupReply;
     lookup.dialog = new InsetDialog(browse ? '\uE8B7' : null)
     {
       Text = (browse ? "Browse " : "Whois ") + recipient.Name,
