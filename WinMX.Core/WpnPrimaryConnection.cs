@@ -474,6 +474,10 @@ public sealed partial class WpnPrimaryConnection : IDisposable
     async Task RunSecondaryAsync(WpnLink link, BinaryReader login)
     {
         string name = login.ReadString();
+        // The Primary's own user keeps its login: a Secondary asking for the same one (its own
+        // sharing connection, say) gets the next suffix, so routed answers reach the right one.
+        if (identity?.Name.Equals(name, StringComparison.OrdinalIgnoreCase) == true && uint.TryParse(name.Substring(Math.Max(0, name.Length - 8)), out var suffix))
+            name = name.Substring(0, name.Length - 8) + ((suffix + 1) % 100_000_000).ToString("D8");
         var secondarySpeed = login.ReadInt32();
         ushort uploadPort = login.ReadUInt16();
         bool local = login.ReadString() == localKey && IPAddress.IsLoopback(link.Remote.Address);

@@ -160,15 +160,22 @@ public sealed class WpnFilesTests : IDisposable
         using var local = await hub.OpenLocalSecondaryAsync(ConnectionType.T1, default);
         var hostedFile = (await SearchAsync(local, "hosted")).Single().File;
         Assert.Equal(identity, hostedFile.Recipient);
-        hub.UpdateLocalIdentity(identity);
-        var listed = new TaskCompletionSource<WpnLookup>();
-        bob.LookupReply += reply => { if (reply.Type is 7100) listed.TrySetResult(reply); };
-        await bob.RequestLookupAsync(identity, true);
-        Assert.Equal(hosted, (await Task.WhenAny(listed.Task, Task.Delay(5000)) == listed.Task ? listed.Task.Result : null)?.Text);
         await Download(bob, hostedFile, Path.Combine(folder, "from-hub.mp3"));
         Assert.Equal(File.ReadAllBytes(hosted), File.ReadAllBytes(Path.Combine(folder, "from-hub.mp3")));
-        using var sharing = await hub.OpenSharingSecondaryAsync("127.0.0.1", network.CacheTcpPort, "hubshare", ConnectionType.T1, default);
+        // The sharing connection asks for the hub user's own login and is given another; private
+        // messages to the hub user still reach the Primary.
+        hub.UpdateLocalIdentity(identity);
+        using var sharing = await hub.OpenSharingSecondaryAsync("127.0.0.1", network.CacheTcpPort, "hub", ConnectionType.T1, default);
         Assert.Equal([hosted], sharing.GetPublishedLocalFiles());
+        Assert.NotEqual(identity.Name, sharing.Identity.Name);
+        var received = new TaskCompletionSource<WpnPrivateMessage>();
+        hub.PrivateMessage += message => received.TrySetResult(message);
+        Assert.True(await bob.SendPrivateAsync(identity, "hi hub"));
+        Assert.Equal("hi hub", (await received.Task).Text);
+        var listed = new TaskCompletionSource<WpnLookup>();
+        bob.LookupReply += reply => { if (reply.Type is 7100 && reply.Recipient == identity) listed.TrySetResult(reply); };
+        await bob.RequestLookupAsync(identity, true);
+        Assert.Equal(hosted, (await listed.Task).Text);
         var shared = (await SearchAsync(bob, "hosted", expected: 2)).Single(hit => hit.File.Recipient == sharing.Identity).File;
         await Download(bob, shared, Path.Combine(folder, "from-sharing.mp3"));
         Assert.Equal(File.ReadAllBytes(hosted), File.ReadAllBytes(Path.Combine(folder, "from-sharing.mp3")));
