@@ -125,6 +125,34 @@ public class DesktopTests
         await Until(() => Find<Label>(window, label => label.AccessibleName == "Lookup status").Text.StartsWith("Reachable"));
     });
 
+    [Fact(Timeout = 30000)]
+    public Task ConnectionDiagnosticsCheckTheCacheThePortsAndTheRouter() => OnWindowThread(async () =>
+    {
+        var network = new WpnNetworkTests();
+        using var _ = network;
+        var primary = await network.PrimaryAsync("hub");
+        var saved = ClientPreferences.Load();
+        (saved with { PeerCacheHost = "127.0.0.1", PeerCacheSecondaryTcpPort = network.CacheTcpPort, PeerCachePrimaryUdpPort = 1 }).Save();
+        try
+        {
+            using var form = new Form();
+            var view = new ConnectionDiagnosticsView(() => new("Primary", "hub", "Cable", 0, 0, primary.IncomingTcpPort, primary.IncomingUdpPort, null, null, primary.ConnectedFor), ClientPreferences.Load);
+            form.Controls.Add(view);
+            form.Show();
+            KeepContext();
+            var run = Find<Button>(view, button => button.Text == "Run checks");
+            run.PerformClick();
+            await Until(() => run.Enabled);
+            string report = Find<TextBox>(view, box => box.AccessibleName == "Connection diagnostic results").Text;
+            Assert.Contains($"Peer cache 127.0.0.1:{network.CacheTcpPort} replied over TCP with 1 peer entries.", report);
+            Assert.Contains($"TCP local test  Port {primary.IncomingTcpPort} · Passed", report);
+            Assert.Contains($"UDP local test  Port {primary.IncomingUdpPort} · Passed", report);
+            // Without COM the router reads as one with no mapping table.
+            Assert.Contains("Router TCP  router did not expose a mapping table", report);
+        }
+        finally { saved.Save(); }
+    });
+
     static void Ok(Form form) => Find<Button>(form, button => button.Text == "OK").PerformClick();
 
     [Fact]

@@ -64,7 +64,9 @@ internal sealed class UpnpPortMappings
         catch (Exception ex) when (
             ex is System.Runtime.InteropServices.COMException or
             Microsoft.CSharp.RuntimeBinder.RuntimeBinderException or
-            UnauthorizedAccessException)
+            UnauthorizedAccessException or
+            // Mono has no COM: asking for the router's ProgID throws instead of returning null.
+            NotImplementedException)
         {
             log("UPnP router discovery failed: " + ex.Message);
         }
@@ -199,7 +201,8 @@ internal sealed class UpnpPortMappings
             Microsoft.CSharp.RuntimeBinder.RuntimeBinderException or
             UnauthorizedAccessException or
             NetworkInformationException or
-            InvalidCastException)
+            InvalidCastException or
+            NotImplementedException)
         {
             // Every handled failure is reported with the same text as a router with no mapping
             // table.

@@ -82,7 +82,9 @@ public static class SharedMediaColumns
             catch (Exception e) when (e is IOException or UnauthorizedAccessException
                 or COMException or ArgumentException
                 or InvalidComObjectException
-                or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException)
+                or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException
+                // Mono has no COM: asking for the shell's ProgID throws instead of returning null.
+                or NotImplementedException)
             {
                 continue;
             }
