@@ -138,6 +138,28 @@ public class DesktopChatTests
     });
 
     [Fact]
+    public void RejoiningAJoinedRoomKeepsItsOneSession() => UiThread.Run(() =>
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var room = new HostedRoom("Lobby", "Host_0000001", IPAddress.Loopback, port, false,
+            Path.Combine(Path.GetTempPath(), "lobby-bans-" + Guid.NewGuid().ToString("N")), _ => { }, 10, "v1.0 test");
+        room.Listen();
+        var view = new RoomView(room.LocalJoinAddress, "Listener", ConnectionType.Cable, () => null, () => false, () => Task.FromResult(0u), _ => { });
+        var joined = false;
+        _ = view.ConnectAsync(() => joined = true);
+        Pump(() => joined);
+        var again = view.RejoinAsync();
+        Pump(() => again.IsCompleted);
+        Assert.Equal("Joined room.", view.ConnectionStatus);
+        // Closing the tab still ends the one session, so the user leaves the room.
+        view.Dispose();
+        Pump(() => room.Listing(IPAddress.Loopback).Users == 0);
+    });
+
+    [Fact]
     public void UnreachableRoomReportsWhyTheJoinFailed() => UiThread.Run(() =>
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);

@@ -339,6 +339,9 @@ internal sealed partial class RoomView : UserControl
 
     internal async Task RejoinAsync()
     {
+        // A room still joined, or still joining, is left as it is: a second join would be refused
+        // as a name already in the room and lose hold of the first.
+        if (connection is { IsCancellationRequested: false }) return;
         // Waits until the previous ConnectAsync has fully unwound. Its finally nulls connection
         // and session, and would wipe the fields of a session started too early.
         var completed = disconnectCompleted;
