@@ -201,8 +201,6 @@ public sealed class HostedRoom : IDisposable
                 !owner && bans.Any(ban => Matches(ban, user.Name, remote)) ? "You are banned from this room."
                 : guests.Any(other => Plain(other.User.Name).Equals(Plain(user.Name), StringComparison.OrdinalIgnoreCase)) ? $"{Plain(user.Name)} has already entered this room."
                 : !owner && guests.Count >= participantLimit ? "This room is full."
-                : !owner && verifier is not null && password is null ? "This room is protected by a password. Join with its password."
-                : !owner && verifier is not null && !Verifies(password!) ? "Wrong room password."
                 : null;
             if (reason is not null)
             {
@@ -211,7 +209,9 @@ public sealed class HostedRoom : IDisposable
                 log($"Hosted room refused a join: {reason}");
                 return guest;
             }
-            guest.User = user with { Rank = owner ? RoomRank.Co : RoomRank.None };
+            // A password given with the join signs the guest in, as /login does.
+            var signedIn = !owner && password is not null && verifier is not null && Verifies(password);
+            guest.User = user with { Rank = owner ? RoomRank.Co : signedIn ? RoomRank.Operator : RoomRank.None };
             guest.Send(new(102));
             foreach (var other in guests) guest.Send(new(111, User: other.User));
             guests.Add(guest);
@@ -221,6 +221,7 @@ public sealed class HostedRoom : IDisposable
             if (title != RoomName) guest.Send(new(301, title));
             if (topic.Length > 0) guest.Send(new(300, topic));
             if (welcome.Length > 0) guest.Send(new(211, welcome));
+            if (!owner && password is not null) guest.Send(new(211, signedIn ? "You are signed in as a room operator." : "Wrong room password."));
             Broadcast(new(210, $"{Plain(guest.User.Name)} ({ConnectionTypes.DisplayName(speed)} {files} files) has entered"));
             return guest;
         }

@@ -109,7 +109,7 @@ public sealed class RoomTests : IDisposable
     }
 
     [Fact]
-    public void LimitAndPasswordGuardTheDoor()
+    public void LimitGuardsTheDoorAndThePasswordSignsIn()
     {
         var owner = Joined(Owner);
         room.ParticipantLimit = 1;
@@ -118,15 +118,18 @@ public sealed class RoomTests : IDisposable
 
         owner.Session.SendTextAsync("/setpassword secret", CancellationToken.None).Wait();
         owner.WaitFor(m => m.Type == 211 && m.Text == "Room password set.");
-        Assert.Contains("password", RefusalText(Join("Guest_00000002")));
-        Assert.Equal("Wrong room password.", RefusalText(Join("Guest_00000002", "guess")));
-        var guest = Joined("Guest_00000002", "secret");
+        var guest = Joined("Guest_00000002", "guess");
+        Assert.Equal("Wrong room password.", guest.WaitFor(m => m.Type == 211).Text);
+        Assert.Equal(RoomRank.None, owner.WaitFor(m => m.Type == 118).User!.Rank);
         guest.Session.SendTextAsync("/login secret", CancellationToken.None).Wait();
         Assert.Equal(RoomRank.Operator, owner.WaitFor(m => m.Type == 114).User!.Rank);
 
         var (_, _, verifier) = room.ReadProfile();
         room.RestoreProfile("", "Welcome!", verifier);
-        Assert.Equal("Welcome!", Joined("Third_00000003", "secret").WaitFor(m => m.Type == 211).Text);
+        var third = Joined("Third_00000003", "secret");
+        Assert.Equal("Welcome!", third.WaitFor(m => m.Type == 211).Text);
+        Assert.Equal("You are signed in as a room operator.", third.WaitFor(m => m.Type == 211).Text);
+        Assert.Equal(RoomRank.Operator, owner.WaitFor(m => m.Type == 118 && m.User!.Name == "Third_00000003").User!.Rank);
     }
 
     [Fact]
