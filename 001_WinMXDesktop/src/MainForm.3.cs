@@ -336,7 +336,12 @@ internal sealed partial class MainForm : Form
             };
             button.Click += delegate
             {
-                Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
+                // Without a browser for the link, the error is shown instead of ending the message loop.
+                try { Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true }); }
+                catch (Win32Exception error)
+                {
+                    MessageBox.Show(help, error.Message + Environment.NewLine + url, "Could not open link", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                }
             };
             return button;
         }
