@@ -305,7 +305,10 @@ internal sealed partial class MainForm : Form
     {
         using var help = new InsetDialog { Text = "About ElleTix", AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false };
         var panel = new TableLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, ColumnCount = 1, AutoSizeMode = AutoSizeMode.GrowAndShrink, MinimumSize = new Size(424, 0), Padding = new Padding(12), Margin = Padding.Empty };
-        using var title = new Font(help.Font.FontFamily, help.Font.Size + 4, FontStyle.Bold);
+        // Disposed with the dialog, not before it: disposing the dialog lays it out again, and that
+        // measures the title label with this font.
+        var title = new Font(help.Font.FontFamily, help.Font.Size + 4, FontStyle.Bold);
+        help.Disposed += (_, _) => title.Dispose();
         panel.Controls.Add(new Label { Text = AppTitle, Font = title, AutoSize = true, Margin = new Padding(0, 0, 0, 8) });
         panel.Controls.Add(new Label { Text = "Developed by Lumen Works, part of the WinMX community.", AutoSize = true, MaximumSize = new Size(400, 0), Margin = new Padding(0, 0, 0, 14) });
         panel.Controls.Add(new Label { Text = "Visit a community help channel on the WinMX Peer Network for help with ElleTix.", AutoSize = true, MaximumSize = new Size(400, 0), Margin = new Padding(0, 0, 0, 6) });
