@@ -275,6 +275,8 @@ internal sealed partial class MainForm : Form
             ApplyTransferLimits(session);
         }
         primary?.SetUploadSlots(UploadSlotLimit);
+        // The Primary's library otherwise keeps the limit it was published with.
+        primary?.SetUploadByteLimit(preferences.UploadByteLimit);
         ApplyBlockedAddresses();
         // New slot or byte limits may allow more downloads, so queued downloads are pumped
         // whenever a connection exists.
