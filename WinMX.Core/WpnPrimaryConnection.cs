@@ -477,10 +477,6 @@ public sealed partial class WpnPrimaryConnection : IDisposable
     async Task RunSecondaryAsync(WpnLink link, BinaryReader login)
     {
         string name = login.ReadString();
-        // The Primary's own user keeps its login: a Secondary asking for the same one (its own
-        // sharing connection, say) gets the next suffix, so routed answers reach the right one.
-        if (identity?.Name.Equals(name, StringComparison.OrdinalIgnoreCase) == true && uint.TryParse(name.Substring(Math.Max(0, name.Length - 8)), out var suffix))
-            name = name.Substring(0, name.Length - 8) + ((suffix + 1) % 100_000_000).ToString("D8");
         var secondarySpeed = login.ReadInt32();
         ushort uploadPort = login.ReadUInt16();
         bool local = login.ReadString() == localKey && IPAddress.IsLoopback(link.Remote.Address);
@@ -491,9 +487,17 @@ public sealed partial class WpnPrimaryConnection : IDisposable
             Raise(() => IncomingConnectionsLimited?.Invoke());
             return;
         }
-        var entry = new Attached(link, new WpnRecipient(name, WpnWire.Pack(ObservedAddress), IncomingTcpPort), uploadPort, local);
-        if (secondaries.TryGetValue(name, out var previous)) previous.Link.Dispose();
-        secondaries[name] = entry;
+        // Logins are unique here: one that the Primary's own user or another Secondary holds (its
+        // own sharing connection, or two users who chose one screen name) gets the next suffix, so
+        // routed frames reach the right one.
+        Attached entry;
+        while (true)
+        {
+            entry = new Attached(link, new WpnRecipient(name, WpnWire.Pack(ObservedAddress), IncomingTcpPort), uploadPort, local);
+            if (identity?.Name.Equals(name, StringComparison.OrdinalIgnoreCase) != true && secondaries.TryAdd(name, entry)) break;
+            name = uint.TryParse(name.Substring(Math.Max(0, name.Length - 8)), out var suffix)
+                ? name.Substring(0, name.Length - 8) + ((suffix + 1) % 100_000_000).ToString("D8") : ChatUsername.ForLogin(name);
+        }
         try
         {
             await link.SendAsync(WpnWire.LoginAccepted, writer => writer.Write(entry.Recipient));

@@ -60,6 +60,10 @@ public sealed class WpnNetworkTests : IDisposable
         var alice = await SecondaryAsync("alice");
         Assert.Equal(primary.IncomingTcpPort, alice.Identity.PrimaryPort);
         Assert.Equal(1, primary.IncomingSecondaryCount);
+        // A second user who chose the same screen name gets a login of their own, and both stay.
+        var twin = await SecondaryAsync("alice");
+        Assert.NotEqual(alice.Identity.Name, twin.Identity.Name);
+        Assert.Equal(2, primary.IncomingSecondaryCount);
         var renamed = Next<WpnRecipient>(handler => alice.IdentityChanged += (_, identity) => handler(identity));
         await alice.RenameAsync("alicia", ConnectionType.Cable);
         Assert.StartsWith("alicia_", (await Within(renamed)).Name);
