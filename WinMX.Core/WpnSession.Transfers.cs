@@ -162,7 +162,6 @@ public sealed partial class WpnSession
         target.SetLength(position);
         target.Position = position;
         var buffer = new byte[16384];
-        var clock = Stopwatch.StartNew();
         long received = 0;
         while (received < length)
         {
@@ -183,7 +182,7 @@ public sealed partial class WpnSession
             received += read;
             downloaded?.Invoke(read);
             progress?.Report((uint)(reportBase + target.Position));
-            await WpnUploads.Throttle(Interlocked.Read(ref downloadLimit), received, clock);
+            await downloadPace.WaitAsync(Interlocked.Read(ref downloadLimit), read);
         }
     }
 

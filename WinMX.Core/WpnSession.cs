@@ -30,6 +30,7 @@ public sealed partial class WpnSession : IDisposable
     volatile string[] published = [];
     ConnectionType speed;
     long downloadLimit;
+    readonly TransferPace downloadPace = new();
 
     WpnSession(WpnLink link, WpnRecipient identity, ConnectionType speed, WpnUploads uploads, TcpListener? uploadListener, ushort uploadPort, Action<long>? downloaded)
     {

@@ -49,6 +49,7 @@ internal sealed class WpnUploads(Action<WpnUploadStatus>? status, int slots)
     /// <summary>Raised when an upload starts or ends, so the free slot count can be advertised.</summary>
     internal event Action? Changed;
     internal long ByteLimit { get; set; }
+    readonly TransferPace pace = new();
     internal int ActiveCount { get { lock (gate) return active; } }
     internal int Slots { get { lock (gate) return slots; } }
     internal int Free { get { lock (gate) return Math.Max(0, slots - active); } }
@@ -144,7 +145,7 @@ internal sealed class WpnUploads(Action<WpnUploadStatus>? status, int slots)
                 left -= (uint)read;
                 sent += (ulong)read;
                 Interlocked.Add(ref bytesUploaded, read);
-                await Throttle(ByteLimit, (long)(sent - offset), clock);
+                await pace.WaitAsync(ByteLimit, read);
                 if (clock.ElapsedMilliseconds - reported > 250) { reported = clock.ElapsedMilliseconds; Report(sent, "Uploading", true, false); }
             }
             Report(sent, "Upload complete", false, true);
@@ -174,11 +175,22 @@ internal sealed class WpnUploads(Action<WpnUploadStatus>? status, int slots)
         }
     }
 
-    /// <summary>Waits until <paramref name="bytes"/> no longer exceed the limit in bytes per second (0 = none).</summary>
-    internal static Task Throttle(long limit, long bytes, Stopwatch clock)
+}
+
+/// <summary>
+/// One limit in bytes per second (0 = none) shared by all the transfers in one direction: each chunk
+/// books the time it takes at the limit, after the chunks booked before it, and waits for its turn.
+/// </summary>
+internal sealed class TransferPace
+{
+    long free;
+
+    internal Task WaitAsync(long limit, int bytes)
     {
         if (limit <= 0) return Task.CompletedTask;
-        long due = bytes * 1000 / limit - clock.ElapsedMilliseconds;
+        long now = Stopwatch.GetTimestamp(), until;
+        lock (this) until = free = Math.Max(free, now) + bytes * Stopwatch.Frequency / limit;
+        long due = (until - now) * 1000 / Stopwatch.Frequency;
         return due > 0 ? Task.Delay((int)Math.Min(due, 5000)) : Task.CompletedTask;
     }
 }

@@ -198,7 +198,11 @@ public sealed class WpnFilesTests : IDisposable
         Assert.True(WpnSession.SameDownload(sources[0], sources[1]));
         Assert.Single(await bob.FindAlternateDownloadSourcesAsync(sources[0], [sources[0]], default));
         string target = Path.Combine(folder, "paired.mp3");
+        // The download limit holds for both halves together: 600 KB at 400 KB/s take 1.5 s, not 0.75.
+        bob.SetTransferLimits(400_000, 0);
+        var clock = System.Diagnostics.Stopwatch.StartNew();
         var pair = await bob.TryDownloadDirectPairAsync(sources, target, default, NoBytes, true);
+        Assert.True(clock.ElapsedMilliseconds >= 1400, $"{clock.ElapsedMilliseconds} ms");
         Assert.NotNull(pair?.Second);
         Assert.Equal(File.ReadAllBytes(song), File.ReadAllBytes(target));
     }
