@@ -82,6 +82,12 @@ internal sealed class WebChatHost(Func<CancellationToken, Task<IReadOnlyList<Wpn
             // The first listing fetch runs alongside polling instead of delaying the first poll.
             refresh = GetChannelsAsync(token);
             Dictionary<string, Visitor> sessions = [];
+            // Sessions idle for more than 25 s are dropped, on passes without jobs too. ToArray
+            // lets entries be removed while iterating.
+            void DropIdle(DateTimeOffset now)
+            {
+                foreach (KeyValuePair<string, Visitor> pair in sessions.Where(pair => now - pair.Value.Seen > TimeSpan.FromSeconds(25)).ToArray()) { sessions.Remove(pair.Key); pair.Value.Dispose(); }
+            }
             while (!token.IsCancellationRequested)
             {
                 // 24 random bytes give 48 hex characters; the same nonce also signs the POST,
@@ -96,7 +102,7 @@ internal sealed class WebChatHost(Func<CancellationToken, Task<IReadOnlyList<Wpn
                 request.Headers.TryAddWithoutValidation("X-Bridge-Signature", Convert.ToHexString(mac).ToLowerInvariant());
                 HttpResponseMessage response = await (httpClient ?? Http).SendAsync(request, token);
                 // 204 and 425 carry no jobs: wait a jittered 3 to 4.5 s and skip the reply.
-                if ((int)response.StatusCode == 204 || (int)response.StatusCode == 425) { response.Dispose(); await Task.Delay(Random.Shared.Next(3000, 4500), token); continue; }
+                if ((int)response.StatusCode == 204 || (int)response.StatusCode == 425) { response.Dispose(); DropIdle(DateTimeOffset.UtcNow); await Task.Delay(Random.Shared.Next(3000, 4500), token); continue; }
                 Batch batch = await response.Content.ReadFromJsonAsync<Batch>(Json, token) ?? new([]);
                 response.Dispose();
                 // The refresh is only awaited once complete, so a slow listing never stalls
@@ -116,9 +122,7 @@ internal sealed class WebChatHost(Func<CancellationToken, Task<IReadOnlyList<Wpn
                 // the worker through the outer catch.
                 for (int i = 0; i < 3; i++)
                 {
-                    // Sessions idle for more than 25 s are dropped. ToArray lets entries be
-                    // removed while iterating.
-                    foreach (KeyValuePair<string, Visitor> pair in sessions.Where(pair => now - pair.Value.Seen > TimeSpan.FromSeconds(25)).ToArray()) { sessions.Remove(pair.Key); pair.Value.Dispose(); }
+                    DropIdle(now);
                     try
                     {
                         for (int j = 0; j < batch.Jobs.Length; j++) results[j] = await ProcessAsync(batch.Jobs[j], channels, fetched, refresh is not null, sessions, token);
