@@ -153,6 +153,20 @@ public class DesktopTests
         finally { saved.Save(); }
     });
 
+    [Fact]
+    public void HostedRoomProfileIsSavedAndRestoredWithItsPassword()
+    {
+        string name = "Preset" + Guid.NewGuid().ToString("N").Substring(0, 8), bans = Path.GetTempFileName();
+        using var room = new HostedRoom(name, "Host_0000001", System.Net.IPAddress.Loopback, 40123, true, bans, _ => { }, 7, "test");
+        room.RestoreProfile("Topic", "Welcome", Enumerable.Range(1, 32).Select(i => (byte)i).ToArray());
+        HostedRoomPreset.Save(name, room, true, false, error => Assert.Fail(error));
+        var preset = HostedRoomPreset.Load(name)!;
+        Assert.Equal((true, false, 40123, 7), (preset.AllowRemote, preset.Listed, preset.Port, preset.ParticipantLimit));
+        using var again = new HostedRoom(name, "Host_0000001", System.Net.IPAddress.Loopback, 40124, true, bans, _ => { }, 4, "test");
+        preset.Restore(again);
+        Assert.Equal(room.ReadProfile(), again.ReadProfile(), (a, b) => a.Topic == b.Topic && a.Welcome == b.Welcome && a.Verifier!.SequenceEqual(b.Verifier!));
+    }
+
     static void Ok(Form form) => Find<Button>(form, button => button.Text == "OK").PerformClick();
 
     [Fact]
