@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using WinMX.Core;
 using WinMX.Desktop;
 
@@ -105,20 +104,12 @@ public class DesktopChatTests
     [Fact]
     public void MusicPluginLineAppearsInAJoinedRoom() => UiThread.Run(() =>
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var room = new HostedRoom("Music", "Host_0000001", IPAddress.Loopback, port, false,
-            Path.Combine(Path.GetTempPath(), "music-bans-" + Guid.NewGuid().ToString("N")), _ => { }, 10, "v1.0 test");
-        room.Listen();
+        using var room = Hosted("Music");
         using var window = new Form();
         var view = new RoomView(room.LocalJoinAddress, "Listener", ConnectionType.Cable, () => null, () => false, () => Task.FromResult(0u), _ => { });
         window.Controls.Add(view);
         window.Show();
-        var joined = false;
-        _ = view.ConnectAsync(() => joined = true);
-        Pump(() => joined);
+        Join(view);
         // The handler does what MainForm's does: list the room, or announce on the UI thread.
         var pipe = "ElleTix.MusicPlugin.Test." + Guid.NewGuid().ToString("N");
         using var bridge = new MusicPluginBridge(async (request, _) => request.Room is null
@@ -140,17 +131,9 @@ public class DesktopChatTests
     [Fact]
     public void RejoiningAJoinedRoomKeepsItsOneSession() => UiThread.Run(() =>
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var room = new HostedRoom("Lobby", "Host_0000001", IPAddress.Loopback, port, false,
-            Path.Combine(Path.GetTempPath(), "lobby-bans-" + Guid.NewGuid().ToString("N")), _ => { }, 10, "v1.0 test");
-        room.Listen();
+        using var room = Hosted("Lobby");
         var view = new RoomView(room.LocalJoinAddress, "Listener", ConnectionType.Cable, () => null, () => false, () => Task.FromResult(0u), _ => { });
-        var joined = false;
-        _ = view.ConnectAsync(() => joined = true);
-        Pump(() => joined);
+        Join(view);
         var again = view.RejoinAsync();
         Pump(() => again.IsCompleted);
         Assert.Equal("Joined room.", view.ConnectionStatus);
@@ -162,16 +145,29 @@ public class DesktopChatTests
     [Fact]
     public void UnreachableRoomReportsWhyTheJoinFailed() => UiThread.Run(() =>
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var address = RoomAddress.For("Gone", IPAddress.Loopback, ((IPEndPoint)probe.LocalEndpoint).Port);
-        probe.Stop();
+        var address = RoomAddress.For("Gone", IPAddress.Loopback, WpnFilesTests.FreePort());
         using var view = new RoomView(address, "Listener", ConnectionType.Cable, () => null, () => false, () => Task.FromResult(0u), _ => { });
         var join = view.ConnectAsync();
         Pump(() => join.IsCompleted);
         Assert.True(view.JoinEndpointUnreachable);
         Assert.StartsWith("Unable to reach Gone at 127.0.0.1:", view.ConnectionStatus);
     });
+
+    /// <summary>A room hosted on loopback and listening, with a ban list of its own.</summary>
+    private static HostedRoom Hosted(string name)
+    {
+        var room = new HostedRoom(name, "Host_0000001", IPAddress.Loopback, WpnFilesTests.FreePort(), false,
+            Path.Combine(Path.GetTempPath(), name + "-bans-" + Guid.NewGuid().ToString("N")), _ => { }, 10, "v1.0 test");
+        room.Listen();
+        return room;
+    }
+
+    private static void Join(RoomView view)
+    {
+        var joined = false;
+        _ = view.ConnectAsync(() => joined = true);
+        Pump(() => joined);
+    }
 
     private static void Pump(Func<bool> done)
     {

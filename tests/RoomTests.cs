@@ -16,17 +16,8 @@ public sealed class RoomTests : IDisposable
 
     public RoomTests()
     {
-        room = new HostedRoom("Lobby", Owner, IPAddress.Loopback, FreePort(), false, bans, _ => { }, 10, "v1.0 test");
+        room = new HostedRoom("Lobby", Owner, IPAddress.Loopback, WpnFilesTests.FreePort(), false, bans, _ => { }, 10, "v1.0 test");
         room.Listen();
-    }
-
-    static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 
     sealed class Client(bool encrypt)
@@ -104,7 +95,7 @@ public sealed class RoomTests : IDisposable
     {
         Joined("Guest_00000002");
         Assert.Contains("already entered", RefusalText(Join("Guest_00000002")));
-        var closed = new IPEndPoint(IPAddress.Loopback, FreePort());
+        var closed = new IPEndPoint(IPAddress.Loopback, WpnFilesTests.FreePort());
         Assert.Contains("Unable to reach", RefusalText(Join("Other_00000003", at: closed)));
     }
 

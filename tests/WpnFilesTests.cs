@@ -28,7 +28,7 @@ public sealed class WpnFilesTests : IDisposable
 
     static SharedFile[] Files(params string[] paths) => [.. paths.Select(path => new SharedFile(path, new FileInfo(path).Length))];
 
-    static ushort FreePort()
+    internal static ushort FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
