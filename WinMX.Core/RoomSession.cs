@@ -5,8 +5,9 @@ namespace WinMX.Core;
 
 /// <summary>
 /// The client side of a chat room: connects to the room's endpoint, joins with a login, line speed,
-/// file count, optional WPN identity and the password that signs in to the room, then delivers each room packet as a RoomMessage on
-/// the caller's synchronisation context until the room closes or the token is cancelled.
+/// file count, optional WPN identity and the password that signs in to the room, then delivers each
+/// room packet as a RoomMessage on the caller's synchronisation context until the room closes or the
+/// token is cancelled.
 /// </summary>
 public sealed class RoomSession(WinMxChatCipher cipher, string? clientVersion)
 {

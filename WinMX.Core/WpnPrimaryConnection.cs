@@ -170,7 +170,7 @@ public sealed partial class WpnPrimaryConnection : IDisposable
 
     public void SetUploadSlots(int slots) => library.SetSlots(slots);
 
-    /// <summary>Bytes per second for each upload from the hosted library and its sharing session; 0 is no limit.</summary>
+    /// <summary>Bytes per second for the uploads from the hosted library and its sharing session together; 0 is no limit.</summary>
     public void SetUploadByteLimit(long limit) => library.ByteLimit = limit;
 
     public async Task ListenAsync(WpnRecipient identity, CancellationToken token)
