@@ -33,10 +33,10 @@ sealed partial class MainForm : Form
 	readonly WebChatHost webChatHost;
 	/// <summary>
 	/// System.Windows.Forms.Timer raises Tick on the UI thread, so its handler can touch controls
-	/// directly. ScheduleNetworkRetry sets the interval to the retry delay; 0 means not yet retrying.
+	/// directly. 1000 ms gives one tick per second, against a retry delay that starts at 15.
 	/// </summary>
 	readonly System.Windows.Forms.Timer networkRetry = new() { Interval = 1000 };
-	int retryDelaySeconds = 0;
+	int retryDelaySeconds = 15;
 	readonly RadioButton secondaryMode;
 	readonly RadioButton primaryMode;
 	readonly MainPageHost tabs;
