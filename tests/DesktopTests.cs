@@ -119,6 +119,7 @@ public class DesktopTests
         using var _ = network;
         WpnIgnoredUsersLiveLookup.CurrentSession = () => bob;
         using var window = new WpnIgnoredUsersLiveLookup(alice.Identity);
+        window.Show();
         KeepContext();
         int quote = window.Text.IndexOf('\'') + 1;
         Assert.Equal(alice.Identity.Name, window.Text.Substring(quote, window.Text.Length - quote - 9));

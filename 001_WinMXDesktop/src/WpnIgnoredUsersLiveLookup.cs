@@ -4,8 +4,8 @@ using WinMX.Core;
 namespace WinMX.Desktop;
 
 /// <summary>
-/// The Whois window of a user on the ignore list, opened from Ignored Users. It shows itself at
-/// once, asks the network for the user's profile and asks again every 30 seconds while it is open,
+/// The Whois window of a user on the ignore list, opened from Ignored Users. Once shown, it asks
+/// the network for the user's profile and asks again every 30 seconds while it is open,
 /// so it tells whether the user can be reached now. Tag holds the user.
 /// </summary>
 internal sealed class WpnIgnoredUsersLiveLookup : InsetDialog
@@ -50,7 +50,6 @@ internal sealed class WpnIgnoredUsersLiveLookup : InsetDialog
             if (session is not null) session.LookupReply -= OnReply;
             profileFont?.Dispose();
         };
-        Show();
     }
 
     internal void SetAppearance(bool nativeControls, Color text, Color listForeground, Color background, Color listBackground, string? fontName, float fontSize)
