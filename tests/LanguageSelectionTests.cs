@@ -26,4 +26,14 @@ public class LanguageSelectionTests
         Assert.Equal("zh-Hant", LanguageSelection.Choose("zh-HK", null, null, Packs.Contains));
         Assert.Equal("zh-Hans", LanguageSelection.Choose("zh-SG", null, null, Packs.Contains));
     }
+
+    [Fact]
+    public void ShippedPackIsOfferedAndTranslates()
+    {
+        Assert.Contains(UiLanguage.Choices(), choice => choice is { Code: "de", Name: "Deutsch" });
+        UiLanguage.Initialize("de");
+        try { Assert.Equal("Einstellungen", UiLanguage.T("Settings")); }
+        finally { UiLanguage.Initialize("en"); }
+        Assert.Equal("Settings", UiLanguage.T("Settings"));
+    }
 }
