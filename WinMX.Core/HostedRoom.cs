@@ -277,7 +277,8 @@ public sealed class HostedRoom : IDisposable
             guest.Send(new(211, $"{Plain(name)} has already entered this room."));
             return;
         }
-        var rank = IsOwner(name, guest.Address) ? RoomRank.Co : previous.Rank == RoomRank.Co ? RoomRank.None : previous.Rank;
+        if (previous.Rank == RoomRank.Co) ownerName = name;
+        var rank = IsOwner(name, guest.Address) ? RoomRank.Co : previous.Rank;
         guest.User = new Participant(name, speed, files, address, port, rank);
         Broadcast(new(114, User: guest.User, PreviousUser: previous));
         if (name != previous.Name)

@@ -81,6 +81,8 @@ public sealed class RoomTests : IDisposable
         var rename = owner.WaitFor(m => m.Type == 114);
         Assert.Equal(("Guest_00000002", "Renamed_00000002", 7u), (rename.PreviousUser!.Name, rename.User!.Name, rename.User.Files));
 
+        owner.Session.RenameAsync(new WpnRecipient("OwnerX_00000001", 0x0100007f, 6699), ConnectionType.Cable, CancellationToken.None, 0).Wait();
+        Assert.Equal(RoomRank.Co, owner.WaitFor(m => m.Type == 114 && m.User!.Name == "OwnerX_00000001").User!.Rank);
         owner.Session.SendTextAsync("/topic Fresh topic", CancellationToken.None).Wait();
         Assert.Equal("Fresh topic", guest.WaitFor(m => m.Type == 300).Text);
         Assert.Equal("Fresh topic", room.ReadProfile().Topic);
