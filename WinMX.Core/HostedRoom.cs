@@ -370,7 +370,10 @@ public sealed class HostedRoom : IDisposable
                 target.Close();
                 return;
             case "/unban" when argument.Length > 0:
-                var removed = bans.RemoveAll(ban => ban.Name.Equals(argument, StringComparison.OrdinalIgnoreCase) || ban.Address == argument);
+                // As Find: the login itself, else the one banned login with this screen name.
+                var logins = bans.Select(ban => ban.Name).Where(name => ChatUsername.ScreenName(name).Equals(argument, StringComparison.OrdinalIgnoreCase)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+                var login = logins.Length == 1 && !bans.Any(ban => ban.Name.Equals(argument, StringComparison.OrdinalIgnoreCase)) ? logins[0] : argument;
+                var removed = bans.RemoveAll(ban => ban.Name.Equals(login, StringComparison.OrdinalIgnoreCase) || ban.Address == argument);
                 if (removed > 0) SaveBans();
                 Reply(removed > 0 ? $"{argument} is no longer banned." : $"{argument} is not banned.");
                 return;

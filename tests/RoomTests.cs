@@ -138,7 +138,7 @@ public sealed class RoomTests : IDisposable
         RefusalText(banned);
         Assert.Equal("You are banned from this room.", RefusalText(Join("Banned_00000003")));
         Assert.Contains("Banned_00000003", File.ReadAllText(bans));
-        owner.Session.SendTextAsync("/unban Banned_00000003", CancellationToken.None).Wait();
+        owner.Session.SendTextAsync("/unban Banned", CancellationToken.None).Wait();
         var moved = Joined("Banned_00000003");
 
         owner.Session.SendTextAsync("/redirectuser \"Banned_00000003\" Elsewhere_CB007107170B", CancellationToken.None).Wait();
