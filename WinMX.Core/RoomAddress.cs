@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Net;
+using System.Text.RegularExpressions;
 
 namespace WinMX.Core;
 
@@ -11,10 +12,13 @@ public sealed class RoomEndpoint(IPAddress address, int port, string displayName
 
 /// <summary>
 /// Room addresses are "Name_XXXXXXXXXXXX": 8 hex digits of the IPv4 address, most significant byte
-/// first, then 4 hex digits of the port.
+/// first, then 4 hex digits of the port. The hosted room's copied address "wpn://[address]:port/name"
+/// is read as the same room.
 /// </summary>
 public static class RoomAddress
 {
+    static readonly Regex Copied = new(@"\Awpn://\[([^\]]+)\]:([0-9]+)/(.+)\z", RegexOptions.Singleline | RegexOptions.CultureInvariant);
+
     /// <summary>The endpoint a room address names. Throws FormatException for anything else.</summary>
     public static RoomEndpoint Endpoint(string roomAddress)
     {
@@ -55,6 +59,8 @@ public static class RoomAddress
 
     static (string Name, uint Address, int Port) Split(string roomAddress)
     {
+        if (Copied.Match(roomAddress ?? "") is { Success: true } copied && ushort.TryParse(copied.Groups[2].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var copiedPort))
+            return (copied.Groups[3].Value, ToNumber(IPAddress.Parse(copied.Groups[1].Value)), copiedPort);
         int separator = roomAddress?.LastIndexOf('_') ?? -1;
         string suffix = separator < 0 ? "" : roomAddress![(separator + 1)..];
         if (suffix.Length != 12 || !suffix.All(Uri.IsHexDigit))

@@ -74,6 +74,7 @@ public class DesktopChatTests
         Assert.Equal(["Busy Room", "Lobby"], list.Items.Cast<ListViewItem>().Select(item => item.Text));
         Assert.Equal(lobby.Name, browser.LocalJoinAddress("lobby"));
         Assert.Equal("Elsewhere_7F0000011A0D", browser.LocalJoinAddress("Elsewhere_7F0000011A0D"));
+        Assert.Equal("Elsewhere_7F0000011A0D", browser.LocalJoinAddress("wpn://[127.0.0.1]:6669/Elsewhere"));
         browser.SetHostedListing(null, null, null, "Mine_7F0000011A0E");
         Assert.Equal("Mine_7F0000011A0E", browser.LocalJoinAddress("Mine"));
         var filter = Controls(browser).OfType<TextBox>().Single();

@@ -157,7 +157,7 @@ public sealed class RoomTests : IDisposable
         using var hosted = primary.CreateHostedRoom("Den", Owner, true, bans, _ => { }, 5, "v1.0 test");
         primary.SetHostedRoom(hosted);
         primary.SetListedRoom(hosted);
-        Assert.Equal(RoomRank.Co, Join(Owner, at: RoomAddress.Endpoint(hosted.LocalJoinAddress)).WaitFor(m => m.Type == 118).User!.Rank);
+        Assert.Equal(RoomRank.Co, Join(Owner, at: RoomAddress.Endpoint($"wpn://[{hosted.BindAddress}]:{hosted.Port}/Den")).WaitFor(m => m.Type == 118).User!.Rank);
         Assert.Equal(new WpnChannel(hosted.AddressFor(IPAddress.Loopback), 1, 5, ""), primary.ListedChannel);
         primary.SetListedRoom(null);
         Assert.Null(primary.ListedChannel);

@@ -133,7 +133,8 @@ internal sealed class ChannelBrowserForm : UserControl
 
     /// <summary>
     /// Turns a typed name into an address to join: this client's hosted room by its loopback
-    /// address, a bare name by the listed or favourite room of that name; anything else as typed.
+    /// address, a room address (also a copied wpn:// one) as Name_XXXXXXXXXXXX, a bare name by the
+    /// listed or favourite room of that name; anything else as typed.
     /// </summary>
     public string LocalJoinAddress(string name)
     {
@@ -143,8 +144,8 @@ internal sealed class ChannelBrowserForm : UserControl
             return local;
         try
         {
-            RoomAddress.Endpoint(name);
-            return name;
+            var endpoint = RoomAddress.Endpoint(name);
+            return RoomAddress.For(endpoint.DisplayName, endpoint.Address, endpoint.Port);
         }
         catch (FormatException)
         {
