@@ -81,6 +81,8 @@ public sealed class RoomTests : IDisposable
         var rename = owner.WaitFor(m => m.Type == 114);
         Assert.Equal(("Guest_00000002", "Renamed_00000002", 7u), (rename.PreviousUser!.Name, rename.User!.Name, rename.User.Files));
 
+        owner.Session.RenameAsync(new WpnRecipient("OwnerX_00000001", 0x0100007f, 6699), ConnectionType.Cable, CancellationToken.None, 0).Wait();
+        Assert.Equal(RoomRank.Co, owner.WaitFor(m => m.Type == 114 && m.User!.Name == "OwnerX_00000001").User!.Rank);
         owner.Session.SendTextAsync("/topic Fresh topic", CancellationToken.None).Wait();
         Assert.Equal("Fresh topic", guest.WaitFor(m => m.Type == 300).Text);
         Assert.Equal("Fresh topic", room.ReadProfile().Topic);
@@ -136,7 +138,7 @@ public sealed class RoomTests : IDisposable
         RefusalText(banned);
         Assert.Equal("You are banned from this room.", RefusalText(Join("Banned_00000003")));
         Assert.Contains("Banned_00000003", File.ReadAllText(bans));
-        owner.Session.SendTextAsync("/unban Banned_00000003", CancellationToken.None).Wait();
+        owner.Session.SendTextAsync("/unban Banned", CancellationToken.None).Wait();
         var moved = Joined("Banned_00000003");
 
         owner.Session.SendTextAsync("/redirectuser \"Banned_00000003\" Elsewhere_CB007107170B", CancellationToken.None).Wait();
@@ -155,7 +157,7 @@ public sealed class RoomTests : IDisposable
         using var hosted = primary.CreateHostedRoom("Den", Owner, true, bans, _ => { }, 5, "v1.0 test");
         primary.SetHostedRoom(hosted);
         primary.SetListedRoom(hosted);
-        Assert.Equal(RoomRank.Co, Join(Owner, at: RoomAddress.Endpoint(hosted.LocalJoinAddress)).WaitFor(m => m.Type == 118).User!.Rank);
+        Assert.Equal(RoomRank.Co, Join(Owner, at: RoomAddress.Endpoint($"wpn://[{hosted.BindAddress}]:{hosted.Port}/Den")).WaitFor(m => m.Type == 118).User!.Rank);
         Assert.Equal(new WpnChannel(hosted.AddressFor(IPAddress.Loopback), 1, 5, ""), primary.ListedChannel);
         primary.SetListedRoom(null);
         Assert.Null(primary.ListedChannel);
