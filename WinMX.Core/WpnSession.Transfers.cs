@@ -80,6 +80,8 @@ public sealed partial class WpnSession
     {
         string partial = destination + PartialSuffix;
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(destination))!);
+        // An upper half left by a paired download that never finished is not reused.
+        File.Delete(partial + ".2");
         for (int attempt = 0; ; attempt++)
         {
             uint saved = GetPartialDownloadBytes(file, destination);
@@ -167,7 +169,7 @@ public sealed partial class WpnSession
         {
             int read;
             try { read = await source.Stream.ReadAsync(buffer, 0, (int)Math.Min(buffer.Length, length - received), token); }
-            catch (Exception error) when (error is ObjectDisposedException or SocketException)
+            catch (Exception error) when (error is ObjectDisposedException or SocketException or IOException)
             {
                 token.ThrowIfCancellationRequested();
                 throw new IOException("The source closed the transfer.", error);
@@ -202,13 +204,15 @@ public sealed partial class WpnSession
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(destination))!);
-            var fetches = new[]
+            // A half that fails or has to queue cancels its twin at once.
+            async Task FetchHalfAsync(Func<Task> fetch)
             {
-                Task.Run(() => FetchAsync(first, 0, half, partial, 0, low, null, 0, both.Token)),
-                Task.Run(() => FetchAsync(second, half, first.Number - half, upper, 0, high, null, 0, both.Token)),
-            };
-            try { await Task.WhenAll(fetches); }
-            catch { both.Cancel(); throw; }
+                try { await Task.Run(fetch); }
+                catch { both.Cancel(); throw; }
+            }
+            await Task.WhenAll(
+                FetchHalfAsync(() => FetchAsync(first, 0, half, partial, 0, low, null, 0, both.Token)),
+                FetchHalfAsync(() => FetchAsync(second, half, first.Number - half, upper, 0, high, null, 0, both.Token)));
             using (var target = new FileStream(partial, FileMode.Append, FileAccess.Write))
             using (var rest = new FileStream(upper, FileMode.Open, FileAccess.Read))
                 await rest.CopyToAsync(target);

@@ -52,8 +52,8 @@ public sealed class WpnFilesTests : IDisposable
     static readonly Progress<TimeSpan> NoDelay = new();
     static readonly Progress<ushort> NoQueue = new();
 
-    Task Download(WpnSession session, WpnLookup file, string destination, IProgress<uint>? bytes = null, IProgress<ushort>? queue = null, int? queueLimit = null) =>
-        session.DownloadAsync(file, destination, default, bytes ?? NoBytes, NoDelay, 0, queue ?? NoQueue, false, queueLimit);
+    Task Download(WpnSession session, WpnLookup file, string destination, IProgress<uint>? bytes = null, IProgress<ushort>? queue = null, int? queueLimit = null, CancellationToken token = default) =>
+        session.DownloadAsync(file, destination, token, bytes ?? NoBytes, NoDelay, 0, queue ?? NoQueue, false, queueLimit);
 
     [Fact(Timeout = 30000)]
     public async Task PublishedFolderIsSearchedBrowsedAndDownloadedWhole()
@@ -106,6 +106,24 @@ public sealed class WpnFilesTests : IDisposable
         string spoiled = Path.Combine(folder, "spoiled.mp3");
         await Assert.ThrowsAsync<InvalidDataException>(() => Download(bob, file, spoiled));
         Assert.False(File.Exists(spoiled) || File.Exists(spoiled + ".incomplete"));
+    }
+
+    [Fact(Timeout = 30000)]
+    public async Task CancellingADownloadWhileItReceivesEndsItAsCancelled()
+    {
+        await network.PrimaryAsync("hub");
+        var alice = await network.SecondaryAsync("alice", FreePort());
+        var bob = await network.SecondaryAsync("bob");
+        await alice.PublishSharedFilesAsync(Files(Shared("cancel.mp3", 400_000)));
+        alice.SetTransferLimits(0, 100_000);
+        var file = (await SearchAsync(bob, "cancel")).Single().File;
+        using var stop = new CancellationTokenSource();
+        var receiving = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var download = Download(bob, file, Path.Combine(folder, "cancelled.mp3"), new SyncProgress<uint>(_ => receiving.TrySetResult(true)), token: stop.Token);
+        await receiving.Task;
+        await Task.Delay(100);
+        stop.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => download);
     }
 
     [Fact(Timeout = 30000)]
@@ -204,6 +222,28 @@ public sealed class WpnFilesTests : IDisposable
         var pair = await bob.TryDownloadDirectPairAsync(sources, target, default, NoBytes, true);
         Assert.True(clock.ElapsedMilliseconds >= 1400, $"{clock.ElapsedMilliseconds} ms");
         Assert.NotNull(pair?.Second);
+        Assert.Equal(File.ReadAllBytes(song), File.ReadAllBytes(target));
+    }
+
+    [Fact(Timeout = 30000)]
+    public async Task APairedHalfThatFailsStopsItsTwin_AndAStaleUpperHalfIsRemovedOnResume()
+    {
+        await network.PrimaryAsync("hub", slots: 3);
+        var alice = await network.SecondaryAsync("alice", FreePort());
+        var carol = await network.SecondaryAsync("carol", FreePort());
+        var bob = await network.SecondaryAsync("bob");
+        string song = Shared("twin.mp3", 600_000);
+        await alice.PublishSharedFilesAsync(Files(song));
+        await carol.PublishSharedFilesAsync(Files(song));
+        var sources = (await SearchAsync(bob, "twin", expected: 2)).Select(hit => hit.File).OrderBy(file => file.Recipient != alice.Identity).ToArray();
+        carol.RestrictUploadsTo([]);
+        alice.SetTransferLimits(0, 200_000);
+        string target = Path.Combine(folder, "halves.mp3");
+        Assert.Null(await bob.TryDownloadDirectPairAsync(sources, target, default, NoBytes, true));
+        Assert.InRange(WpnSession.GetPartialDownloadBytes(sources[0], target), 0u, 200_000u);
+        File.WriteAllBytes(target + ".incomplete.2", [1]);
+        await Download(bob, sources[0], target);
+        Assert.False(File.Exists(target + ".incomplete.2"));
         Assert.Equal(File.ReadAllBytes(song), File.ReadAllBytes(target));
     }
 
