@@ -570,8 +570,10 @@ internal sealed class SharedLibraryView : UserControl
     }
     private void RenderLibrary(string? selectedFolder = null)
     {
-        // The top visible folder is remembered so the scroll position survives the rebuild.
-        var topFolder = files.TopItem?.Tag as FolderRow;
+        // The top visible folder of a scrolled list is remembered so the scroll position survives
+        // the rebuild; an unscrolled list stays at its start (Mono's ListView throws when TopItem
+        // is set to a lower row of a list with nothing to scroll).
+        var topFolder = files.TopItem is { Index: > 0 } top ? top.Tag as FolderRow : null;
         var rows = new List<ListViewItem>();
 
         void Add(LibraryFolder folder, int depth)
