@@ -1,4 +1,4 @@
-// Members the first commit calls that neither net48, Mono's Windows Forms nor Polyfill has,
+// Members the code calls that neither net48, Mono's Windows Forms nor Polyfill has,
 // as C# 14 extension members: the real thing where the platform can, else the nearest equivalent.
 using System.Text.RegularExpressions;
 
