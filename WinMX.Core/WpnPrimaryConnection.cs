@@ -214,8 +214,6 @@ public sealed partial class WpnPrimaryConnection : IDisposable
         ended.TrySetException(error);
     }
 
-    // ---- Peer cache and other Primaries ----
-
     async Task ReceiveDatagramsAsync()
     {
         while (!life.IsCancellationRequested)
@@ -374,8 +372,6 @@ public sealed partial class WpnPrimaryConnection : IDisposable
                 }
         }
     }
-
-    // ---- Incoming connections ----
 
     async Task AcceptAsync(TcpListener socket, Func<WpnLink, Task> dispatch)
     {
@@ -599,8 +595,6 @@ public sealed partial class WpnPrimaryConnection : IDisposable
         });
     }
 
-    // ---- Routing private messages and lookups ----
-
     /// <summary>
     /// Sends a routed frame on towards its recipient: to one of our Secondaries, to this Primary's
     /// own user, or to the recipient's Primary. What cannot be delivered is answered as undeliverable.
@@ -699,8 +693,6 @@ public sealed partial class WpnPrimaryConnection : IDisposable
         finally { privateSends.TryRemove(id, out _); }
     }
 
-    // ---- Search ----
-
     async Task RunSearchAsync(Guid id, IPEndPoint origin, string text, WpnSearchMode mode, int hops, Attached? requester)
     {
         if (!seenSearches.TryAdd(id, 0)) return;
@@ -760,8 +752,6 @@ public sealed partial class WpnPrimaryConnection : IDisposable
         }
         finally { searches.TryRemove(id, out _); }
     }
-
-    // ---- Room directory and user names ----
 
     public async Task<IReadOnlyList<WpnChannel>> FetchChannelsAsync(CancellationToken token, IProgress<WpnChannel>? progress)
     {
@@ -834,8 +824,6 @@ public sealed partial class WpnPrimaryConnection : IDisposable
         }
         finally { userQueries.TryRemove(id, out _); }
     }
-
-    // ---- Sessions of its own, host library and relay ----
 
     public Task<WpnSession> OpenLocalSecondaryAsync(ConnectionType speed, CancellationToken token)
     {

@@ -239,8 +239,6 @@ public sealed partial class WpnSession
         return found.Where(source => SameDownload(file, source) && !excluded.Contains(source.Recipient)).DistinctBy(source => source.Recipient).ToArray();
     }
 
-    // ---- Uploads ----
-
     async Task AcceptUploadsAsync(TcpListener listener)
     {
         while (!IsClosed)

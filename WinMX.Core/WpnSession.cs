@@ -220,8 +220,6 @@ public sealed partial class WpnSession : IDisposable
         }
     }
 
-    // ---- Identity ----
-
     /// <summary>Asks the Primary for a new name; IdentityChanged follows its confirmation.</summary>
     public async Task RenameAsync(string screenName, ConnectionType speed)
     {
@@ -275,8 +273,6 @@ public sealed partial class WpnSession : IDisposable
 
     internal static string Profile(WpnRecipient identity, ConnectionType speed, uint files, string mode) =>
         $"Username: {identity.Name}\r\nConnection: {mode} ({ConnectionTypes.DisplayName(speed)})\r\nShared files: {files:N0}";
-
-    // ---- Private messages and lookups ----
 
     /// <summary>Sends a private message through the Primary; true once the recipient's side confirms it.</summary>
     public async Task<bool> SendPrivateAsync(WpnRecipient to, string text)
@@ -337,8 +333,6 @@ public sealed partial class WpnSession : IDisposable
             link.SendFrameAsync(WpnPrimaryConnection.Envelope(answer, id, Identity, from, write));
     }
 
-    // ---- Room directory ----
-
     public async Task<IReadOnlyList<WpnChannel>> FetchChannelsAsync(CancellationToken token, IProgress<WpnChannel>? progress)
     {
         var id = Guid.NewGuid();
@@ -363,8 +357,6 @@ public sealed partial class WpnSession : IDisposable
         lock (found) return [.. found];
     }
 
-    // ---- Search ----
-
     /// <summary>Starts a network search; hits arrive as SearchResult with this id until StopSearchAsync.</summary>
     public Task StartSearchAsync(uint searchId, string text, WpnSearchMode mode) =>
         link.SendAsync(WpnWire.Search, writer =>
@@ -382,8 +374,6 @@ public sealed partial class WpnSession : IDisposable
         WpnSearchMode.Video => new[] { ".avi", ".mpg", ".mpeg", ".mp4", ".mkv", ".wmv", ".mov", ".webm", ".m4v", ".flv" }.Contains(Path.GetExtension(name).ToLowerInvariant()),
         _ => true,
     };
-
-    // ---- Sharing ----
 
     public string[] GetPublishedLocalFiles() => published;
 
