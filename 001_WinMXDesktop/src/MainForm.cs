@@ -69,8 +69,8 @@ sealed partial class MainForm : Form
 	ClientPreferences preferences;
 	readonly WpnIgnoredUsers ignoredUsers;
 	/// <summary>
-	/// Each contact keeps an ordering value and a pinned flag. Order values come from contactOrder,
-	/// a long counter.
+	/// Each contact keeps an ordering value and HasMessage, whether it has an unread message. Order
+	/// values come from contactOrder, a long counter.
 	/// </summary>
 	readonly Dictionary<WpnRecipient, (long Order, bool HasMessage)> recentContacts = [];
 	long contactOrder;

@@ -45,7 +45,9 @@ internal sealed class MusicPluginBridge : IDisposable
                 pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             }
-            // The pipe name is taken, for example by another running instance: that one serves the plugin.
+            // Making the pipe failed (its name is held in a way this one cannot share): no plugin is served
+            // here. A second running instance makes its pipe all the same: under Windows both serve the name,
+            // under Mono the second takes the name over and serves every plugin that connects after it.
             catch (IOException) { return; }
             try { await pipe.WaitForConnectionAsync(stop.Token); }
             catch (Exception error) when (error is IOException or OperationCanceledException or ObjectDisposedException)
