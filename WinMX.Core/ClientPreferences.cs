@@ -47,7 +47,6 @@ public sealed record ClientPreferences
     public string IncomingFolder { get; init; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "WinMX Community", "Incoming");
     public long DownloadByteLimit { get; init; }
     public long UploadByteLimit { get; init; }
-    public bool UploadsPaused { get; init; }
     public bool AllowSecondaryUploads { get; init; }
     public int UploadSlots { get; init; } = 2;
     public int PrimaryDownloadSlots { get; init; } = 3;
@@ -78,8 +77,6 @@ public sealed record ClientPreferences
     public double TextFontSize { get; init; } = 9;
     /// <summary>"auto" or a language code such as "fr".</summary>
     public string Language { get; init; } = "auto";
-
-    public ClientPreferences WithUploadsPaused(bool paused) => this with { UploadsPaused = paused };
 
     /// <summary>The greeting for a startup room, or the older single greeting.</summary>
     public string StartupGreetingFor(string address) =>

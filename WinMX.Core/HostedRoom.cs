@@ -7,8 +7,8 @@ using System.Text;
 namespace WinMX.Core;
 
 /// <summary>
-/// A chat room served by this client: the room side of RoomSession. It takes connections from its
-/// own listener or from the Primary's (WpnPrimaryConnection.SetHostedRoom), relays chat, actions and
+/// A chat room served by this client: the room side of RoomSession. It takes connections from the
+/// Primary's listener (WpnPrimaryConnection.SetHostedRoom), relays chat, actions and
 /// typing, keeps the roster with ranks (the owner is Co), topic, welcome message, password, user
 /// limit and bans (one line per ban in the ban file: address, tab, name), and runs the room commands.
 /// </summary>
@@ -28,7 +28,6 @@ public sealed class HostedRoom : IDisposable
     private string topic = "", welcome = "", title;
     private byte[]? verifier;
     private ushort participantLimit;
-    private TcpListener? listener;
     private UdpClient? lan;
 
     public HostedRoom(string roomName, string ownerName, IPAddress bindAddress, int port, bool allowRemote,
@@ -125,19 +124,6 @@ public sealed class HostedRoom : IDisposable
                 }
             }
             catch (Exception e) when (e is SocketException or ObjectDisposedException) { }
-        });
-    }
-
-    /// <summary>Listens on BindAddress:Port itself, for a room that no Primary listener serves.</summary>
-    internal void Listen()
-    {
-        var server = new TcpListener(allowRemote ? BindAddress : IPAddress.Loopback, Port);
-        server.Start();
-        listener = server;
-        _ = Task.Run(async () =>
-        {
-            try { while (true) Serve(await server.AcceptSocketAsync()); }
-            catch (Exception e) when (e is SocketException or ObjectDisposedException or InvalidOperationException) { }
         });
     }
 
@@ -464,7 +450,6 @@ public sealed class HostedRoom : IDisposable
     public void Dispose()
     {
         stop.Cancel();
-        listener?.Stop();
         lock (gate)
         {
             lan?.Close();

@@ -105,7 +105,6 @@ internal sealed class PacketWriter
 internal sealed class PacketReader(byte[] payload)
 {
     private int position;
-    internal bool AtEnd => position >= payload.Length;
     internal int Byte() => position < payload.Length ? payload[position++] : throw new InvalidDataException("The room sent a short message.");
     internal int UInt16() => Byte() | Byte() << 8;
     internal uint UInt32() => (uint)UInt16() | (uint)UInt16() << 16;

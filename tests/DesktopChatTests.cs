@@ -104,9 +104,9 @@ public class DesktopChatTests
     [Fact]
     public void MusicPluginLineAppearsInAJoinedRoom() => UiThread.Run(() =>
     {
-        using var room = Hosted("Music");
+        using var host = Hosted("Music");
         using var window = new Form();
-        var view = new RoomView(room.LocalJoinAddress, "Listener", ConnectionType.Cable, () => null, () => false, () => Task.FromResult(0u), _ => { });
+        var view = new RoomView(host.Room.LocalJoinAddress, "Listener", ConnectionType.Cable, () => null, () => false, () => Task.FromResult(0u), _ => { });
         window.Controls.Add(view);
         window.Show();
         Join(view);
@@ -131,15 +131,15 @@ public class DesktopChatTests
     [Fact]
     public void RejoiningAJoinedRoomKeepsItsOneSession() => UiThread.Run(() =>
     {
-        using var room = Hosted("Lobby");
-        var view = new RoomView(room.LocalJoinAddress, "Listener", ConnectionType.Cable, () => null, () => false, () => Task.FromResult(0u), _ => { });
+        using var host = Hosted("Lobby");
+        var view = new RoomView(host.Room.LocalJoinAddress, "Listener", ConnectionType.Cable, () => null, () => false, () => Task.FromResult(0u), _ => { });
         Join(view);
         var again = view.RejoinAsync();
         Pump(() => again.IsCompleted);
         Assert.Equal("Joined room.", view.ConnectionStatus);
         // Closing the tab still ends the one session, so the user leaves the room.
         view.Dispose();
-        Pump(() => room.Listing(IPAddress.Loopback).Users == 0);
+        Pump(() => host.Room.Listing(IPAddress.Loopback).Users == 0);
     });
 
     [Fact]
@@ -153,14 +153,9 @@ public class DesktopChatTests
         Assert.StartsWith("Unable to reach Gone at 127.0.0.1:", view.ConnectionStatus);
     });
 
-    /// <summary>A room hosted on loopback and listening, with a ban list of its own.</summary>
-    private static HostedRoom Hosted(string name)
-    {
-        var room = new HostedRoom(name, "Host_0000001", IPAddress.Loopback, WpnFilesTests.FreePort(), false,
-            Path.Combine(Path.GetTempPath(), name + "-bans-" + Guid.NewGuid().ToString("N")), _ => { }, 10, "v1.0 test");
-        room.Listen();
-        return room;
-    }
+    /// <summary>A room hosted on a Primary, with a ban list of its own.</summary>
+    private static PrimaryRoom Hosted(string name) =>
+        new(name, "Host_0000001", Path.Combine(Path.GetTempPath(), name + "-bans-" + Guid.NewGuid().ToString("N")));
 
     private static void Join(RoomView view)
     {

@@ -6,18 +6,19 @@ using WinMX.Core;
 
 namespace WinMX.Tests;
 
-/// <summary>Chat rooms on loopback: RoomSession clients against a HostedRoom.</summary>
+/// <summary>Chat rooms on loopback: RoomSession clients against a HostedRoom on a Primary.</summary>
 public sealed class RoomTests : IDisposable
 {
     const string Owner = "Owner_00000001";
     readonly string bans = Path.Combine(Path.GetTempPath(), "room-bans-" + Guid.NewGuid().ToString("N") + ".txt");
+    readonly PrimaryRoom host;
     readonly HostedRoom room;
     readonly List<Client> clients = [];
 
     public RoomTests()
     {
-        room = new HostedRoom("Lobby", Owner, IPAddress.Loopback, WpnFilesTests.FreePort(), false, bans, _ => { }, 10, "v1.0 test");
-        room.Listen();
+        host = new PrimaryRoom("Lobby", Owner, bans);
+        room = host.Room;
     }
 
     sealed class Client(bool encrypt)
@@ -187,7 +188,7 @@ public sealed class RoomTests : IDisposable
     public void Dispose()
     {
         foreach (var client in clients) client.Stop.Cancel();
-        room.Dispose();
+        host.Dispose();
         File.Delete(bans);
     }
 }

@@ -2,7 +2,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using WebChatRelay;
@@ -30,12 +29,8 @@ public sealed class WebChatTests
         File.WriteAllText(keyFile, Convert.ToBase64String(key));
         Environment.SetEnvironmentVariable("ELLETIX_WEB_CHAT_KEY_FILE", keyFile);
         Environment.SetEnvironmentVariable("ELLETIX_WEB_CHAT_RELAY", "https://localhost/webchat/gateway-bridge.php");
-        var probe = new TcpListener(IPAddress.Any, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var room = new HostedRoom("Lobby", "Owner_0000001", IPAddress.Any, port, true, Path.GetTempFileName(), _ => { }, 10, "test");
-        room.Listen();
+        using var host = new PrimaryRoom("Lobby", "Owner_0000001", Path.GetTempFileName(), allowRemote: true);
+        var room = host.Room;
         room.RestoreProfile("Web topic", "", null);
         string address = room.AddressFor(Host);
         var relay = new Relay(key) { Hold = TimeSpan.FromSeconds(1) };
