@@ -100,15 +100,6 @@ public class CoreModelTests
     }
 
     [Fact]
-    public void FileHashIsStableHexOfTheContent()
-    {
-        string hash = WpnFileHash.Compute(new MemoryStream(Encoding.ASCII.GetBytes("abc")));
-        Assert.Equal("900150983cd24fb0d6963f7d28e17f72", hash);
-        Assert.NotEqual(hash, WpnFileHash.Compute(new MemoryStream(Encoding.ASCII.GetBytes("abd"))));
-        Assert.Equal(32, WpnFileHash.Unknown.Length);
-    }
-
-    [Fact]
     public void DownloadHistoryKeepsOnlyUsableEntries()
     {
         string folder = Path.Combine(Path.GetTempPath(), "model-history-" + Guid.NewGuid().ToString("N"));

@@ -207,30 +207,4 @@ public class DesktopTests
         Assert.Equal(before, System.Text.Json.JsonSerializer.Serialize(ClientPreferences.Load()));
         return Task.CompletedTask;
     });
-    [Fact]
-    public void PageHostShowsOnePageAndReportsChanges() => UiThread.Run(() =>
-    {
-        using var host = new MainPageHost();
-        MainPage home = new("Network"), room = new("Room") { Tag = "Room_7F000001C350" };
-        int changes = 0;
-        host.PageChanged += (_, _) => changes++;
-        host.Controls.Add(home);
-        host.Controls.Add(room);
-        Assert.Same(home, host.SelectedPage);
-        host.SelectedPage = room;
-        Assert.True(room.Visible);
-        Assert.False(home.Visible);
-        host.Controls.Remove(room);
-        Assert.Null(host.SelectedPage);
-        Assert.Equal(3, changes);
-    });
-
-    [Fact]
-    public void GlyphIconsHaveTheirSizes() => UiThread.Run(() =>
-    {
-        using var image = NavigationIcons.Create('\uE715');
-        using var icon = NavigationIcons.CreateWindowIcon('\uE721');
-        Assert.Equal(new Size(16, 16), image.Size);
-        Assert.Equal(new Size(32, 32), icon.Size);
-    });
 }

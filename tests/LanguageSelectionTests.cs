@@ -7,22 +7,14 @@ public class LanguageSelectionTests
     static readonly HashSet<string> Packs = new(StringComparer.OrdinalIgnoreCase) { "en", "de", "pt", "zh-Hant", "zh-Hans" };
 
     [Fact]
-    public void ExplicitChoiceWinsAndFallsBackToEnglish()
+    public void ChoosesTheLanguagePack()
     {
+        // An explicit choice wins, and one without a pack falls back to English; then the region outranks the display language.
         Assert.Equal("de", LanguageSelection.Choose("de", "FR", "fr", Packs.Contains));
         Assert.Equal("en", LanguageSelection.Choose("xx", "DE", "de", Packs.Contains));
-    }
-
-    [Fact]
-    public void RegionOutranksDisplayLanguage()
-    {
         Assert.Equal("de", LanguageSelection.Choose("auto", "AT", "pt", Packs.Contains));
         Assert.Equal("pt", LanguageSelection.Choose(null, null, "pt-BR-x", Packs.Contains));
-    }
-
-    [Fact]
-    public void ChineseCodesMapToScripts()
-    {
+        // Chinese codes map to scripts.
         Assert.Equal("zh-Hant", LanguageSelection.Choose("zh-HK", null, null, Packs.Contains));
         Assert.Equal("zh-Hans", LanguageSelection.Choose("zh-SG", null, null, Packs.Contains));
     }

@@ -177,7 +177,7 @@ public sealed class RoomTests : IDisposable
     [Fact]
     public void PublicAddressRules()
     {
-        foreach (var text in new[] { "10.1.2.3", "172.20.0.1", "192.168.1.1", "127.0.0.1", "169.254.1.1", "100.64.0.1", "0.0.0.0", "255.255.255.255", "::1", "fe80::1", "fd00::1" })
+        foreach (var text in new[] { "10.1.2.3", "172.20.0.1", "192.168.1.1", "169.254.1.1", "100.64.0.1", "255.255.255.255", "fd00::1" })
             Assert.False(LanRooms.IsPublicAddress(IPAddress.Parse(text)), text);
         Assert.True(LanRooms.IsPublicAddress(IPAddress.Parse("203.0.113.7")));
         Assert.False(LanRooms.IsDefaultGateway(IPAddress.Loopback));

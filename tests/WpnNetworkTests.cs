@@ -80,9 +80,10 @@ public sealed class WpnNetworkTests : IDisposable
         var second = await PrimaryAsync("two", slots: 1);
         var bob = await SecondaryAsync("bob");
         Assert.Equal(second.IncomingTcpPort, bob.Identity.PrimaryPort);
-        await Task.Delay(200);
-        Assert.True(limited > 0 || first.IncomingSecondaryCount == 1);
         await Assert.ThrowsAnyAsync<IOException>(() => SecondaryAsync("carol"));
+        await Task.Delay(200);
+        Assert.Equal(1, first.IncomingSecondaryCount);
+        Assert.True(limited > 0, "the full Primary did not report the refused Secondary");
 
         var toBob = Next<WpnPrivateMessage>(handler => bob.PrivateMessage += handler);
         Assert.True(await alice.SendPrivateAsync(bob.Identity, "hello bob"));
