@@ -6,8 +6,14 @@ namespace WinMX.Tests;
 [Collection("Preferences file")]
 public class DesktopTests
 {
-    // Preferences and the legacy port file go to a folder of this run's own.
-    static DesktopTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "winmx-tests-" + Guid.NewGuid().ToString("N"))).FullName);
+    // Preferences, the legacy port file and the music folder, where Add Folder starts, go to a folder of this run's own.
+    static DesktopTests()
+    {
+        string run = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "winmx-tests-" + Guid.NewGuid().ToString("N"))).FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", run);
+        File.WriteAllText(Path.Combine(run, "user-dirs.dirs"), $"XDG_MUSIC_DIR=\"{Directory.CreateDirectory(Path.Combine(run, "Music")).FullName}\"\n");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", run);
+    }
 
     static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
         root is T found && match(found) ? found : root.Controls.Cast<Control>().Select(child => Find(child, match)).FirstOrDefault(hit => hit is not null)!;
@@ -151,6 +157,48 @@ public class DesktopTests
             Assert.Contains("Router TCP  router did not expose a mapping table", report);
         }
         finally { saved.Save(); }
+    });
+
+    [Fact(Timeout = 30000)]
+    public Task SharedFilesPublishAnAddedFolderButNotItsPrivateFile() => OnWindowThread(async () =>
+    {
+        var network = new WpnNetworkTests();
+        using var _ = network;
+        await network.PrimaryAsync("hub");
+        var bob = await network.SecondaryAsync("bob");
+        string music = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic), song = Path.Combine(music, "song.mp3"), clip = Path.Combine(music, "clip.avi");
+        File.WriteAllBytes(song, new byte[1000]);
+        File.WriteAllBytes(clip, new byte[2000]);
+        using var form = new Form();
+        // As MainForm does, a Secondary withdraws a file by connecting again, and the new session publishes what is shared.
+        SharedLibraryView? view = null;
+        view = new SharedLibraryView(() => bob, _ => Task.FromResult(""), _ => { }, () => false, () => [], async old =>
+        {
+            old.Dispose();
+            bob = await network.SecondaryAsync("bob");
+            view!.QueuePublication();
+        });
+        form.Controls.Add(view);
+        form.Show();
+        KeepContext();
+        var add = Find<Button>(view, button => button.Text == "Add Folder");
+        await Until(() => add.Enabled);
+        MainFormTests.Answer("Browse For Folder", picker => MainFormTests.Click(picker, "OK"));
+        MainFormTests.Answer("Add Library Folder", options => MainFormTests.Click(options, "OK"));
+        add.PerformClick();
+        await Until(() => bob.GetPublishedLocalFiles().Length == 2);
+        var files = Find<ListView>(view, _ => true);
+        void Choose(string item)
+        {
+            files.ContextMenuStrip!.Show(files, Point.Empty);
+            files.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(entry => entry.Text == item).PerformClick();
+            files.ContextMenuStrip.Close();
+        }
+        files.Items[0].Selected = true;
+        Choose("Expand");
+        files.Items.Cast<ListViewItem>().Single(row => row.Tag is SharedFile { Path: var path } && path == clip).Selected = true;
+        Choose("Make File Private");
+        await Until(() => bob.GetPublishedLocalFiles().SequenceEqual([song]));
     });
 
     [Fact]
