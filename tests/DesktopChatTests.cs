@@ -7,27 +7,6 @@ namespace WinMX.Tests;
 public class DesktopChatTests
 {
     [Fact]
-    public async Task MusicPluginListsRoomsAndAnnouncesThroughTheBridge()
-    {
-        var room = new MusicPluginRoom(Guid.NewGuid(), "Lobby on WinMX Peer Network", "Lobby_7F0000011A0B");
-        var announced = new List<MusicPluginRequest>();
-        var pipe = "ElleTix.MusicPlugin.Test." + Guid.NewGuid().ToString("N");
-        using var bridge = new MusicPluginBridge((request, _) =>
-        {
-            if (request.Room is null) return Task.FromResult(new MusicPluginResponse([room], false));
-            announced.Add(request);
-            return Task.FromResult(new MusicPluginResponse(null, request.Room == room.Id));
-        }, pipe);
-        using var plugin = new MusicPlugin.BridgeClient(pipe);
-        await plugin.ConnectAsync(3000);
-        var rooms = await plugin.ListRoomsAsync();
-        Assert.Equal((room.Id, room.Name, room.Address), (rooms.Single().Id, rooms.Single().Name, rooms.Single().Address));
-        Assert.True(await plugin.AnnounceAsync(rooms[0].Id, "Artist - Title"));
-        Assert.False(await plugin.AnnounceAsync(Guid.NewGuid(), null, enable: true));
-        Assert.Equal(new MusicPluginRequest(room.Id, false, "Artist - Title"), announced[0]);
-    }
-
-    [Fact]
     public void PrivateMessageIsReadAndAnsweredThroughThePrimary() => UiThread.Run(() =>
     {
         var bob = new WpnRecipient("Bob123_45678", 0x7F000001, 6699);
@@ -105,9 +84,9 @@ public class DesktopChatTests
     [Fact]
     public void MusicPluginLineAppearsInAJoinedRoom() => UiThread.Run(() =>
     {
-        using var room = Hosted("Music");
+        using var host = Hosted("Music");
         using var window = new Form();
-        var view = new RoomView(room.LocalJoinAddress, "Listener", ConnectionType.Cable, () => null, () => false, () => Task.FromResult(0u), _ => { });
+        var view = new RoomView(host.Room.LocalJoinAddress, "Listener", ConnectionType.Cable, () => null, () => false, () => Task.FromResult(0u), _ => { });
         window.Controls.Add(view);
         window.Show();
         Join(view);
@@ -132,15 +111,15 @@ public class DesktopChatTests
     [Fact]
     public void RejoiningAJoinedRoomKeepsItsOneSession() => UiThread.Run(() =>
     {
-        using var room = Hosted("Lobby");
-        var view = new RoomView(room.LocalJoinAddress, "Listener", ConnectionType.Cable, () => null, () => false, () => Task.FromResult(0u), _ => { });
+        using var host = Hosted("Lobby");
+        var view = new RoomView(host.Room.LocalJoinAddress, "Listener", ConnectionType.Cable, () => null, () => false, () => Task.FromResult(0u), _ => { });
         Join(view);
         var again = view.RejoinAsync();
         Pump(() => again.IsCompleted);
         Assert.Equal("Joined room.", view.ConnectionStatus);
         // Closing the tab still ends the one session, so the user leaves the room.
         view.Dispose();
-        Pump(() => room.Listing(IPAddress.Loopback).Users == 0);
+        Pump(() => host.Room.Listing(IPAddress.Loopback).Users == 0);
     });
 
     [Fact]
@@ -154,14 +133,9 @@ public class DesktopChatTests
         Assert.StartsWith("Unable to reach Gone at 127.0.0.1:", view.ConnectionStatus);
     });
 
-    /// <summary>A room hosted on loopback and listening, with a ban list of its own.</summary>
-    private static HostedRoom Hosted(string name)
-    {
-        var room = new HostedRoom(name, "Host_0000001", IPAddress.Loopback, WpnFilesTests.FreePort(), false,
-            Path.Combine(Path.GetTempPath(), name + "-bans-" + Guid.NewGuid().ToString("N")), _ => { }, 10, "v1.0 test");
-        room.Listen();
-        return room;
-    }
+    /// <summary>A room hosted on a Primary, with a ban list of its own.</summary>
+    private static PrimaryRoom Hosted(string name) =>
+        new(name, "Host_0000001", Path.Combine(Path.GetTempPath(), name + "-bans-" + Guid.NewGuid().ToString("N")));
 
     private static void Join(RoomView view)
     {

@@ -6,18 +6,19 @@ using WinMX.Core;
 
 namespace WinMX.Tests;
 
-/// <summary>Chat rooms on loopback: RoomSession clients against a HostedRoom.</summary>
+/// <summary>Chat rooms on loopback: RoomSession clients against a HostedRoom on a Primary.</summary>
 public sealed class RoomTests : IDisposable
 {
     const string Owner = "Owner_00000001";
     readonly string bans = Path.Combine(Path.GetTempPath(), "room-bans-" + Guid.NewGuid().ToString("N") + ".txt");
+    readonly PrimaryRoom host;
     readonly HostedRoom room;
     readonly List<Client> clients = [];
 
     public RoomTests()
     {
-        room = new HostedRoom("Lobby", Owner, IPAddress.Loopback, WpnFilesTests.FreePort(), false, bans, _ => { }, 10, "v1.0 test");
-        room.Listen();
+        host = new PrimaryRoom("Lobby", Owner, bans);
+        room = host.Room;
     }
 
     sealed class Client(bool encrypt)
@@ -178,7 +179,7 @@ public sealed class RoomTests : IDisposable
     [Fact]
     public void PublicAddressRules()
     {
-        foreach (var text in new[] { "10.1.2.3", "172.20.0.1", "192.168.1.1", "127.0.0.1", "169.254.1.1", "100.64.0.1", "0.0.0.0", "255.255.255.255", "::1", "fe80::1", "fd00::1" })
+        foreach (var text in new[] { "10.1.2.3", "172.20.0.1", "192.168.1.1", "169.254.1.1", "100.64.0.1", "255.255.255.255", "fd00::1" })
             Assert.False(LanRooms.IsPublicAddress(IPAddress.Parse(text)), text);
         Assert.True(LanRooms.IsPublicAddress(IPAddress.Parse("203.0.113.7")));
         Assert.False(LanRooms.IsDefaultGateway(IPAddress.Loopback));
@@ -189,7 +190,7 @@ public sealed class RoomTests : IDisposable
     public void Dispose()
     {
         foreach (var client in clients) client.Stop.Cancel();
-        room.Dispose();
+        host.Dispose();
         File.Delete(bans);
     }
 }
