@@ -201,17 +201,24 @@ public sealed class WpnFilesTests : IDisposable
         Assert.Equal(0u, hub.PublishedFileCount);
     }
 
-    [Fact(Timeout = 30000)]
-    public async Task TwoSourcesShareOneDownload()
+    /// <summary>Alice and Carol share one song; Bob finds both sources of it, Alice's first.</summary>
+    async Task<(WpnSession Alice, WpnSession Carol, WpnSession Bob, string Song, WpnLookup[] Sources)> TwoSourcesAsync(string name)
     {
         await network.PrimaryAsync("hub", slots: 3);
         var alice = await network.SecondaryAsync("alice", FreePort());
         var carol = await network.SecondaryAsync("carol", FreePort());
         var bob = await network.SecondaryAsync("bob");
-        string song = Shared("pair.mp3", 600_000);
+        string song = Shared(name + ".mp3", 600_000);
         await alice.PublishSharedFilesAsync(Files(song));
         await carol.PublishSharedFilesAsync(Files(song));
-        var sources = (await SearchAsync(bob, "pair", expected: 2)).Select(hit => hit.File).ToArray();
+        var sources = (await SearchAsync(bob, name, expected: 2)).Select(hit => hit.File).OrderBy(file => file.Recipient != alice.Identity).ToArray();
+        return (alice, carol, bob, song, sources);
+    }
+
+    [Fact(Timeout = 30000)]
+    public async Task TwoSourcesShareOneDownload()
+    {
+        var (_, _, bob, song, sources) = await TwoSourcesAsync("pair");
         Assert.Equal(2, sources.Length);
         Assert.True(WpnSession.SameDownload(sources[0], sources[1]));
         Assert.Single(await bob.FindAlternateDownloadSourcesAsync(sources[0], [sources[0]], default));
@@ -228,14 +235,7 @@ public sealed class WpnFilesTests : IDisposable
     [Fact(Timeout = 30000)]
     public async Task APairedHalfThatFailsStopsItsTwin_AndAStaleUpperHalfIsRemovedOnResume()
     {
-        await network.PrimaryAsync("hub", slots: 3);
-        var alice = await network.SecondaryAsync("alice", FreePort());
-        var carol = await network.SecondaryAsync("carol", FreePort());
-        var bob = await network.SecondaryAsync("bob");
-        string song = Shared("twin.mp3", 600_000);
-        await alice.PublishSharedFilesAsync(Files(song));
-        await carol.PublishSharedFilesAsync(Files(song));
-        var sources = (await SearchAsync(bob, "twin", expected: 2)).Select(hit => hit.File).OrderBy(file => file.Recipient != alice.Identity).ToArray();
+        var (alice, carol, bob, song, sources) = await TwoSourcesAsync("twin");
         carol.RestrictUploadsTo([]);
         alice.SetTransferLimits(0, 200_000);
         string target = Path.Combine(folder, "halves.mp3");
