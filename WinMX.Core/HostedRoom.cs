@@ -357,8 +357,7 @@ public sealed class HostedRoom : IDisposable
                 return;
             case "/unban" when argument.Length > 0:
                 // As Find: the login itself, else the one banned login with this screen name.
-                var logins = bans.Select(ban => ban.Name).Where(name => ChatUsername.ScreenName(name).Equals(argument, StringComparison.OrdinalIgnoreCase)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-                var login = logins.Length == 1 && !bans.Any(ban => ban.Name.Equals(argument, StringComparison.OrdinalIgnoreCase)) ? logins[0] : argument;
+                var login = Login(bans.Select(ban => ban.Name), argument) ?? argument;
                 var removed = bans.RemoveAll(ban => ban.Name.Equals(login, StringComparison.OrdinalIgnoreCase) || ban.Address == argument);
                 if (removed > 0) SaveBans();
                 Reply(removed > 0 ? $"{argument} is no longer banned." : $"{argument} is not banned.");
@@ -399,11 +398,15 @@ public sealed class HostedRoom : IDisposable
         Broadcast(new(114, User: guest.User, PreviousUser: previous));
     }
 
-    private Guest? Find(string name)
+    private Guest? Find(string name) => Login(guests.Select(guest => Plain(guest.User.Name)), name) is { } login
+        ? guests.First(guest => Plain(guest.User.Name).Equals(login, StringComparison.OrdinalIgnoreCase)) : null;
+
+    /// <summary>The login itself, else the one login of these with this screen name.</summary>
+    private static string? Login(IEnumerable<string> logins, string name)
     {
-        var exact = guests.FirstOrDefault(guest => Plain(guest.User.Name).Equals(name, StringComparison.OrdinalIgnoreCase));
-        if (exact is not null) return exact;
-        var screen = guests.Where(guest => ChatUsername.ScreenName(Plain(guest.User.Name)).Equals(name, StringComparison.OrdinalIgnoreCase)).Take(2).ToArray();
+        var distinct = logins.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        if (distinct.FirstOrDefault(login => login.Equals(name, StringComparison.OrdinalIgnoreCase)) is { } exact) return exact;
+        var screen = distinct.Where(login => ChatUsername.ScreenName(login).Equals(name, StringComparison.OrdinalIgnoreCase)).Take(2).ToArray();
         return screen.Length == 1 ? screen[0] : null;
     }
 
