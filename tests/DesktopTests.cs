@@ -156,6 +156,17 @@ public class DesktopTests
             Assert.Contains($"UDP local test  Port {primary.IncomingUdpPort} · Passed", report);
             // Without COM the router reads as one with no mapping table.
             Assert.Contains("Router TCP  router did not expose a mapping table", report);
+            // A view closed while a silent cache keeps the check waiting ends that run quietly.
+            var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            silent.Start();
+            (saved with { PeerCacheHost = "127.0.0.1", PeerCacheSecondaryTcpPort = ((System.Net.IPEndPoint)silent.LocalEndpoint).Port }).Save();
+            KeepContext();
+            run.PerformClick();
+            await Task.Delay(1000);
+            view.Dispose();
+            KeepContext();
+            await Task.Delay(500);
+            silent.Stop();
         }
         finally { saved.Save(); }
     });
@@ -185,9 +196,16 @@ public class DesktopTests
         var add = Find<Button>(view, button => button.Text == "Add Folder");
         await Until(() => add.Enabled);
         MainFormTests.Answer("Browse For Folder", picker => MainFormTests.Click(picker, "OK"));
-        MainFormTests.Answer("Add Library Folder", options => MainFormTests.Click(options, "OK"));
+        int typesHeight = 0;
+        MainFormTests.Answer("Add Library Folder", options =>
+        {
+            // The file types take the room the labels above them leave.
+            typesHeight = MainFormTests.All(options).OfType<DataGridView>().Single().Height;
+            MainFormTests.Click(options, "OK");
+        });
         add.PerformClick();
         await Until(() => bob.GetPublishedLocalFiles().Length == 2);
+        Assert.True(typesHeight > 250, $"file types {typesHeight} px high");
         var files = Find<ListView>(view, _ => true);
         void Choose(string item)
         {
@@ -200,6 +218,28 @@ public class DesktopTests
         files.Items.Cast<ListViewItem>().Single(row => row.Tag is SharedFile { Path: var path } && path == clip).Selected = true;
         Choose("Make File Private");
         await Until(() => bob.GetPublishedLocalFiles().SequenceEqual([song]));
+        // A type unshared for every folder is withdrawn from a folder with its own share list too.
+        var settings = view.CreateLibrarySettingsPage();
+        form.Controls.Add(settings);
+        MainFormTests.Answer("Shared File Types", types =>
+        {
+            MainFormTests.All(types).OfType<DataGridView>().Single().Rows[0].Cells[2].Value = false;
+            MainFormTests.Click(types, "OK");
+        });
+        MainFormTests.Click(settings, "New folder defaults…");
+        await Until(() => bob.GetPublishedLocalFiles().Length == 0);
+    });
+
+    [Fact]
+    public void TransfersShowTimeLeftBeyondADay() => UiThread.Run(() =>
+    {
+        using var view = new TransfersView();
+        var id = Guid.NewGuid();
+        view.ShowTransfer(id, true, "big.iso", "bob", 100_000_000, 0, "Uploading", true);
+        Thread.Sleep(1100);
+        view.ShowTransfer(id, true, "big.iso", "bob", 100_000_000, 1000, "Uploading", true);
+        string left = MainFormTests.All(view).OfType<ListView>().SelectMany(list => list.Items.Cast<ListViewItem>()).Single(item => item.Text == "big.iso").SubItems[5].Text;
+        Assert.True(int.Parse(left.Split(':')[0]) >= 24, left);
     });
 
     [Fact]

@@ -74,6 +74,8 @@ internal sealed class ConnectionDiagnosticsView : UserControl
             // Stays disabled until the run finishes, so runs never overlap. It is re-enabled only
             // if the view was not disposed.
             run.Enabled = false;
+            // Read once here: the source is disposed with the view, and its Token then throws.
+            var cancel = lifetime.Token;
             Refresh("Checking the peer cache and router mapping table…");
             var configured = preferences();
             var fallback = IncomingPortSettings.LoadLegacy();
@@ -125,7 +127,7 @@ internal sealed class ConnectionDiagnosticsView : UserControl
                     udpCheck = (udpPort, await udpTest);
                     // The 5 s limit starts only after the port tests finish. On timeout the
                     // inspection keeps running in the background, and its result is discarded.
-                    router = await routerTest.WaitAsync(TimeSpan.FromSeconds(5), lifetime.Token);
+                    router = await routerTest.WaitAsync(TimeSpan.FromSeconds(5), cancel);
                 }
                 catch (TimeoutException)
                 {

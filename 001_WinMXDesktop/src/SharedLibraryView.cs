@@ -284,6 +284,7 @@ internal sealed class SharedLibraryView : UserControl
             unshare.Text = tag is SharedFile sharedFile ? privateFiles.Contains(sharedFile.Path) ? "Share File" : "Make File Private" : "Unshare Folder";
             // Files that no rule shares cannot be made private or shared again.
             unshare.Enabled = !scanning && (tag is not SharedFile sharedKnown || IsShared(sharedKnown.Path, Roots()));
+            typeMenu.Enabled = !scanning;
             typeMenu.Visible = tag is FolderRow configured && Roots().Any(root =>
                 !root.Global && !root.Excluded && SamePath(root.Path, configured.Path));
         };
@@ -932,7 +933,7 @@ internal sealed class SharedLibraryView : UserControl
         }
         layout.Controls.Add(grid);
         // Every row above the grid is auto-sized, so the grid's row takes all remaining height.
-        for (int index = layout.GetRow(grid); index-- > 0;) layout.RowStyles.Add(new(SizeType.AutoSize));
+        for (int index = layout.Controls.GetChildIndex(grid); index-- > 0;) layout.RowStyles.Add(new(SizeType.AutoSize));
         layout.RowStyles.Add(new(SizeType.Percent, 100));
         var includeSubfolders = new CheckBox { Text = "Include Sub-Folders", Checked = selection.IncludeSubfolders, AutoSize = true };
         if (!selection.Global) layout.Controls.Add(includeSubfolders);
@@ -1179,10 +1180,10 @@ internal sealed class SharedLibraryView : UserControl
             // global type was later disabled. Rules without PublishExtensions
             // continue to use the current global selection.
             MatchesFileTypes(extension, root.Extensions) &&
+            MatchesFileTypes(extension, defaults?.PublishExtensions) &&
             (root.PublishExtensions is not null
                 ? MatchesFileTypes(extension, root.PublishExtensions)
-                : MatchesFileTypes(extension, defaults?.Extensions) &&
-                  MatchesFileTypes(extension, defaults?.PublishExtensions)));
+                : MatchesFileTypes(extension, defaults?.Extensions)));
     }
     private void ApplyShareState(Selection[] roots)
     {

@@ -559,7 +559,7 @@ internal sealed class TransfersView : UserControl
 		// 359,999 s is 99:59:59, the most the hh:mm:ss format shows. Longer estimates are left
 		// blank. Example: 3,000,000 bytes left at 25,000 B/s is 120 s, shown as 00:02:00.
 		row.Item.SubItems[5].Text = remaining > 0 && remaining <= 359999
-			? TimeSpan.FromSeconds(remaining).ToString(@"hh\:mm\:ss") : "";
+			? $"{(int)remaining / 3600:00}:" + TimeSpan.FromSeconds(remaining).ToString(@"mm\:ss") : "";
 	}
 
 	/// <summary>
