@@ -123,6 +123,19 @@ public class DesktopChatTests
     });
 
     [Fact]
+    public void PartingWithTheTabKeptShowsTheRoomWasLeft() => UiThread.Run(() =>
+    {
+        using var host = Hosted("Lobby");
+        using var view = new RoomView(host.Room.LocalJoinAddress, "Listener", ConnectionType.Cable, () => null, () => false, () => Task.FromResult(0u), _ => { });
+        Join(view);
+        var commands = Controls(view).OfType<Button>().Single(button => button.Text == "Commands").ContextMenuStrip!.Items.Cast<ToolStripItem>();
+        ((ToolStripMenuItem)commands.Single(item => item.Text == "Keep tab open when leaving")).Checked = true;
+        commands.Single(item => item.Text == "Part channel").PerformClick();
+        Pump(() => view.ConnectionStatus != "Disconnecting…");
+        Assert.Equal("Disconnected.", view.ConnectionStatus);
+    });
+
+    [Fact]
     public void UnreachableRoomReportsWhyTheJoinFailed() => UiThread.Run(() =>
     {
         var address = RoomAddress.For("Gone", IPAddress.Loopback, WpnFilesTests.FreePort());

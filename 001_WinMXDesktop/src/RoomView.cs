@@ -389,8 +389,8 @@ internal sealed partial class RoomView : UserControl
                     {
                         roomReplied = true;
                         // Only type 210/211 text that arrives while the join waits for acceptance
-                        // counts as an admission notice. The finally block shows it in place of
-                        // "Joined room."
+                        // counts as an admission notice. After a part, the finally block shows it in
+                        // place of "Disconnected."
                         if (phase == "Waiting for the room to accept the join" &&
                             item.Type is 210 or 211)
                         {
@@ -438,7 +438,9 @@ internal sealed partial class RoomView : UserControl
                 failed = true;
                 if (!closing)
                 {
+                    JoinEndpointUnreachable = true;
                     status.Text = $"Unable to reach {roomName} at {endpoint.Address}:{endpoint.Port}.";
+                    Append(status.Text, 0xff0000);
                 }
             }
         }
@@ -455,9 +457,10 @@ internal sealed partial class RoomView : UserControl
         }
         finally
         {
-            // A failed join keeps its error for the caller to read.
-            if (!closing && connection is not null && !failed)
-                status.Text = admissionNotice ?? "Joined room.";
+            // The session is over here. A part shows that the room was left; a failed join, or a
+            // failed send that ended the session, keeps its error for the caller to read.
+            if (!closing && connection is not null && !failed && disconnectCompleted is not null)
+                status.Text = admissionNotice ?? "Disconnected.";
             connection = null;
             session = null;
             disconnectCompleted?.TrySetResult();
