@@ -100,7 +100,7 @@ internal sealed class WebChatHost(Func<CancellationToken, Task<IReadOnlyList<Wpn
                 byte[] mac = signer.ComputeHash(Encoding.UTF8.GetBytes($"GET\n{signedPath}\n{timestamp}\n{nonce}"));
                 using HttpRequestMessage request = new(HttpMethod.Get, new Uri(relay, signedPath));
                 request.Headers.TryAddWithoutValidation("X-Bridge-Signature", Convert.ToHexString(mac).ToLowerInvariant());
-                HttpResponseMessage response = await (httpClient ?? Http).SendAsync(request, token);
+                using HttpResponseMessage response = await (httpClient ?? Http).SendAsync(request, token);
                 // 204 and 425 carry no jobs: wait a jittered 3 to 4.5 s and skip the reply.
                 if ((int)response.StatusCode == 204 || (int)response.StatusCode == 425) { response.Dispose(); DropIdle(DateTimeOffset.UtcNow); await Task.Delay(Random.Shared.Next(3000, 4500), token); continue; }
                 Batch batch = await response.Content.ReadFromJsonAsync<Batch>(Json, token) ?? new([]);
