@@ -71,6 +71,9 @@ internal sealed partial class MainForm : Form
             try
             {
                 cacheSettings = PeerCacheSettings.Load();
+                // The connection kept for the hosted room gives its ports up to the new one.
+                upstreamLostPrimary?.Dispose();
+                upstreamLostPrimary = null;
                 long started = Stopwatch.GetTimestamp();
                 WpnPrimaryConnection connection = await WpnPrimaryConnection.ConnectAsync(
                     cacheSettings.Host,

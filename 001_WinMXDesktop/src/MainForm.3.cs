@@ -425,11 +425,12 @@ internal sealed partial class MainForm : Form
 
         var before = activePrimary.PublishedFileCount;
         activePrimary.RestrictHostLibrary(files);
-        // Sharing is restarted and the count is refreshed only when the restriction changed the
+        // Sharing is stopped and the count is refreshed only when the restriction changed the
         // published count.
         if (activePrimary.PublishedFileCount != before)
         {
-            // Network-wide shares must describe the selected subset too.
+            // Network-wide shares must describe the selected subset too. The publication that the
+            // library queues after each restriction starts sharing again with that subset.
             StopPrimarySharing();
             _ = RefreshPrimaryFileCountAsync(activePrimary, identity);
         }

@@ -189,14 +189,16 @@ internal sealed partial class MainForm : Forms.Form
         }
         finally
         {
-            // Only the current primary schedules a retry. The connection is disposed whether or
-            // not it is still current.
+            // Only the current primary schedules a retry, and RetryPrimary disposes it or keeps it
+            // for the hosted room. A connection that is no longer current is disposed.
             if (primary == connection)
             {
                 RetryPrimary(connection, reason);
             }
-
-            connection.Dispose();
+            else
+            {
+                connection.Dispose();
+            }
         }
     }
 
@@ -218,6 +220,7 @@ internal sealed partial class MainForm : Forms.Form
         else
         {
             connection.StopAfterUpstreamLoss();
+            upstreamLostPrimary = connection;
         }
         if (closing)
         {
@@ -515,6 +518,8 @@ internal sealed partial class MainForm : Forms.Form
         StopPrimarySharing();
         CloseHostedRoom();
         primaryToClose?.Dispose();
+        upstreamLostPrimary?.Dispose();
+        upstreamLostPrimary = null;
         var sessionToClose = network;
         network = null;
         ResetRecentContacts();

@@ -90,6 +90,8 @@ sealed partial class MainForm : Form
 	CancellationTokenSource? connectionAttempt;
 	WpnSession? network;
 	WpnPrimaryConnection? primary;
+	// Lost its upstream but still listens for the hosted room until the next connect or disconnect.
+	WpnPrimaryConnection? upstreamLostPrimary;
 	WpnRecipient? primaryIdentity;
 	WpnSession? primarySharingSession;
 	int primarySharingGeneration;
