@@ -173,6 +173,42 @@ public class MainFormTests
     });
 
     [Fact]
+    public void HostedRoomTakesJoinsWhileThePrimaryReconnects() => KeepingPreferences(() =>
+    {
+        using var cache = new PeerCache.PeerCacheServer(0, 0);
+        int port = WpnFilesTests.FreePort();
+        (ClientPreferences.Load() with { PreferPrimaryConnection = true, AutoConnect = true, TcpEnabled = true, UdpEnabled = true, UpnpEnabled = false,
+            IncomingTcpPort = port, IncomingUdpPort = port, PublicRelayPort = 0, PeerCacheHost = "127.0.0.1",
+            PeerCacheSecondaryTcpPort = cache.TcpPort, PeerCachePrimaryUdpPort = cache.UdpPort }).Save();
+        WithForm(form =>
+        {
+            T Field<T>(string name) => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+            void Pump(Func<bool> done)
+            {
+                for (var until = DateTime.UtcNow.AddSeconds(20); !done() && DateTime.UtcNow < until; Thread.Sleep(5)) Application.DoEvents();
+                Assert.True(done());
+            }
+            form.Show();
+            Pump(() => Field<WpnPrimaryConnection?>("primary") is not null);
+            Answer("Host room", box => Click(box, "No"));
+            typeof(MainForm).GetMethod("HostRoomAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, ["Lounge"]);
+            Pump(() => Field<HostedRoom?>("hostedRoom") is { } hosted && hosted.Listing(System.Net.IPAddress.Loopback).Users == 1);
+            // The peer cache stops answering: the Primary loses its upstream and waits to reconnect.
+            typeof(WpnPrimaryConnection).GetMethod("End", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(Field<WpnPrimaryConnection>("primary"), [new IOException("The peer cache stopped answering.")]);
+            Pump(() => Field<WpnPrimaryConnection?>("primary") is null);
+            using var guest = new RoomView(Field<HostedRoom>("hostedRoom").LocalJoinAddress, "Guest", ConnectionType.Cable, () => null, () => false, () => Task.FromResult(0u), _ => { });
+            bool joined = false;
+            _ = guest.ConnectAsync(() => joined = true);
+            Pump(() => joined || guest.ConnectionStatus.StartsWith("Unable"));
+            Assert.Equal("Joined room.", guest.ConnectionStatus);
+            Answer("Exit ElleTix?", box => Click(box, "Yes"));
+            typeof(MainForm).GetMethod("ExitFromTray", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, []);
+            return 0;
+        });
+    });
+
+    [Fact]
     public void HelpShowsAboutTheProgramUntilClosed() => WithShownForm(form =>
     {
         string[] lines = [];
