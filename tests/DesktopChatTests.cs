@@ -128,6 +128,10 @@ public class DesktopChatTests
         using var host = Hosted("Lobby");
         using var view = new RoomView(host.Room.LocalJoinAddress, "Listener", ConnectionType.Cable, () => null, () => false, () => Task.FromResult(0u), _ => { });
         Join(view);
+        // A notice after the join, such as another user entering, is no admission notice.
+        using var other = new RoomView(host.Room.LocalJoinAddress, "Other", ConnectionType.Cable, () => null, () => false, () => Task.FromResult(0u), _ => { });
+        Join(other);
+        Pump(() => Controls(view).OfType<ChatTranscript>().Single().Text.Contains("Other"));
         var commands = Controls(view).OfType<Button>().Single(button => button.Text == "Commands").ContextMenuStrip!.Items.Cast<ToolStripItem>();
         ((ToolStripMenuItem)commands.Single(item => item.Text == "Keep tab open when leaving")).Checked = true;
         commands.Single(item => item.Text == "Part channel").PerformClick();

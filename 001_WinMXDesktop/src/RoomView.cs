@@ -389,8 +389,8 @@ internal sealed partial class RoomView : UserControl
                     {
                         roomReplied = true;
                         // Only type 210/211 text that arrives while the join waits for acceptance
-                        // counts as an admission notice. After a part, the finally block shows it in
-                        // place of "Disconnected."
+                        // counts as an admission notice. After a part during that wait, the finally
+                        // block shows it in place of "Disconnected."
                         if (phase == "Waiting for the room to accept the join" &&
                             item.Type is 210 or 211)
                         {
@@ -398,6 +398,8 @@ internal sealed partial class RoomView : UserControl
                                 .Select(run => run.Text)).Trim();
                             if (notice.Length > 0) admissionNotice = notice;
                         }
+                        // Once the room accepts the join, the wait and its notice are over.
+                        if (item.Type == 102) { phase = "Joined room"; admissionNotice = null; }
                         OnMessage(item);
                         // OnMessage has already handled type 102 and enabled the composer.
                         // ApplyIdentityAsync needs message.Enabled to send the rename; without it,
