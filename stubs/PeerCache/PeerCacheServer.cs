@@ -3,7 +3,7 @@
 // TCP ("PRIMARIES"), and every reply starts with "OBSERVED address port", the caller's address
 // as the cache saw it, followed by one "PRIMARY address port" line for each registered Primary.
 // Usage: mono PeerCache.exe [secondary-tcp-port [primary-udp-port]]   (defaults 7952 7953,
-// as in 001_WinMXDesktop/App/peer-cache.txt).
+// as in WinMX.Desktop/App/peer-cache.txt).
 using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
