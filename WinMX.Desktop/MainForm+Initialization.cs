@@ -93,7 +93,7 @@ internal sealed partial class MainForm
     void DisposeDiagnosticIndicators(object? sender, EventArgs e)
     {
         diagnosticHeartbeat.Dispose();
-        diagnosticLocation.Dispose();
+        diagnosticsPathTip.Dispose();
     }
 
     void EnableDiagnosticsChanged(object? sender, EventArgs e)
@@ -127,13 +127,13 @@ internal sealed partial class MainForm
     {
         webChatHost.Update(!closing && (primary != null || network != null));
         transfers.RefreshRates();
-        downloadGraph.Sample(transfers.Activity(false).Item2, preferences.BandwidthAverageSeconds);
-        uploadGraph.Sample(transfers.Activity(true).Item2, preferences.BandwidthAverageSeconds);
+        downloadGraph.Sample(transfers.Activity(false).Rate, preferences.BandwidthAverageSeconds);
+        uploadGraph.Sample(transfers.Activity(true).Rate, preferences.BandwidthAverageSeconds);
         UpdateTransferTitle();
         // Deferred exit waits until there is no hosted room, no downloads and no uploads. The
         // upload count is taken from network, then primary, then the transfer list.
-        if (exitWhenTransfersStop && hostedRoom == null && activeDownloads.Count == 0 && transfers.Activity(false).Item1 == 0 &&
-            (network?.ActiveUploadCount ?? primary?.ActiveUploadCount ?? transfers.Activity(true).Item1) == 0)
+        if (exitWhenTransfersStop && hostedRoom == null && activeDownloads.Count == 0 && transfers.Activity(false).Count == 0 &&
+            (network?.ActiveUploadCount ?? primary?.ActiveUploadCount ?? transfers.Activity(true).Count) == 0)
         {
             // Cleared first so later ticks cannot trigger a second exit.
             exitWhenTransfersStop = false;

@@ -64,7 +64,7 @@ internal sealed partial class MainForm
     /// <summary>
     /// Sizes the bars for a DPI: the new one on a DPI change, else the screen's when first shown.
     /// </summary>
-    void ApplyClientVersionHeight(int? dpi = null)
+    void ApplyToolbarDpi(int? dpi = null)
     {
         using (var graphics = CreateGraphics())
             toolbarDpi = dpi ?? (int)Math.Round(graphics.DpiY);

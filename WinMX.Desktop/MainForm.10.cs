@@ -77,8 +77,8 @@ internal sealed partial class MainForm : Form
                 long started = Stopwatch.GetTimestamp();
                 WpnPrimaryConnection connection = await WpnPrimaryConnection.ConnectAsync(
                     cacheSettings.Host,
-                    (ushort)ports.Item1,
-                    (ushort)ports.Item2,
+                    (ushort)ports.Tcp,
+                    (ushort)ports.Udp,
                     diagnostics.Write,
                     attempt.Token,
                     cacheSettings.PrimaryUdpPort,

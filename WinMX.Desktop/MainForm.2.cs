@@ -191,7 +191,7 @@ internal sealed partial class MainForm : Form {
 		};
 		// The tab events fire only on later changes, so the initial state is set here once.
 		UpdateChatState();
-		var network = NavigationButton("Networks", null, active: true,
+		var networkButton = NavigationButton("Networks", null, active: true,
 			icon: '\uE7F4');
 		libraryPage = new MainPage("Shared files");
 		libraryPage.Controls.Add(sharedLibrary);
@@ -199,7 +199,7 @@ internal sealed partial class MainForm : Form {
 		var libraryButton = NavigationButton("Shared Files", null, true,
 			'\uE8B7');
 		libraryButton.Click += (_, _) => tabs.SelectedPage = libraryPage;
-		toolbar.Controls.Add(network);
+		toolbar.Controls.Add(networkButton);
 		toolbar.Controls.Add(libraryButton);
 		toolbar.Controls.Add(chat);
 		searchPage = new MainPage("Search");
@@ -335,20 +335,20 @@ internal sealed partial class MainForm : Form {
 		statusLayout.Controls.Add(networkStatus, 1, 1);
 		statusGroup.Controls.Add(statusLayout);
 		networkFlash.Tick += (_, _) => lamp.Flash();
-		var controls = new TableLayoutPanel {
+		var connectionButtons = new TableLayoutPanel {
 			Dock = DockStyle.Top,
 			Height = 44,
 			ColumnCount = 2,
 			RowCount = 1
 		};
-		controls.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-		controls.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+		connectionButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+		connectionButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
 		connectNetwork.Dock = disconnectNetwork.Dock = DockStyle.Fill;
 		connectNetwork.Margin = new Padding(3, 3, 8, 3);
 		disconnectNetwork.Margin = new Padding(8, 3, 3, 3);
-		controls.Controls.Add(connectNetwork, 0, 0);
-		controls.Controls.Add(disconnectNetwork, 1, 0);
-		diagnosticLocation = new ToolTip();
+		connectionButtons.Controls.Add(connectNetwork, 0, 0);
+		connectionButtons.Controls.Add(disconnectNetwork, 1, 0);
+		diagnosticsPathTip = new ToolTip();
 		// 900,000 ms is one heartbeat line every 15 minutes while diagnostics are on.
 		diagnosticHeartbeat = new System.Windows.Forms.Timer { Interval = 900_000 };
 		diagnosticHeartbeat.Tick += (_, _) => {
@@ -357,7 +357,7 @@ internal sealed partial class MainForm : Form {
 				: "";
 			diagnostics.Write($"Heartbeat. Network state: {networkState.Text}. Hosted room open: {hostedRoom is not null}.{primaryStatus}");
 		};
-		diagnosticLocation.SetToolTip(enableDiagnostics, diagnostics.FilePath);
+		diagnosticsPathTip.SetToolTip(enableDiagnostics, diagnostics.FilePath);
 		Disposed += DisposeDiagnosticIndicators;
 		enableDiagnostics.CheckedChanged += async (_, _) => {
 			preferences.DiagnosticLogging = enableDiagnostics.Checked;
@@ -367,8 +367,7 @@ internal sealed partial class MainForm : Form {
 			// logging stops, so both markers land in the log file. An open hosted room, which logs
 			// through the same file, is noted.
 			if (enableDiagnostics.Checked) {
-				var heartbeat = diagnosticHeartbeat;
-				heartbeat.Start();
+				diagnosticHeartbeat.Start();
 				EnableDiagnosticsChanged(enableDiagnostics, EventArgs.Empty);
 				if (hostedRoom is not null) {
 					diagnostics.Write("Hosted room open: the room writes its events to this log.");
@@ -447,7 +446,7 @@ internal sealed partial class MainForm : Form {
 		networkContent.Controls.Add(identityGroup);
 		networkContent.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 12 });
 		networkContent.Controls.Add(statusGroup);
-		networkContent.Controls.Add(controls);
+		networkContent.Controls.Add(connectionButtons);
 		networkPage.Controls.Add(networkContent);
 		// Centers the content with a left margin of at least 24 px. A 1000 px page gives
 		// (1000-620)/2 = 190; a 600 px page would give -10 and is clamped to 24.
@@ -475,7 +474,7 @@ internal sealed partial class MainForm : Form {
 			Visible = false
 		};
 		home.Controls.Add(connectionDiagnostics);
-		network.Click += (_, _) => ShowOverview();
+		networkButton.Click += (_, _) => ShowOverview();
 		peerNetworkButton.Click += (_, _) => ShowOverview();
 		diagnosticsButton.Click += ShowConnectionDiagnostics;
 		networkSectionButtons = networkSections;
@@ -537,8 +536,8 @@ internal sealed partial class MainForm : Form {
 			button.Margin = new Padding(4, 1, 4, 1);
 		}
 		// Shown fires once. After that, DPI changes pass the new DPI explicitly.
-		Shown += (_, _) => ApplyClientVersionHeight();
-		DpiChanged += (_, e) => ApplyClientVersionHeight(e.DeviceDpiNew);
+		Shown += (_, _) => ApplyToolbarDpi();
+		DpiChanged += (_, e) => ApplyToolbarDpi(e.DeviceDpiNew);
 		ConfigureTrayIcon();
 		transferMeter = new System.Windows.Forms.Timer { Interval = 1000 };
 		// Rates are bytes since the previous tick divided by real elapsed seconds, e.g. 3,000,000

@@ -101,15 +101,15 @@ internal sealed partial class MainForm : Form
             state = "Offline";
         }
         if (primary is not { IsClosed: false }) admissionWarning.Visible = false;
-        var (downloading, downloadBytes) = transfers.Activity(false);
-        var (uploading, uploadBytes) = transfers.Activity(true);
+        var (downloading, downloadBytesPerSecond) = transfers.Activity(false);
+        var (uploading, uploadBytesPerSecond) = transfers.Activity(true);
         // For example, 2 downloads at 12345 B/s and 1 upload give "  2 DL @ 12,345 B/s  1 UL @ …
         // B/s".
-        var downloadDetail = downloading > 0
-            ? $"  {downloading} DL @ {downloadBytes:N0} B/s"
+        var transferDetail = downloading > 0
+            ? $"  {downloading} DL @ {downloadBytesPerSecond:N0} B/s"
             : "";
-        if (uploading > 0) downloadDetail += $"  {uploading} UL @ {uploadBytes:N0} B/s";
-        Text = $"{AppTitle} <{state}>{downloadDetail}";
+        if (uploading > 0) transferDetail += $"  {uploading} UL @ {uploadBytesPerSecond:N0} B/s";
+        Text = $"{AppTitle} <{state}>{transferDetail}";
     }
 
     private bool AcceptChatWarning()
@@ -151,7 +151,7 @@ internal sealed partial class MainForm : Form
     private void OpenIncomingFolder()
     {
         // A missing incoming folder opens Settings instead, so the user can choose another folder.
-        if (!Directory.Exists(preferences!.IncomingFolder))
+        if (!Directory.Exists(preferences.IncomingFolder))
         {
             ShowSettings();
             return;
@@ -165,7 +165,7 @@ internal sealed partial class MainForm : Form
 
     private void ShowSettings(bool bandwidth, bool library = false)
     {
-        using var dialog = new SettingsForm(preferences!, preferences!.AllowSecondaryUploads, enableDiagnostics.Checked, sharedLibrary.CreateLibrarySettingsPage(), bandwidth, library);
+        using var dialog = new SettingsForm(preferences, preferences.AllowSecondaryUploads, enableDiagnostics.Checked, sharedLibrary.CreateLibrarySettingsPage(), bandwidth, library);
         // Applied lets settings take effect while the dialog stays open. OK applies them once more
         // without waiting.
         dialog.Applied += async (_, _) => await ApplyReviewedSettingsAsync();
@@ -182,7 +182,7 @@ internal sealed partial class MainForm : Form
             return;
 
         // Keep the Connection property page and the footer option synchronized.
-        var updated = preferences! with { PreferPrimaryConnection = primaryMode.Checked };
+        var updated = preferences with { PreferPrimaryConnection = primaryMode.Checked };
         try { updated.Save(); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or
                                       InvalidDataException)
@@ -193,7 +193,7 @@ internal sealed partial class MainForm : Form
             updatingConnectionModeFromSettings = true;
             try
             {
-                if (preferences!.PreferPrimaryConnection) primaryMode.Checked = true;
+                if (preferences.PreferPrimaryConnection) primaryMode.Checked = true;
                 else secondaryMode.Checked = true;
             }
             finally { updatingConnectionModeFromSettings = false; }
@@ -261,14 +261,14 @@ internal sealed partial class MainForm : Form
     private void ApplyBlockedAddresses()
     {
         // Entries that do not parse as IP addresses are dropped without notice.
-        primary?.SetBlockedAddresses(preferences!.BlockedAddresses
+        primary?.SetBlockedAddresses(preferences.BlockedAddresses
             .Select(value => IPAddress.TryParse(value, out var address) ? address : null)
             .OfType<IPAddress>());
     }
 
     private void ApplyPreferences()
     {
-        privateMessages.PlayIncomingSound = preferences!.PrivateMessageSound;
+        privateMessages.PlayIncomingSound = preferences.PrivateMessageSound;
         if (network is { } session)
         {
             session.SetUploadSlots(UploadSlotLimit);
@@ -381,7 +381,7 @@ internal sealed partial class MainForm : Form
 
     private void ApplyTransferLimits(WpnSession session)
     {
-        session.SetTransferLimits(preferences!.DownloadByteLimit, preferences.UploadByteLimit);
+        session.SetTransferLimits(preferences.DownloadByteLimit, preferences.UploadByteLimit);
     }
 
     private async Task<string> PublishPrimaryLibraryAsync(IReadOnlyList<SharedFile> files)
@@ -390,7 +390,7 @@ internal sealed partial class MainForm : Form
             return "Connect to the WinMX Peer Network before publishing.";
 
         var (published, skipped) = await active.PublishHostLibraryAsync(files, identity, SelectedSpeed,
-            UploadSlotLimit, preferences!.UploadByteLimit, ShowUploadStatus, diagnostics.Write);
+            UploadSlotLimit, preferences.UploadByteLimit, ShowUploadStatus, diagnostics.Write);
         // The Primary may have been replaced during the await, so identity is compared by
         // reference.
         if (!ReferenceEquals(primary, active)) return "Primary disconnected during publication.";

@@ -248,11 +248,11 @@ internal sealed partial class MainForm : Forms.Form
         // stored.
         if (!connection.ObservedAddress.Equals(System.Net.IPAddress.Any))
         {
-            var noticeAddress = hostedRoom.AddressFor(connection.ObservedAddress);
-            if (!noticeAddress.Equals(hostedShareAddress, StringComparison.OrdinalIgnoreCase))
+            var shareAddress = hostedRoom.AddressFor(connection.ObservedAddress);
+            if (!shareAddress.Equals(hostedShareAddress, StringComparison.OrdinalIgnoreCase))
             {
                 browser.SetHostedListing(null, null, null, null);
-                hostedShareAddress = noticeAddress;
+                hostedShareAddress = shareAddress;
             }
         }
 
@@ -349,7 +349,7 @@ internal sealed partial class MainForm : Forms.Form
                 diagnostics.Write,
                 attempt.Token,
                 diagnostics.Write,
-                preferences.TcpEnabled && preferences.AllowSecondaryUploads ? (ushort)IncomingPortSettings.Load().Item1 : (ushort)0,
+                preferences.TcpEnabled && preferences.AllowSecondaryUploads ? (ushort)IncomingPortSettings.Load().Tcp : (ushort)0,
                 ShowUploadStatus,
                 UploadSlotLimit,
                 preferences.AllowSecondaryUploads);

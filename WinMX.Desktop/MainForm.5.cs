@@ -45,13 +45,13 @@ internal sealed partial class MainForm
         foreach (var room in lan) progress.Report(room);
         // Internet rooms are filtered to public listings as they stream in, while LAN rooms above
         // are reported unfiltered.
-        var local = new Progress<WpnChannel>(room =>
+        var publicOnly = new Progress<WpnChannel>(room =>
         {
             if (LanRooms.IsPublicListing(room)) progress.Report(room);
         });
         try
         {
-            var internet = await FetchPublicChannelsAsync(token, local);
+            var internet = await FetchPublicChannelsAsync(token, publicOnly);
             // Internet rooms come first, so on a case-insensitive name clash DistinctBy keeps the
             // internet entry and drops the LAN one.
             return internet.Where(LanRooms.IsPublicListing)
@@ -82,9 +82,9 @@ internal sealed partial class MainForm
                 diagnostics.Write("Primary room lookup returned no usable replies. Trying a separate room directory lookup.");
             }
             else diagnostics.Write("Primary has no observed IPv4 address for direct directory replies. Trying a separate room directory lookup.");
-            var direct = await connection.FetchDirectoryFallbackAsync(token, progress);
+            var fallback = await connection.FetchDirectoryFallbackAsync(token, progress);
             // Same stale-connection check as above, applied to the fallback result.
-            return ReferenceEquals(primary, connection) ? direct : [];
+            return ReferenceEquals(primary, connection) ? fallback : [];
         }
         // Without a primary, the list comes from the general network connection.
         return await (await GetNetworkAsync(token)).FetchChannelsAsync(token, progress);
@@ -180,7 +180,7 @@ internal sealed partial class MainForm
         // Set before the first await so a repeated call cannot start a second pass.
         startupRoomsStarted = true;
         // Addresses are deduplicated case-insensitively and at most 20 are joined.
-        foreach (var address in (preferences.StartupRoomAddresses ?? []).Distinct(StringComparer.OrdinalIgnoreCase).Take(20))
+        foreach (var address in (preferences.StartupRoomAddresses ?? []).Distinct(StringComparer.OrdinalIgnoreCase).Take(StartupRoomLogin.MaximumRooms))
         {
             // Rechecked on every pass because each await lets closing, settings or connections
             // change.
@@ -197,12 +197,12 @@ internal sealed partial class MainForm
             // Continuations run asynchronously so completing this from the room's accept callback
             // does not run the rest of this loop inside that callback.
             var accepted = new TaskCompletionSource<RoomView>(TaskCreationOptions.RunContinuationsAsynchronously);
-            var connection = OpenRoomAsync(address, onAccepted: view => accepted.TrySetResult(view), startupPassword: password);
+            var opening = OpenRoomAsync(address, onAccepted: view => accepted.TrySetResult(view), startupPassword: password);
             // If opening finishes before the room is accepted, the room refused the join; awaiting
             // it again surfaces any exception.
-            if (await Task.WhenAny(connection, accepted.Task) == connection && !accepted.Task.IsCompleted)
+            if (await Task.WhenAny(opening, accepted.Task) == opening && !accepted.Task.IsCompleted)
             {
-                await connection;
+                await opening;
                 diagnostics.Write("Startup room did not accept the connection.");
                 continue;
             }
@@ -333,7 +333,7 @@ internal sealed partial class MainForm
         layout.SetRowSpan(warningIcon, 2);
         layout.Controls.Add(heading, 1, 0);
         layout.Controls.Add(message, 1, 1);
-        TableLayoutPanel buttonBar = new()
+        TableLayoutPanel outer = new()
         {
             Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
             ColumnCount = 1
@@ -343,9 +343,9 @@ internal sealed partial class MainForm
         actions.Anchor = AnchorStyles.Right;
         actions.WrapContents = false;
         actions.Margin = new(0, 8, 0, 0);
-        buttonBar.Controls.Add(layout, 0, 0);
-        buttonBar.Controls.Add(actions, 0, 1);
-        dialog.Controls.Add(buttonBar);
+        outer.Controls.Add(layout, 0, 0);
+        outer.Controls.Add(actions, 0, 1);
+        dialog.Controls.Add(outer);
         dialog.AcceptButton = ok;
         dialog.CancelButton = ok;
         ButtonAppearance.Apply(dialog);
@@ -422,7 +422,7 @@ internal sealed partial class MainForm
             return;
         }
         // The hotlist holds at most 100 contacts.
-        if (contacts.Length == 100)
+        if (contacts.Length == HotlistContacts.Limit)
         {
             MessageBox.Show(this, "The Hotlist is full. Remove a contact before adding another.", "Hotlist");
             return;

@@ -59,15 +59,15 @@ internal sealed partial class MainForm : Form {
 		using var dialog = new InsetDialog { Text = "Add User", StartPosition = FormStartPosition.CenterParent,
 			AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FormBorderStyle = FormBorderStyle.FixedDialog,
 			MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false };
-		var label = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown,
+		var layout = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown,
 			Padding = new Padding(12), WrapContents = false, Dock = DockStyle.Fill };
 		var name = new TextBox { Width = 260, AccessibleName = "Screen name" };
 		var ok = new Button { Text = "Add", DialogResult = DialogResult.OK, AutoSize = true, Enabled = false };
 		var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, AutoSize = true };
 		var buttons = new FlowLayoutPanel { AutoSize = true };
 		buttons.Controls.AddRange([ok, cancel]);
-		label.Controls.AddRange([new Label { Text = "Screen name", AutoSize = true }, name, buttons]);
-		dialog.Controls.Add(label);
+		layout.Controls.AddRange([new Label { Text = "Screen name", AutoSize = true }, name, buttons]);
+		dialog.Controls.Add(layout);
 		dialog.AcceptButton = ok;
 		dialog.CancelButton = cancel;
 		name.TextChanged += (_, _) => ok.Enabled = HotlistContacts.Normalize([ContactName(name.Text)]).Length > 0;

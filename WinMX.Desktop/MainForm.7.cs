@@ -274,7 +274,7 @@ sealed partial class MainForm : Form
     void UpdateQueuedRows()
     {
         if (closing || IsDisposed) return;
-        bool network = this.network is { IsClosed: false } || primary is { IsClosed: false };
+        bool connected = network is { IsClosed: false } || primary is { IsClosed: false };
         int position = 0;
         foreach (var queued in downloadQueue.Snapshot())
         {
@@ -282,7 +282,7 @@ sealed partial class MainForm : Form
             uint saved = WpnSession.GetPartialDownloadBytes(lookup, queued.Destination);
             position++;
             // Position counts every queued item, including ones waiting for a scheduled retry.
-            string message = !network ? "Queued · waiting for a network connection"
+            string message = !connected ? "Queued · waiting for a network connection"
                 : queued.RetryAt is { } retryAt && !queued.IsReady(DateTimeOffset.UtcNow)
                     ? $"Transfer retry scheduled · {retryAt.LocalDateTime:t}"
                 : $"Queued · position {position}";

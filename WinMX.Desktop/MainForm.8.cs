@@ -21,10 +21,8 @@ internal sealed partial class MainForm : Form
         // straight out of the method.
         var file = candidates[0];
         var bytes = WpnSession.GetPartialDownloadBytes(file, destination);
-        var retry = () => RunDownloadAsync(next with { Sources = candidates }, session, primaryConnection, stop);
         var discoveryAttempted = false;
         var downloadStarted = Stopwatch.GetTimestamp();
-        var reportedStartup = false;
         WpnSession? localTransfer = null;
         Task? localListener = null;
         // The row and source helpers of DownloadProgress, given this run's current file, bytes and
@@ -124,12 +122,12 @@ internal sealed partial class MainForm : Form
                 showStatus("Requesting file…", true, false);
                 // Each source gets its own linked token. Cancelling one row moves on to the next
                 // source; cancelling stop ends everything.
-                using var source = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
+                using var sourceStop = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
                 // The callbacks below must capture a per-iteration copy: file is declared outside
                 // the loop and changes on every pass.
                 var candidate = file;
-                markDownload(candidate, "Requesting…", true, source.Cancel);
-                var running = new SourceProgress { running = true, source = source, candidate = candidate, download = downloadProgress };
+                markDownload(candidate, "Requesting…", true, sourceStop.Cancel);
+                var running = new SourceProgress { running = true, sourceStop = sourceStop, candidate = candidate, download = downloadProgress };
                 var progress = new Progress<uint>(running.OnProgress);
                 var timed = new Progress<TimeSpan>(remaining =>
                 {
@@ -142,13 +140,13 @@ internal sealed partial class MainForm : Form
                 var queue = new Progress<ushort>(queuePosition =>
                 {
                     if (!running.running) return;
-                    var download = Math.Max(0L, (long)candidate.Number - (long)bytes);
+                    var remainingBytes = Math.Max(0L, (long)candidate.Number - (long)bytes);
                     // The estimate is queue position × seconds since start ÷ MiB still to fetch.
                     // For example, position 3 after 120 s with 2 MiB left gives 180 s, shown as
                     // "0:03:00". A zero remainder shows "pending…" instead of dividing by zero.
-                    var eta = downloadStarted == 0 || download == 0
+                    var eta = downloadStarted == 0 || remainingBytes == 0
                         ? "pending…"
-                        : TimeSpan.FromSeconds(queuePosition * ((Stopwatch.GetTimestamp() - downloadStarted) / (double)Stopwatch.Frequency) / (download / (1024.0 * 1024.0))).ToString(@"h\:mm\:ss");
+                        : TimeSpan.FromSeconds(queuePosition * ((Stopwatch.GetTimestamp() - downloadStarted) / (double)Stopwatch.Frequency) / (remainingBytes / (1024.0 * 1024.0))).ToString(@"h\:mm\:ss");
                     replaceFileResult(candidate.Text, $"{eta} (#{queuePosition})");
                 });
                 try
@@ -160,11 +158,11 @@ internal sealed partial class MainForm : Form
                         // The retry argument is 0 while more sources remain, 1 for the last of
                         // several and 3 for a single source. Source discovery inside the transfer
                         // is allowed only until it has been tried once here.
-                        await session.DownloadAsync(file, destination, source.Token, progress, timed, index + 1 < candidates.Count ? 0 : candidates.Count > 1 ? 1 : 3, queue, !discoveryAttempted && preferences.AutoFindSourcesMinutes != 0, autoEnterQueueLimit);
+                        await session.DownloadAsync(file, destination, sourceStop.Token, progress, timed, index + 1 < candidates.Count ? 0 : candidates.Count > 1 ? 1 : 3, queue, !discoveryAttempted && preferences.AutoFindSourcesMinutes != 0, autoEnterQueueLimit);
                         markDownload(file, "Complete");
                         break;
                     }
-                    catch (OperationCanceledException) when (source.IsCancellationRequested)
+                    catch (OperationCanceledException) when (sourceStop.IsCancellationRequested)
                     {
                         markDownload(file, "Cancelled");
                         if (stop.IsCancellationRequested || index == candidates.Count - 1) throw;

@@ -7,9 +7,9 @@ namespace WinMX.Desktop;
 
 internal sealed partial class MainForm
 {
-  private sealed partial class co
+  private sealed partial class WhoisActions
   {
-    public MainForm ahc;
+    public MainForm main;
 
     public WpnRecipient recipient;
 
@@ -19,25 +19,25 @@ internal sealed partial class MainForm
 
     internal void IgnoreClicked(object c, EventArgs e)
     {
-      this.ahc.ToggleIgnore(this.recipient.Name);
+      this.main.ToggleIgnore(this.recipient.Name);
       // The label is read back from the ignore list after toggling rather than assumed to have
       // flipped.
-      this.ignore.Text = this.ahc.ignoredUsers.Contains(this.recipient.Name) ? "Stop ignoring" : "Ignore";
+      this.ignore.Text = this.main.ignoredUsers.Contains(this.recipient.Name) ? "Stop ignoring" : "Ignore";
     }
 
     internal async void BrowseFiles()
     {
-      await this.ahc.ShowLookupAsync(this.recipient, true, this.dialog, false);
+      await this.main.ShowLookupAsync(this.recipient, true, this.dialog, false);
     }
 
     internal void SendMessage()
     {
-      this.ahc.AddressMessage(this.recipient);
+      this.main.AddressMessage(this.recipient);
     }
 
     internal void AddToHotlist()
     {
-      this.ahc.AddToHotlist(this.recipient.Name, this.recipient);
+      this.main.AddToHotlist(this.recipient.Name, this.recipient);
     }
 
     internal void CopyName()
@@ -264,7 +264,7 @@ internal sealed partial class MainForm
       foreach (ListViewItem listViewItem in this.details.Items)
       {
         if (listViewItem.Tag is WpnLookup tag)
-          listViewItem.Text = this.fullPaths.Checked ? tag.Text : MainForm.SplitBrowsePath(tag.Text).Item3;
+          listViewItem.Text = this.fullPaths.Checked ? tag.Text : MainForm.SplitBrowsePath(tag.Text).Name;
       }
     }
 
@@ -387,17 +387,16 @@ internal sealed partial class MainForm
         // timeout still advance so the listing can finish.
         if (this.details.Items.Count < 5000)
         {
-          (string Folder, string ComponentName, string Name) browseFolder = MainForm.SplitBrowsePath(reply.Text);
+          (string Folder, string Display, string Name) browseFolder = MainForm.SplitBrowsePath(reply.Text);
           ListViewGroup? group;
           // Groups are keyed by full folder, so two folders sharing a last name stay separate even
           // though their headers match.
           if (!this.browseFolders.TryGetValue(browseFolder.Folder, out group))
           {
-            group = new ListViewGroup(browseFolder.ComponentName, HorizontalAlignment.Left);
+            group = new ListViewGroup(browseFolder.Display, HorizontalAlignment.Left);
             this.browseFolders.Add(browseFolder.Folder, group);
             this.details.Groups.Add(group);
           }
-          ListView.ListViewItemCollection items = this.details.Items;
           ListViewItem listViewItem = new ListViewItem(new string[5]
           {
             this.fullPaths.Checked ? reply.Text : browseFolder.Name,
@@ -409,7 +408,7 @@ internal sealed partial class MainForm
           listViewItem.Tag = reply;
           listViewItem.ToolTipText = reply.Text;
           listViewItem.Group = group;
-          items.Add(listViewItem);
+          this.details.Items.Add(listViewItem);
         }
         this.state.Text = $"{this.details.Items.Count} shared files received.";
         // Stopping before starting restarts the interval, so the timeout measures silence since
@@ -476,11 +475,10 @@ internal sealed partial class MainForm
 
     internal void Refresh()
     {
-      TextBox profile = this.profile;
-      string str;
+      string text;
       if (!this.lookup.host.IsClosed)
       {
-        str = string.Join(
+        text = string.Join(
           Environment.NewLine,
           "Username: " + this.lookup.self.Name,
           "Network handle: " + this.lookup.self.Handle,
@@ -490,8 +488,8 @@ internal sealed partial class MainForm
           $"Active uploads: {this.lookup.host.ActiveUploadCount:N0}");
       }
       else
-        str = "The Primary connection ended.";
-      profile.Text = str;
+        text = "The Primary connection ended.";
+      this.profile.Text = text;
     }
   }
 
@@ -611,9 +609,8 @@ internal sealed partial class MainForm
 
     internal Task Retry()
     {
-      MainForm main = this.download.main;
       // The chosen source goes first and is excluded from the rest so it appears only once.
-      return main.EnqueueDownloadAsync([this.source, .. this.download.entry.Sources.Where(this.IsOtherSource)], this.download.entry.Destination, this.download.entry.Id, null);
+      return this.download.main.EnqueueDownloadAsync([this.source, .. this.download.entry.Sources.Where(this.IsOtherSource)], this.download.entry.Destination, this.download.entry.Id, null);
     }
 
     internal bool IsOtherSource(WpnLookup item) => item != this.source;
@@ -664,8 +661,7 @@ internal sealed partial class MainForm
       if (this.reportedStartup)
         return;
       this.reportedStartup = true;
-      DiagnosticsLog diagnostics = this.main.diagnostics;
-      diagnostics.Write($"Download first data in {Stopwatch.GetElapsedTime(this.downloadStarted).TotalMilliseconds:F0} ms.");
+      this.main.diagnostics.Write($"Download first data in {Stopwatch.GetElapsedTime(this.downloadStarted).TotalMilliseconds:F0} ms.");
     }
 
     internal void ShowStatus(
@@ -684,8 +680,7 @@ internal sealed partial class MainForm
     {
       // The byte total is set to the full size so the finished row does not show partial progress.
       this.bytes = this.file.Number;
-      DiagnosticsLog diagnostics = this.main.diagnostics;
-      diagnostics.Write($"Download finished successfully ({this.bytes:N0} bytes).");
+      this.main.diagnostics.Write($"Download finished successfully ({this.bytes:N0} bytes).");
       this.main.ForgetDownload(this.id);
       this.ShowStatus("Download complete", false, true);
       // While the main form closes, the shared library is not told about the new file.
@@ -715,8 +710,7 @@ internal sealed partial class MainForm
 
     internal Task Retry()
     {
-      MainForm main = this.download.main;
-      return main.EnqueueDownloadAsync([this.candidate, .. this.download.candidates.Where(this.IsOther)], this.download.destination, this.download.id, this.download.browseStatus);
+      return this.download.main.EnqueueDownloadAsync([this.candidate, .. this.download.candidates.Where(this.IsOther)], this.download.destination, this.download.id, this.download.browseStatus);
     }
 
     internal bool IsOther(WpnLookup other) => other != this.candidate;
@@ -743,7 +737,7 @@ internal sealed partial class MainForm
   {
     public bool running;
 
-    public CancellationTokenSource source;
+    public CancellationTokenSource sourceStop;
 
     public WpnLookup candidate;
 
@@ -753,32 +747,32 @@ internal sealed partial class MainForm
     {
       // Counts at or below the stored byte total are dropped, so progress only moves forward and
       // repeated reports are ignored.
-      if (!this.running || this.source.IsCancellationRequested || received <= this.download.bytes)
+      if (!this.running || this.sourceStop.IsCancellationRequested || received <= this.download.bytes)
         return;
       this.download.ReportFirstData();
       this.download.bytes = received;
       // The multiply is done in ulong so large sizes do not overflow uint. For example, 50,000,000
       // × 100 exceeds uint. Math.Max guards a zero-size file; 524,288 of 1,048,576 gives 50%.
       this.download.ShowStatus($"Receiving · {received * 100UL / Math.Max(1U, this.candidate.Number)}%", true);
-      this.download.ShowSource(this.candidate, "Receiving…", true, this.source.Cancel);
+      this.download.ShowSource(this.candidate, "Receiving…", true, this.sourceStop.Cancel);
     }
 
     internal void OnRetryDelay(TimeSpan delay)
     {
-      if (!this.running || this.source.IsCancellationRequested)
+      if (!this.running || this.sourceStop.IsCancellationRequested)
         return;
       string status = $"Retrying in {delay.TotalSeconds:0} seconds…";
       this.download.ShowStatus(status, true);
-      this.download.ShowSource(this.candidate, status, true, this.source.Cancel);
+      this.download.ShowSource(this.candidate, status, true, this.sourceStop.Cancel);
     }
 
     internal void OnQueued(ushort position)
     {
-      if (!this.running || this.source.IsCancellationRequested)
+      if (!this.running || this.sourceStop.IsCancellationRequested)
         return;
       string status = $"Queued at source · position {position:N0}";
       this.download.ShowStatus(status, true);
-      this.download.ShowSource(this.candidate, status, true, this.source.Cancel);
+      this.download.ShowSource(this.candidate, status, true, this.sourceStop.Cancel);
     }
   }
 
@@ -802,7 +796,7 @@ internal sealed partial class MainForm
 
     public System.Windows.Forms.Timer diagnosticHeartbeat;
 
-    public ToolTip diagnosticLocation;
+    public ToolTip diagnosticsPathTip;
 
     public Panel networkContent;
 

@@ -114,7 +114,7 @@ sealed partial class MainForm : Form
 	Icon? appIcon;
 	long lastTransferSampleMilliseconds, lastTransferSampleUploaded, lastTransferSampleDownloaded;
 	double uploadRate, downloadRate;
-	/// <summary>The DPI the toolbar was last sized for; ApplyClientVersionHeight sets it.</summary>
+	/// <summary>The DPI the toolbar was last sized for; ApplyToolbarDpi sets it.</summary>
 	int toolbarDpi = 96;
 
 	internal void ShowUpdateAvailable(string version, string download) =>
