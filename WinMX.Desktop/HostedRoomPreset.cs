@@ -101,7 +101,7 @@ internal sealed record HostedRoomPreset(
                     System.Security.Cryptography.CryptographicOperations.ZeroMemory(verifier);
                 }
             ClientPreferences.WriteJson(PathFor(name), new HostedRoomPreset(allowRemote, listed,
-                room.Port, (int)room.ParticipantLimit, topic, welcome, protectedVerifier));
+                room.Port, room.ParticipantLimit, topic, welcome, protectedVerifier));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
                 or System.Security.Cryptography.CryptographicException)

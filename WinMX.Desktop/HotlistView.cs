@@ -37,12 +37,12 @@ internal sealed class HotlistView : UserControl
     public HotlistView()
     {
         Dock = DockStyle.Fill;
-        using (var spent = new Bitmap(18, 18))
+        using (var blank = new Bitmap(18, 18))
         using (var pending = NavigationIcons.Create('\uE715'))
         {
             // The add order fixes the indexes: 0 is the blank image and 1 the pending-message
             // glyph, matching the values ShowMessageIcons assigns.
-            messageIcons.Images.Add(spent);
+            messageIcons.Images.Add(blank);
             messageIcons.Images.Add(pending);
             _ = messageIcons.Handle; // The ListView can paint immediately.
         }

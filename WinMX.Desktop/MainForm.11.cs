@@ -107,7 +107,7 @@ internal sealed partial class MainForm
                     // focused and a certificate exists. Otherwise the plain bind address and port
                     // are copied.
                     if (shareAddress is not null && host.Certificate is not null &&
-                        string.Equals(host.RoomName, roomView.FocusedPanel.Room, StringComparison.OrdinalIgnoreCase))
+                        string.Equals(host.RoomName, roomView.NameAndAddress.Room, StringComparison.OrdinalIgnoreCase))
                     {
                         Clipboard.SetText(shareAddress);
                         return;

@@ -10,7 +10,7 @@ internal sealed partial class RoomView
     internal string RoomName => roomAddress;
 
     /// <summary>The room shown in this view, by its name without the address suffix.</summary>
-    internal (string Room, string Address) FocusedPanel =>
+    internal (string Room, string Address) NameAndAddress =>
         (roomAddress.LastIndexOf('_') is var separator and > 0 ? roomAddress[..separator] : roomAddress, roomAddress);
 
     /// <summary>The same id for the same address on every join, so the music plugin can keep addressing a room.</summary>

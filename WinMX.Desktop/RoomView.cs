@@ -186,15 +186,15 @@ internal sealed partial class RoomView : UserControl
             // Panel2MinSize keeps it at least 250.
             if (args.SplitX < roomSplit.ClientSize.Width - roomSplit.SplitterWidth - 390) args.Cancel = true;
         };
-        void restoreParticipantMinimum()
+        void limitParticipantWidth()
         {
             var left = roomSplit.ClientSize.Width - roomSplit.SplitterWidth - 390;
             // After a resize or a move, the splitter is pushed right so the list is at most 390
             // wide. Example: 800 wide minus 6 minus 390 puts the splitter at 404.
             if (roomSplit.SplitterDistance < left) roomSplit.SplitterDistance = left;
         }
-        roomSplit.SplitterMoved += (_, _) => restoreParticipantMinimum();
-        roomSplit.SizeChanged += (_, _) => restoreParticipantMinimum();
+        roomSplit.SplitterMoved += (_, _) => limitParticipantWidth();
+        roomSplit.SizeChanged += (_, _) => limitParticipantWidth();
         layout.Controls.Add(roomSplit, 0, 0);
         var participantMenu = new ContextMenuStrip();
         var privateAction = participantMenu.Items.Add("Send private message", null, (_, _) =>
@@ -299,8 +299,7 @@ internal sealed partial class RoomView : UserControl
             return;
         }
         if (item.Tag is not Participant person) return;
-        var source = person.Name;
-        var runs = ChatColours.Parse(source);
+        var runs = ChatColours.Parse(person.Name);
         if (typingUntil.ContainsKey(person.Name))
         {
             var typingColour = (uint)(Environment.TickCount64 / 850 % 2 == 0 ? 0xffdb55 : 0xffffff);
@@ -507,8 +506,7 @@ internal sealed partial class RoomView : UserControl
             // on servers not known to send their own entry notices.
             if (!hosted && !elleTixServer && !serverSendsEntryNotices && !removedPresence && item.Type is 111 or 114 or 118)
             {
-                var source = user.Name;
-                var name = string.Concat(ChatColours.Parse(source).Select(run => run.Text));
+                var name = string.Concat(ChatColours.Parse(user.Name).Select(run => run.Text));
                 var text = $"{name} ({ConnectionTypes.DisplayName(user.Speed)} {user.Files} files) has entered";
                 AppendParticipantNotice(text, user, name.Length, 0x00ff00);
                 logJoin($"Displayed room entry from join packet {item.Type}.");
@@ -560,8 +558,8 @@ internal sealed partial class RoomView : UserControl
                 ? speakerName : speaker;
             // The text starts with the speaker name followed by two separator characters. Example:
             // speaker "Bob" starts the message at index 5.
-            var separator = item.Text.Substring(speakerName.Length + 2);
-            var runs = ChatColours.Parse(separator).ToArray();
+            var body = item.Text.Substring(speakerName.Length + 2);
+            var runs = ChatColours.Parse(body).ToArray();
             var prose = string.Concat(runs.Select(run => run.Text));
             // WinMXv2's Music Plugin feature sends this exact prose as ordinary chat.
             if (runs.FirstOrDefault()?.Rgb == 0x00FF00 &&
@@ -847,14 +845,14 @@ internal sealed partial class RoomView : UserControl
 
     private bool TryAppendParticipantNotice(string text, string plain)
     {
-        var entered = " has left the room.";
+        var leftSuffix = " has left the room.";
         // Two forms are recognised. Example: "Bob (Cable 12 files) has entered" gives index 3, and
         // "Bob has left the room." gives index 3 as well. The index is the length of the name.
-        var enteredIndex = plain.EndsWith(entered, StringComparison.Ordinal) ? plain.Length - entered.Length
+        var nameLength = plain.EndsWith(leftSuffix, StringComparison.Ordinal) ? plain.Length - leftSuffix.Length
             : plain.EndsWith(") has entered", StringComparison.Ordinal) ? plain.LastIndexOf(" (", StringComparison.Ordinal) : -1;
-        if (enteredIndex <= 0) return false;
-        var name = plain[..enteredIndex];
-        var leaving = plain.EndsWith(entered, StringComparison.Ordinal);
+        if (nameLength <= 0) return false;
+        var name = plain[..nameLength];
+        var leaving = plain.EndsWith(leftSuffix, StringComparison.Ordinal);
         var pendingDeparture = leaving ? departed.GetValueOrDefault(name) : null;
         // A departure already shown from a Disconnect packet swallows the server's matching line.
         if (pendingDeparture?.Shown == true) return true;
@@ -865,7 +863,7 @@ internal sealed partial class RoomView : UserControl
         var prefix = Timestamp().ToArray();
         // The name offset begins after the timestamp runs, so the clickable range covers only the
         // name.
-        transcript.AppendNotice(prefix.Concat(ChatColours.Parse(text)), user, prefix.Sum(run => run.Text.Length), enteredIndex);
+        transcript.AppendNotice(prefix.Concat(ChatColours.Parse(text)), user, prefix.Sum(run => run.Text.Length), nameLength);
         if (leaving) RememberDeparture(name, new(user, 0, true));
         return true;
     }
@@ -1049,10 +1047,10 @@ internal sealed partial class RoomView : UserControl
         return () =>
         {
             var person = target();
-            var apex = OwnRank == RoomRank.Co;
-            grant.Visible = revoke.Visible = apex;
-            grant.Enabled = apex && person is not null && !person.IsAdmin;
-            revoke.Enabled = apex && person?.Rank == RoomRank.Operator;
+            var isCo = OwnRank == RoomRank.Co;
+            grant.Visible = revoke.Visible = isCo;
+            grant.Enabled = isCo && person is not null && !person.IsAdmin;
+            revoke.Enabled = isCo && person?.Rank == RoomRank.Operator;
             // Kick, ban and redirect never target an admin. Grant and revoke are available only to
             // a Co, and revoke applies only to Operators.
             kick.Enabled = ban.Enabled = redirect.Enabled = person is not null && !person.IsAdmin;

@@ -78,9 +78,8 @@ internal sealed class WebChatHost(Func<CancellationToken, Task<IReadOnlyList<Wpn
         {
             WebRoom[] channels = [];
             DateTimeOffset fetched = DateTimeOffset.MinValue;
-            Task<(WebRoom[] Channels, DateTimeOffset Fetched)>? refresh = null;
             // The first listing fetch runs alongside polling instead of delaying the first poll.
-            refresh = GetChannelsAsync(token);
+            Task<(WebRoom[] Channels, DateTimeOffset Fetched)>? refresh = GetChannelsAsync(token);
             Dictionary<string, Visitor> sessions = [];
             // Sessions idle for more than 25 s are dropped, on passes without jobs too. ToArray
             // lets entries be removed while iterating.
@@ -102,7 +101,7 @@ internal sealed class WebChatHost(Func<CancellationToken, Task<IReadOnlyList<Wpn
                 request.Headers.TryAddWithoutValidation("X-Bridge-Signature", Convert.ToHexString(mac).ToLowerInvariant());
                 using HttpResponseMessage response = await (httpClient ?? Http).SendAsync(request, token);
                 // 204 and 425 carry no jobs: wait a jittered 3 to 4.5 s and skip the reply.
-                if ((int)response.StatusCode == 204 || (int)response.StatusCode == 425) { response.Dispose(); DropIdle(DateTimeOffset.UtcNow); await Task.Delay(Random.Shared.Next(3000, 4500), token); continue; }
+                if (response.StatusCode == HttpStatusCode.NoContent || (int)response.StatusCode == 425) { response.Dispose(); DropIdle(DateTimeOffset.UtcNow); await Task.Delay(Random.Shared.Next(3000, 4500), token); continue; }
                 Batch batch = await response.Content.ReadFromJsonAsync<Batch>(Json, token) ?? new([]);
                 response.Dispose();
                 // The refresh is only awaited once complete, so a slow listing never stalls
