@@ -112,30 +112,30 @@ public static class SharedMediaColumns
 
     private static MediaDetails Read(FileInfo file)
     {
-        object? shellType = null;
         object? shell = null;
         object? folder = null;
+        object? item = null;
         try
         {
             var type = Type.GetTypeFromProgID("Shell.Application");
             if (type == null)
                 return MediaDetails.Empty;
 
-            shellType = Activator.CreateInstance(type);
-            if (shellType == null)
-                return MediaDetails.Empty;
-            /* Late-bound API so builds without Windows PackageReferences still work. */
-            dynamic dynamicShell = shellType;
-            shell = dynamicShell.NameSpace(file.DirectoryName);
+            shell = Activator.CreateInstance(type);
             if (shell == null)
                 return MediaDetails.Empty;
-
-            dynamic dynamicFolder = shell;
-            folder = dynamicFolder.ParseName(file.Name);
+            /* Late-bound API so builds without Windows PackageReferences still work. */
+            dynamic dynamicShell = shell;
+            folder = dynamicShell.NameSpace(file.DirectoryName);
             if (folder == null)
                 return MediaDetails.Empty;
 
-            dynamic details = folder;
+            dynamic dynamicFolder = folder;
+            item = dynamicFolder.ParseName(file.Name);
+            if (item == null)
+                return MediaDetails.Empty;
+
+            dynamic details = item;
             long bitrate = PositiveNumber(details.ExtendedProperty("System.Audio.EncodingBitrate"));
             long ticks = PositiveNumber(details.ExtendedProperty("System.Media.Duration"));
             long frequency = PositiveNumber(details.ExtendedProperty("System.Audio.SampleRate"));
@@ -152,9 +152,9 @@ public static class SharedMediaColumns
         }
         finally
         {
+            Release(item);
             Release(folder);
             Release(shell);
-            Release(shellType);
         }
     }
 

@@ -37,7 +37,7 @@ internal sealed partial class SearchView
             }
             // Pictures and Audio are sent as Any and filtered by extension in OnResult.
             WpnSearchMode mode = type.SelectedIndex switch { 1 => WpnSearchMode.Mp3, 2 => WpnSearchMode.Video, _ => WpnSearchMode.Any };
-            searchId = (uint)Interlocked.Increment(ref nextPrimarySearchId);
+            searchId = (uint)Interlocked.Increment(ref nextSearchId);
             searchStarted = Stopwatch.GetTimestamp();
             stop.Enabled = true;
             type.Enabled = false;

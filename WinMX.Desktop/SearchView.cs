@@ -55,7 +55,7 @@ internal sealed partial class SearchView : UserControl
     /// </summary>
     private readonly Dictionary<(string Hash, uint Number), ResultGroup> groups = [];
     private readonly System.Windows.Forms.Timer timeout;
-    private static int nextPrimarySearchId = Random.Shared.Next();
+    private static int nextSearchId = Random.Shared.Next();
     private WpnSession? searching;
     private CancellationTokenSource? primarySearch;
     private uint searchId;
@@ -116,7 +116,7 @@ internal sealed partial class SearchView : UserControl
         FlowLayoutPanel search = new() { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(3) };
         Button close = new() { Text = "Close", AutoSize = true };
         FlowLayoutPanel controls = new() { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(3, 0, 3, 0) };
-        Label title = new() { Text = "Artist and/or Title", Dock = DockStyle.Top, Height = 20, Padding = new Padding(6, 0, 0, 0) };
+        Label heading = new() { Text = "Artist and/or Title", Dock = DockStyle.Top, Height = 20, Padding = new Padding(6, 0, 0, 0) };
         Button clear = new() { Text = "Clear", AutoSize = true };
         Button newSearch = new() { Text = "Open New Search", AutoSize = true };
         Button separateSearch = new() { Text = "Search In New Window", AutoSize = true };
@@ -190,8 +190,7 @@ internal sealed partial class SearchView : UserControl
         {
             if (Selected() is SearchRow selection && FindForm() is Form owner)
             {
-                var destination = status;
-                destination.Text = await resumeDownload(DownloadSources(selection), owner);
+                status.Text = await resumeDownload(DownloadSources(selection), owner);
             }
         };
         results.DrawColumnHeader += FileListTheme.DrawHeader;
@@ -204,7 +203,7 @@ internal sealed partial class SearchView : UserControl
         results.Columns.Add("Bytes", 135, HorizontalAlignment.Right);
         results.Columns.Add("User", 160);
         results.Columns.Add("Status / Server", 235);
-        Controls.AddRange([results, status, tools, controls, search, title]);
+        Controls.AddRange([results, status, tools, controls, search, heading]);
         // The File column takes whatever width the other columns leave, but never less than 240.
         // For example, at 900 pixels wide the others use 135 + 160 + 235 = 530, so File gets 370;
         // at 700 it would be 170, so it stays 240.
@@ -311,7 +310,7 @@ internal sealed partial class SearchView : UserControl
         FileListTheme.Apply(results, preferences);
         // The black default stays unless the user picked a background or high contrast is on.
         if (!SystemInformation.HighContrast && preferences.ListBackground is null)
-            results.BackColor = Color.Black;
+            results.BackColor = FileListTheme.Background;
         type.DrawMode = FileListTheme.NativeControls
             ? DrawMode.Normal : DrawMode.OwnerDrawFixed;
         type.FlatStyle = FileListTheme.NativeControls
@@ -356,9 +355,8 @@ internal sealed partial class SearchView : UserControl
     {
         WpnSearchResult preferred = selection.Source ??
             selection.Group.Sources.FirstOrDefault(IsAvailable) ?? selection.Group.Sources[0];
-        List<WpnLookup> sources = [preferred.File,
+        return [preferred.File,
             .. selection.Group.Sources.Where(source => source != preferred).Select(source => source.File)];
-        return [.. sources];
     }
 
     /// <summary>

@@ -115,7 +115,7 @@ internal sealed class SharedLibraryView : UserControl
         files.OwnerDraw = !FileListTheme.NativeControls;
         files.BackColor = highContrast ? SystemColors.Window
             : preferences.ListBackground is { } background
-                ? Color.FromArgb(background) : Color.Black;
+                ? Color.FromArgb(background) : FileListTheme.Background;
         files.ForeColor = highContrast ? SystemColors.WindowText
             : preferences.ListForeground is { } foreground
                 ? Color.FromArgb(foreground) : FileListTheme.Text;
@@ -224,9 +224,9 @@ internal sealed class SharedLibraryView : UserControl
                 text = Rectangle.FromLTRB(left, text.Top, Math.Max(left, text.Right), text.Bottom);
             }
             // Column 6 is Share. Green and red text is only used on dark backgrounds.
-            bool authored = args.ColumnIndex == 6 && back.GetBrightness() < .5f;
-            Color foreground = authored && value.StartsWith('✓') ? FileListTheme.ShareGreen
-                : authored && value.StartsWith('×') ? FileListTheme.ShareRed
+            bool colourShareText = args.ColumnIndex == 6 && back.GetBrightness() < .5f;
+            Color foreground = colourShareText && value.StartsWith('✓') ? FileListTheme.ShareGreen
+                : colourShareText && value.StartsWith('×') ? FileListTheme.ShareRed
                 : selected ? Color.White : files.ForeColor;
             var flags = TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix;
             if (args.Header?.TextAlign == HorizontalAlignment.Right) flags |= TextFormatFlags.Right;
@@ -293,16 +293,16 @@ internal sealed class SharedLibraryView : UserControl
             var hit = files.HitTest(args.Location);
             if (hit.Item is not { } row) return;
             if (args.Button == MouseButtons.Right) row.Selected = true;
-            int indent = LibraryItemLeft(row.SubItems[0].Bounds.Left, row.IndentCount);
+            int itemLeft = LibraryItemLeft(row.SubItems[0].Bounds.Left, row.IndentCount);
             // In owner-draw mode the 19 px box is located from the indent. Native drawing reports
             // it through the hit test.
-            bool onCheckbox = files.OwnerDraw ? args.X >= indent && args.X < indent + 19
+            bool onCheckbox = files.OwnerDraw ? args.X >= itemLeft && args.X < itemLeft + 19
                 : (hit.Location & ListViewHitTestLocations.StateImage) != 0;
             if (args.Button == MouseButtons.Left && args.Clicks == 1 && row.Tag is SharedFile file && onCheckbox)
                 ToggleFileShare(file);
             // A click in the first 20 px after the indent expands or collapses a folder.
             if (args.Button == MouseButtons.Left && args.Clicks == 1 &&
-                row.Tag is FolderRow && args.X >= indent && args.X < indent + 20) Toggle(row);
+                row.Tag is FolderRow && args.X >= itemLeft && args.X < itemLeft + 20) Toggle(row);
         };
         files.KeyDown += (_, args) =>
         {
@@ -921,14 +921,14 @@ internal sealed class SharedLibraryView : UserControl
                 .Where(extension => !known.Contains(extension))
                 .Select(extension => (extension, extension))))
         {
-            string extension = type.Item1;
+            string name = type.Item1;
             string extensions = type.Item2;
             string[] activeExtensions = extensions.Split(' ');
             // A group's box is ticked only when all of its extensions match, and a null list ticks
             // every box.
             grid.Rows[grid.Rows.Add(
                 activeExtensions.All(item => MatchesFileTypes(item, include)),
-                extension == extensions ? extension : extension + " (" + extensions + ")",
+                name == extensions ? name : name + " (" + extensions + ")",
                 activeExtensions.All(item => MatchesFileTypes(item, share)))].Tag = activeExtensions;
         }
         layout.Controls.Add(grid);
@@ -987,10 +987,10 @@ internal sealed class SharedLibraryView : UserControl
         bool include = args.Value is true;
         // The Share column takes its colour from the Include cell of the same row, and is greyed
         // out when that type is not included.
-        bool include0 = args.ColumnIndex == 0;
-        bool globalSubfolders = grid.Rows[args.RowIndex].Cells[0].Value is true;
-        Color color = include0 ? include ? Color.LightSkyBlue : Color.LightSlateGray :
-            !globalSubfolders ? Color.LightSlateGray : include ? Color.MediumSpringGreen : Color.LightSalmon;
+        bool includeColumn = args.ColumnIndex == 0;
+        bool rowIncluded = grid.Rows[args.RowIndex].Cells[0].Value is true;
+        Color color = includeColumn ? include ? Color.LightSkyBlue : Color.LightSlateGray :
+            !rowIncluded ? Color.LightSlateGray : include ? Color.MediumSpringGreen : Color.LightSalmon;
         // Everything except the stock checkbox glyph is painted, so the custom box replaces it.
         args.Paint(args.ClipBounds, args.PaintParts &
             ~DataGridViewPaintParts.ContentForeground);
@@ -1015,7 +1015,7 @@ internal sealed class SharedLibraryView : UserControl
                 new(box.Left + size / 2 - 1, box.Bottom - inset - 1), new(box.Right - inset, box.Top + inset)];
             args.Graphics.DrawLines(pen, mark);
         }
-        else if (!include0)
+        else if (!includeColumn)
         {
             args.Graphics.DrawLine(pen, box.Left + inset, box.Top + inset, box.Right - inset - 1, box.Bottom - inset - 1);
             args.Graphics.DrawLine(pen, box.Right - inset - 1, box.Top + inset, box.Left + inset, box.Bottom - inset - 1);
@@ -1114,8 +1114,7 @@ internal sealed class SharedLibraryView : UserControl
     {
         scanning = busy;
         if (IsDisposed) return;
-        bool enabled = !busy;
-        add.Enabled = addFiles.Enabled = refresh.Enabled = scan.Enabled = enabled;
+        add.Enabled = addFiles.Enabled = refresh.Enabled = scan.Enabled = !busy;
         UpdateSelectionActions();
     }
     private sealed record MediaFilter(string[] Extensions, int MinimumFiles, long MinimumBytes);

@@ -93,7 +93,7 @@ internal sealed class TransfersView : UserControl
 		// Black applies only when high contrast is off and the user has not chosen a list
 		// background.
 		if(!SystemInformation.HighContrast && !preferences.ListBackground.HasValue)
-			this.downloads.BackColor = this.uploads.BackColor = Color.Black;
+			this.downloads.BackColor = this.uploads.BackColor = FileListTheme.Background;
 		// Recolour every item, since StateColour depends on the brightness of the BackColor just
 		// set.
 		foreach(ListView list in new[] { this.downloads, this.uploads })
@@ -194,12 +194,12 @@ internal sealed class TransfersView : UserControl
 		// that keeps only the background fill.
 		Rectangle barBounds = Rectangle.Inflate(args.Bounds, -4, -3);
 		if(barBounds.Width <= 0 || barBounds.Height <= 0) return;
-		using SolidBrush track = new(Color.FromArgb(31, 86, 72));
+		using SolidBrush progressFill = new(Color.FromArgb(31, 86, 72));
 		args.Graphics.FillRectangle(Brushes.DarkSlateGray, barBounds);
 		// Progress is clamped to 0..1 when set. Ceiling makes any nonzero progress at least one
 		// pixel wide, e.g. a 192 px bar at 0.501 fills 97 px.
 		int width = (int)Math.Ceiling(barBounds.Width * progress);
-		args.Graphics.FillRectangle(track, barBounds.X, barBounds.Y, width, barBounds.Height);
+		args.Graphics.FillRectangle(progressFill, barBounds.X, barBounds.Y, width, barBounds.Height);
 		// One pixel is subtracted because DrawRectangle covers the right and bottom edge pixels,
 		// so the outline stays inside barBounds.
 		args.Graphics.DrawRectangle(Pens.SeaGreen, barBounds.X, barBounds.Y, barBounds.Width - 1, barBounds.Height - 1);
@@ -271,7 +271,7 @@ internal sealed class TransfersView : UserControl
 				.OfType<TransferRow>().Where(row => row.Complete).ToArray()) RemoveRow(list, row);
 		};
 		FlowLayoutPanel primaryBar = new() { Dock = DockStyle.Top, AutoSize = true, WrapContents = false };
-		FlowLayoutPanel mediaBar = new() { Dock = DockStyle.Top, AutoSize = true, WrapContents = false };
+		FlowLayoutPanel downloadActionsBar = new() { Dock = DockStyle.Top, AutoSize = true, WrapContents = false };
 		Button loadIncomplete = new() { Text = "Load Incomplete", AutoSize = true }, options = new() { Text = "Options…", AutoSize = true },
 			openIncoming = new() { Text = "Open Incoming Files Folder", AutoSize = true },
 			clearIncomplete = new() { Text = "Clear Incomplete", AutoSize = true };
@@ -286,17 +286,17 @@ internal sealed class TransfersView : UserControl
 		if(isDownloads)
 		{
 			primaryBar.Controls.AddRange([clearComplete, loadIncomplete, options, openIncoming]);
-			mediaBar.Controls.AddRange([cancel, clear, retry, delete, findSources]);
+			downloadActionsBar.Controls.AddRange([cancel, clear, retry, delete, findSources]);
 		}
 		else primaryBar.Controls.AddRange([clearComplete, clearIncomplete, cancel, clear, options]);
 		// The Fill list is added first so it takes whatever space the later top and bottom docked
-		// bars leave. primaryBar, added last, sits above mediaBar.
+		// bars leave. primaryBar, added last, sits above downloadActionsBar.
 		pane.Controls.Add(list); pane.Controls.Add(summary);
-		if(isDownloads) pane.Controls.Add(mediaBar);
+		if(isDownloads) pane.Controls.Add(downloadActionsBar);
 		pane.Controls.Add(primaryBar);
 		// Buttons are kept for ApplyListColours and restyled on EnabledChanged, because their
 		// colours depend on Enabled.
-		foreach(Button button in primaryBar.Controls.OfType<Button>().Concat(mediaBar.Controls.OfType<Button>()))
+		foreach(Button button in primaryBar.Controls.OfType<Button>().Concat(downloadActionsBar.Controls.OfType<Button>()))
 		{
 			this.transferButtons.Add(button);
 			button.EnabledChanged += (_, _) => StyleTransferButton(button);
@@ -528,8 +528,7 @@ internal sealed class TransfersView : UserControl
 		row.Measuring = transferring;
 		// A bar is shown only for downloads actively transferring with a known size. Bytes above
 		// size are clamped to a full bar.
-		double? progress = upload || !transferring || size == 0 ? null : Math.Min(1, (double)bytes / size);
-		row.Progress = progress;
+		row.Progress = upload || !transferring || size == 0 ? null : Math.Min(1, (double)bytes / size);
 		row.Item.SubItems[2].Text = $"{bytes:N0} of {size:N0}";
 		row.Item.SubItems[3].Text = status;
 		UpdateStateColour(row.Item);
