@@ -205,7 +205,7 @@ internal sealed class AnnouncementBar : UserControl
         {
             // Linked to stopped, so Dispose cancels a fetch in flight. HttpClient's 8 s Timeout
             // also applies.
-            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(
+            using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(
                 stopped.Token);
             using var request = new HttpRequestMessage(HttpMethod.Get, Feed);
             // Keep one seven-year-old request shape; some hosts return no
@@ -221,16 +221,16 @@ internal sealed class AnnouncementBar : UserControl
             // Reading only the headers first lets the size cap stop a large body before it is
             // fully downloaded.
             using var response = await Http.SendAsync(
-                request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
+                request, HttpCompletionOption.ResponseHeadersRead, cancellation.Token);
             // Any other status throws into the catch, leaving the current document as it is.
             if (response.StatusCode != HttpStatusCode.OK &&
                 response.StatusCode != HttpStatusCode.NotModified)
                 throw new WebException();
-            using var body = await response.Content.ReadAsStreamAsync(timeout.Token);
+            using var body = await response.Content.ReadAsStreamAsync(cancellation.Token);
             var data = new List<byte>();
             var buffer = new byte[1024];
             int count;
-            while ((count = await body.ReadAsync(buffer, timeout.Token)) > 0)
+            while ((count = await body.ReadAsync(buffer, cancellation.Token)) > 0)
             {
                 data.AddRange(buffer.Take(count));
                 // Checked after each chunk, so at most about 1 KiB is read beyond the cap before

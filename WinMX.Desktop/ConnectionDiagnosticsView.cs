@@ -121,10 +121,8 @@ internal sealed class ConnectionDiagnosticsView : UserControl
                 {
                     // The tested port is stored with its result. DescribeLocal shows the result
                     // only while the live port still matches.
-                    ushort tcpPort = live.Tcp;
-                    tcpCheck = (tcpPort, await tcpTest);
-                    ushort udpPort = live.Udp;
-                    udpCheck = (udpPort, await udpTest);
+                    tcpCheck = (live.Tcp, await tcpTest);
+                    udpCheck = (live.Udp, await udpTest);
                     // The 5 s limit starts only after the port tests finish. On timeout the
                     // inspection keeps running in the background, and its result is discarded.
                     router = await routerTest.WaitAsync(TimeSpan.FromSeconds(5), cancel);

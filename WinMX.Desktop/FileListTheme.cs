@@ -44,7 +44,6 @@ static class FileListTheme
     }
     internal static void ApplyControls(Control root)
     {
-        _ = SystemInformation.HighContrast;
         root.BackColor = NativeControls ? SystemColors.Control : Surface;
         root.ForeColor = NativeControls ? SystemColors.ControlText : Status;
         // List views are left for Apply. Text boxes and combo boxes are coloured without

@@ -26,10 +26,10 @@ internal sealed class SettingsForm : InsetDialog
 	readonly Label feedback = new() { AutoSize = true, ForeColor = Color.DarkRed };
 	readonly CheckBox startupRoomsEnabled = Check("", false);
 	readonly DataGridView startupRooms = new() { Width = 345, Height = 140, AccessibleName = "Rooms to join on startup" };
-	ClientPreferences original;
+	ClientPreferences saved;
 	readonly ComboBox language = new() { Width = 260, DropDownStyle = ComboBoxStyle.DropDownList };
-	(int Tcp, int Udp) originalPorts;
-	PeerCacheSettings originalCache;
+	(int Tcp, int Udp) savedPorts;
+	PeerCacheSettings savedCache;
 	readonly TextBox cacheHost = new();
 	readonly NumericUpDown cacheTcp = new();
 	readonly NumericUpDown cacheUdp = new();
@@ -95,14 +95,14 @@ internal sealed class SettingsForm : InsetDialog
 		MinimizeBox = false;
 		MaximizeBox = false;
 		ShowInTaskbar = false;
-		Preferences = original = preferences;
-		originalPorts = IncomingPortSettings.Load();
+		Preferences = saved = preferences;
+		savedPorts = IncomingPortSettings.Load();
 		// Without a usable App/peer-cache.txt the page starts from the saved fields, so the user
 		// can enter a cache here.
-		try { originalCache = PeerCacheSettings.Load(); }
+		try { savedCache = PeerCacheSettings.Load(); }
 		catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
 		{
-			originalCache = new(preferences.PeerCacheHost, preferences.PeerCacheSecondaryTcpPort, preferences.PeerCachePrimaryUdpPort);
+			savedCache = new(preferences.PeerCacheHost, preferences.PeerCacheSecondaryTcpPort, preferences.PeerCachePrimaryUdpPort);
 		}
 
 		speed = preferences.Speed;
@@ -110,8 +110,8 @@ internal sealed class SettingsForm : InsetDialog
 		listForeground = preferences.ListForeground;
 		acceptTcp.Checked = preferences.TcpEnabled;
 		acceptUdp.Checked = preferences.UdpEnabled;
-		tcp.Value = originalPorts.Tcp;
-		udp.Value = originalPorts.Udp;
+		tcp.Value = savedPorts.Tcp;
+		udp.Value = savedPorts.Udp;
 		// 0 turns the relay off, as the relay-port message tells the user.
 		publicRelayPort.Minimum = 0;
 		publicRelayPort.Value = Math.Clamp(preferences.PublicRelayPort, 0, 65535);
@@ -141,9 +141,9 @@ internal sealed class SettingsForm : InsetDialog
 		blockedAddresses.Items.AddRange(preferences.BlockedAddresses);
 		language.Items.AddRange(UiLanguage.Choices().ToArray());
 		language.SelectedItem = language.Items.Cast<UiLanguageChoice>().FirstOrDefault(choice => choice.Code == preferences.Language) ?? language.Items[0];
-		cacheHost.Text = originalCache.Host;
+		cacheHost.Text = savedCache.Host;
 		cacheHost.Width = 250;
-		foreach (var (box, value, name) in new[] { (cacheTcp, originalCache.SecondaryTcpPort, "Peer cache TCP port"), (cacheUdp, originalCache.PrimaryUdpPort, "Peer cache UDP port") })
+		foreach (var (box, value, name) in new[] { (cacheTcp, savedCache.SecondaryTcpPort, "Peer cache TCP port"), (cacheUdp, savedCache.PrimaryUdpPort, "Peer cache UDP port") })
 		{
 			box.Minimum = 1;
 			box.Maximum = 65535;
@@ -264,8 +264,8 @@ internal sealed class SettingsForm : InsetDialog
 		// duplicates.
 		var addresses = new List<string>();
 		var passwords = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-		var managerGreetings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-		var duplicates = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+		var greetings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+		var seenAddresses = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		try
 		{
 			foreach (DataGridViewRow row in startupRooms.Rows)
@@ -281,17 +281,17 @@ internal sealed class SettingsForm : InsetDialog
 					continue;
 
 				StartupRoomLogin.Validate(address, password, greeting);
-				if (!duplicates.Add(address))
+				if (!seenAddresses.Add(address))
 					throw new FormatException($"List each startup room once.");
 				// Checked before adding, so the 21st non-blank row is the one rejected.
-				if (addresses.Count == 20)
+				if (addresses.Count == StartupRoomLogin.MaximumRooms)
 					throw new FormatException("Enter at most 20 startup rooms.");
 				addresses.Add(address);
 				// A CryptographicException from Protect aborts the whole save, not just this row.
 				if (password.Length > 0)
 					passwords.Add(address, StartupRoomLogin.Protect(address, password));
 				if (greeting.Length > 0)
-					managerGreetings.Add(address, greeting);
+					greetings.Add(address, greeting);
 			}
 		}
 		catch (FormatException exception)
@@ -308,7 +308,7 @@ internal sealed class SettingsForm : InsetDialog
 		// Everything not edited on this dialog is carried over from the last saved preferences.
 		// BlockedAddresses reuses the original array when the items match, so that member still
 		// compares equal under record equality.
-		var updated = original with
+		var updated = saved with
 		{
 			Speed = speed,
 			TcpEnabled = acceptTcp.Checked,
@@ -319,14 +319,14 @@ internal sealed class SettingsForm : InsetDialog
 			StartupRoomPasswords = passwords,
 			// The old single-value line is superseded by per-room greetings.
 			StartupRoomGreeting = "",
-			StartupRoomGreetings = managerGreetings,
+			StartupRoomGreetings = greetings,
 			FetchChannels = fetch.Checked,
 			FilterChannelTopics = filterTopic.Checked,
 			DiagnosticLogging = diagnostics.Checked,
 			AllowSecondaryUploads = secondaryUploadsOption.Checked,
 			PublicRelayPort = (int)publicRelayPort.Value,
 			UpnpEnabled = upnp.Checked,
-			BlockedAddresses = blockedAddresses.Items.Cast<string>().SequenceEqual(original.BlockedAddresses) ? original.BlockedAddresses : blockedAddresses.Items.Cast<string>().ToArray(),
+			BlockedAddresses = blockedAddresses.Items.Cast<string>().SequenceEqual(saved.BlockedAddresses) ? saved.BlockedAddresses : blockedAddresses.Items.Cast<string>().ToArray(),
 			ExpandSearchResults = expandSearch.Checked,
 			ExpandDownloads = expandDownloads.Checked,
 			SwitchToTransfers = switchTransfers.Checked,
@@ -351,10 +351,10 @@ internal sealed class SettingsForm : InsetDialog
 			feedback.Text = "Choose a different TCP port for the public relay, or enter 0 to disable it.";
 			return;
 		}
-		// Compared against the ports from the last successful save, since originalPorts is
+		// Compared against the ports from the last successful save, since savedPorts is
 		// replaced after each save.
-		TcpChanged = requested.Tcp != originalPorts.Tcp;
-		UdpChanged = requested.Udp != originalPorts.Udp;
+		TcpChanged = requested.Tcp != savedPorts.Tcp;
+		UdpChanged = requested.Udp != savedPorts.Udp;
 		var selectedCache = new PeerCacheSettings(cacheHost.Text.Trim(), (int)cacheTcp.Value, (int)cacheUdp.Value);
 		// An untouched stored host is carried through unchecked. A URL is rejected because ':' and
 		// '/' make CheckHostName report Unknown.
@@ -376,13 +376,13 @@ internal sealed class SettingsForm : InsetDialog
 			};
 			// Record equality drives this check, so the preferences are written only when some
 			// member differs from the last saved copy.
-			if (updated != original)
+			if (updated != saved)
 				updated.Save();
 			// Baselines move to the saved values, so a later Apply compares against this save.
 			cacheEdited = false;
-			originalPorts = requested;
-			originalCache = selectedCache;
-			Preferences = original = updated;
+			savedPorts = requested;
+			savedCache = selectedCache;
+			Preferences = saved = updated;
 			if (close)
 				DialogResult = DialogResult.OK;
 			else
