@@ -115,7 +115,7 @@ public static class ChatUsername
         !string.IsNullOrEmpty(name) && name.All(c => c > ' ' && c <= 0xFF && c != 0x7F);
 }
 
-/// <summary>Named only by a using alias in MainForm.10.cs; no member of it is called.</summary>
+/// <summary>Named only by a using alias in MainForm.ConnectPrimary.cs; no member of it is called.</summary>
 public static class Formatting
 {
 }
